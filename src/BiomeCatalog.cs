@@ -5,8 +5,6 @@ using UnityEngine;
 
 namespace TreasureMaps
 {
-    // The kind of map: a buried Treasure Chest, a Guardian Hunt, a Fishing Treasure, a Derelict Karve or a bounty.
-    internal enum HuntKind { Chest, Guardian, Fishing, Shipwreck, Bounty }
 
     // Builds the list of biomes treasure maps are sold for, with their prices, stock, unlock rules,
     // guardians and chests, all read from the configuration.

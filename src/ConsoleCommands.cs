@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Jotunn.Entities;
-using TreasureMaps.Loot;
 using UnityEngine;
 
 namespace TreasureMaps

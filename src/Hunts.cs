@@ -8,12 +8,6 @@ using UnityEngine;
 
 namespace TreasureMaps
 {
-    /// <summary>
-    /// These integer values are written into saved hunts, so renumbering a kind changes how
-    /// existing saves load.
-    /// </summary>
-    internal enum HuntKind : int { Chest = 0, Guardian = 1, Fishing = 2, Shipwreck = 3, Bounty = 4 }
-
     internal static class HuntKinds
     {
         /// <summary>

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ServerSync;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -198,6 +197,8 @@ public class TreasureMapsPlugin : BaseUnityPlugin
     internal static ConfigEntry<int> RestockDays = null!;
     internal static ConfigEntry<int> MaxActiveMaps = null!;
     internal static ConfigEntry<float> GuardianPriceMultiplier = null!;
+    internal enum PricingMode { Auto, Set }
+
     internal static ConfigEntry<PricingMode> Pricing = null!;
     internal static ConfigEntry<float> OtherBiomeChance = null!;
     internal static ConfigEntry<float> RestockPriceVariation = null!;

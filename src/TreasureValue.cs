@@ -37,7 +37,7 @@ namespace TreasureMaps
             homeTiers = null;
         }
 
-        internal static bool Active => TreasureMapsPlugin.Pricing.Value == PricingMode.Automatic && ObjectDB.instance != null && ZNetScene.instance != null;
+        internal static bool Active => TreasureMapsPlugin.Pricing.Value == TreasureMapsPlugin.PricingMode.Auto && ObjectDB.instance != null && ZNetScene.instance != null;
 
         /// <summary>
         /// Falls back when automatic pricing is off, the game databases are not loaded, the kind is
