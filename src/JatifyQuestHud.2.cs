@@ -21,6 +21,9 @@ namespace TreasureMaps
 
         private const float DistanceRounding = 10f;
 
+        /// <summary>The tracked-hunt cards, gathered fresh (JatifyFeed reads them).</summary>
+        internal static List<TrackedQuest> Quests() { return Instance.Collect(); }
+
         protected override List<TrackedQuest> Collect()
         {
             var quests = new List<TrackedQuest>();

@@ -21,8 +21,27 @@ internal static class TreasureSpawner
     internal static readonly int RoleKey = "TreasureMaps_Role".GetStableHashCode();
     internal static readonly int LargeHoldKey = "TreasureMaps_LargeHold".GetStableHashCode();
     internal static readonly int BossKey = "TreasureMaps_Boss".GetStableHashCode();
+    /// <summary>
+    /// A bool on a chest that holds a guardian's treasure, so Container.Awake keeps it enlarged
+    /// when it is loaded again.
+    /// </summary>
+    internal static readonly int GuardianChestKey = "TreasureMaps_GuardianChest".GetStableHashCode();
+    /// <summary>
+    /// A bool on a guardian whose treasure lies in the chest beside it; its own drops stay normal.
+    /// </summary>
+    private static readonly int GuardsChestKey = "TreasureMaps_GuardsChest".GetStableHashCode();
+    /// <summary>
+    /// The guarded chest keeps its guardian's ZDOID in these two longs; the guardian lives while
+    /// that ZDO exists, since its death destroys it.
+    /// </summary>
+    private static readonly int GuardianUserKey = "TreasureMaps_GuardianUser".GetStableHashCode();
+    private static readonly int GuardianIdKey = "TreasureMaps_GuardianId".GetStableHashCode();
     internal const int RoleTreasure = 0;
     internal const int RoleEscort = 1;
+    /// <summary>How far from its guardian a guarded chest stands.</summary>
+    private const float GuardedChestDistance = 3f;
+    /// <summary>How many boss keys BiomeCatalog.BossMask holds, one bit each.</summary>
+    private const int MostBossKeys = 30;
 
     /// <summary>
     /// Returns false when nothing was placed, so the caller can retry. Shipwreck takes priority
@@ -79,6 +98,31 @@ internal static class TreasureSpawner
     internal static bool HasLargeHold(ZDO zdo) => zdo != null && zdo.GetInt(LargeHoldKey, 0) == 1;
 
     internal static bool IsBoss(ZDO zdo) => zdo != null && zdo.GetInt(BossKey, 0) == 1;
+
+    internal static bool IsGuardianChest(ZDO zdo) => zdo != null && zdo.GetBool(GuardianChestKey, false);
+
+    internal static bool GuardsChest(ZDO zdo) => zdo != null && zdo.GetBool(GuardsChestKey, false);
+
+    /// <summary>
+    /// True for a guarded chest while ChestLockedUntilKilled is on and its guardian's ZDO still
+    /// exists. A chest dropped by a dead guardian carries no guardian, so it never locks.
+    /// </summary>
+    internal static bool IsLocked(ZDO zdo)
+    {
+        if (!TreasureMapsPlugin.GuardedChestLocked.Value || !IsGuardianChest(zdo) || ZDOMan.instance == null)
+        {
+            return false;
+        }
+
+        long user = zdo.GetLong(GuardianUserKey, 0L);
+        long id = zdo.GetLong(GuardianIdKey, 0L);
+        if (user == 0L && id == 0L)
+        {
+            return false;
+        }
+
+        return ZDOMan.instance.GetZDO(new ZDOID(user, (uint)id)) != null;
+    }
 
     internal static bool IsTreasure(ZDO zdo, out string huntId, out Heightmap.Biome biome)
     {
@@ -150,6 +194,8 @@ internal static class TreasureSpawner
         }
 
         Mark(view, hunt);
+        // Before SetLevel, which sets the health up from m_health.
+        ApplyHealthScale(character, view.GetZDO());
         // Min and max are swapped when the config has them reversed. SetLevel takes stars plus
         // one, so 0–2 stars gives a level of 1–3 inclusive.
         int min = Mathf.Min(TreasureMapsPlugin.GuardianMinStars.Value, TreasureMapsPlugin.GuardianMaxStars.Value);
@@ -169,6 +215,68 @@ internal static class TreasureSpawner
             }
         }
 
+        // Without its chest the guardian keeps its treasure and drops it on death.
+        if (TreasureMapsPlugin.GuardianGuardsChest.Value && SpawnGuardedChest(hunt, created, position))
+        {
+            view.GetZDO().Set(GuardsChestKey, true);
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// The chest stands a few metres from the guardian, on the ground and never under water,
+    /// holding the guardian's treasure. It is not tied to the hunt, which the guardian's death
+    /// completes; it remembers the guardian so IsLocked can tell whether it still lives.
+    /// </summary>
+    private static bool SpawnGuardedChest(Hunt hunt, GameObject guardian, Vector3 position)
+    {
+        GameObject prefab = BiomeCatalog.GetChestPrefab(hunt.Biome);
+        if (prefab == null)
+        {
+            return false;
+        }
+
+        Vector2 side = UnityEngine.Random.insideUnitCircle.normalized * GuardedChestDistance;
+        Vector3 spot = new(position.x + side.x, position.y, position.z + side.y);
+        if (ZoneSystem.instance.GetSolidHeight(spot, out float height))
+        {
+            spot.y = height;
+        }
+
+        spot.y = Mathf.Max(spot.y, ZoneSystem.instance.m_waterLevel);
+
+        SpawningChest = true;
+        GameObject created;
+        try
+        {
+            created = UnityEngine.Object.Instantiate(prefab, spot, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
+        }
+        finally
+        {
+            SpawningChest = false;
+        }
+
+        ZNetView view = created.GetComponent<ZNetView>();
+        if (view == null)
+        {
+            view = created.GetComponentInChildren<ZNetView>();
+        }
+
+        Container container = created.GetComponentInChildren<Container>();
+        if (view == null || view.GetZDO() == null || container == null)
+        {
+            UnityEngine.Object.Destroy(created);
+            return false;
+        }
+
+        ZDO guardianZdo = guardian.GetComponent<ZNetView>().GetZDO();
+        ZDO zdo = view.GetZDO();
+        zdo.Set(GuardianChestKey, true);
+        zdo.Set(GuardianUserKey, guardianZdo.m_uid.UserID);
+        zdo.Set(GuardianIdKey, (long)guardianZdo.m_uid.ID);
+        container.m_autoDestroyEmpty = true;
+        Loot.FillGuardianTreasure(container.GetInventory(), guardian.GetComponent<CharacterDrop>(), hunt.Biome, spot + Vector3.up);
         return true;
     }
 
@@ -232,7 +340,7 @@ internal static class TreasureSpawner
 
     private static void SpawnEscort(Hunt hunt, Vector3 center)
     {
-        GameObject prefab = BiomeCatalog.PickGuardian(hunt.Biome);
+        GameObject prefab = EscortPrefab(hunt.Biome);
         if (prefab == null)
         {
             return;
@@ -257,8 +365,10 @@ internal static class TreasureSpawner
         zdo.Set(TreasureHuntManager.HuntKey, hunt.Id);
         zdo.Set(TreasureHuntManager.BiomeKey, (int)hunt.Biome);
         zdo.Set(RoleKey, RoleEscort);
-        int min = Mathf.Min(TreasureMapsPlugin.GuardianMinStars.Value, TreasureMapsPlugin.GuardianMaxStars.Value);
-        int max = Mathf.Max(TreasureMapsPlugin.GuardianMinStars.Value, TreasureMapsPlugin.GuardianMaxStars.Value);
+        // SerpentMinStars is the floor; the guardians' most stars is the top unless the floor is
+        // higher.
+        int min = TreasureMapsPlugin.SerpentMinStars.Value;
+        int max = Mathf.Max(min, Mathf.Max(TreasureMapsPlugin.GuardianMinStars.Value, TreasureMapsPlugin.GuardianMaxStars.Value));
         character.SetLevel(UnityEngine.Random.Range(min, max + 1) + 1);
         Guardians.Register(character, hunt.Biome);
 
@@ -271,6 +381,31 @@ internal static class TreasureSpawner
                 monsterAI.SetDespawnInDay(false);
             }
         }
+    }
+
+    /// <summary>
+    /// Once LateSerpentKey is set, globally or on the local player, the first LateSerpent prefab
+    /// that exists; otherwise, or when none exists, one of the ocean's guardians.
+    /// </summary>
+    private static GameObject EscortPrefab(Heightmap.Biome biome)
+    {
+        string key = TreasureMapsPlugin.LateSerpentKey.Value.Trim();
+        bool late = key.Length > 0 &&
+                    ((ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(key)) ||
+                     (Player.m_localPlayer != null && Player.m_localPlayer.HaveUniqueKey(key)));
+        if (late && ZNetScene.instance != null)
+        {
+            foreach (string name in BiomeCatalog.SplitList(TreasureMapsPlugin.LateSerpent.Value))
+            {
+                GameObject prefab = ZNetScene.instance.GetPrefab(name);
+                if (prefab != null)
+                {
+                    return prefab;
+                }
+            }
+        }
+
+        return BiomeCatalog.PickGuardian(biome);
     }
 
     private static bool SpawnDungeonBounty(Hunt hunt)
@@ -311,6 +446,7 @@ internal static class TreasureSpawner
         Mark(view, hunt);
         view.GetZDO().Set(BossKey, 1);
         ApplyBossStats(character);
+        ApplyHealthScale(character, view.GetZDO());
         // Level 3 is fixed for bosses and ignores the star config. Multipliers below 1 are raised
         // to 1, so a boss is never weakened or shrunk.
         character.SetLevel(3);
@@ -332,6 +468,33 @@ internal static class TreasureSpawner
     {
         character.m_health *= Mathf.Max(1f, TreasureMapsPlugin.BossHealthMultiplier.Value);
         character.transform.localScale *= Mathf.Max(1f, TreasureMapsPlugin.BossScale.Value);
+    }
+
+    /// <summary>
+    /// Guardians and bounty targets get HealthPerBossPercentage more health for each boss key set
+    /// from their own biome's tier onward (bit i of BossMask is the boss of tier i + 1). Escorts
+    /// and dungeon champions, whose hunt id is "dungeon", are left as they are.
+    /// </summary>
+    internal static void ApplyHealthScale(Character character, ZDO zdo)
+    {
+        if (character == null || !IsTreasure(zdo, out string huntId, out Heightmap.Biome biome) || IsEscort(zdo) || huntId == "dungeon")
+        {
+            return;
+        }
+
+        BiomeDef def = BiomeCatalog.Get(biome);
+        int tier = def != null ? def.Tier : 1;
+        int mask = BiomeCatalog.BossMask();
+        int beaten = 0;
+        for (int i = Mathf.Max(0, tier - 1); i < MostBossKeys; i++)
+        {
+            if ((mask & (1 << i)) != 0)
+            {
+                beaten++;
+            }
+        }
+
+        character.m_health *= 1f + TreasureMapsPlugin.GuardianHealthPerBoss.Value / 100f * beaten;
     }
 
     /// <summary>

@@ -1,0 +1,27 @@
+// Stand-in for the mod loader's ManualLogSource: a named log that writes its lines to stderr.
+using System;
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public string SourceName { get; }
+
+        public ManualLogSource(string sourceName)
+        {
+            SourceName = sourceName;
+        }
+
+        public void Log(LogLevel level, object data)
+        {
+            System.Console.Error.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
+        }
+
+        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
+        public void LogError(object data) { Log(LogLevel.Error, data); }
+        public void LogWarning(object data) { Log(LogLevel.Warning, data); }
+        public void LogMessage(object data) { Log(LogLevel.Message, data); }
+        public void LogInfo(object data) { Log(LogLevel.Info, data); }
+        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
+    }
+}

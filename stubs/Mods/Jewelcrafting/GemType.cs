@@ -1,0 +1,10 @@
+// Stand-in for Jewelcrafting's GemType: the gem colours.
+namespace Jewelcrafting
+{
+    public enum GemType
+    {
+        Red,
+        Blue,
+        Green,
+    }
+}
