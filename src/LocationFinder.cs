@@ -25,12 +25,12 @@ internal static class LocationFinder
     /// </summary>
     private const float HuntSpacing = 150f;
     /// <summary>
-    /// A fishing spot lies in water at least this deep, found by walking out from the biome's
-    /// shore in steps of ShoreStep up to ShoreReach, in ShoreDirections directions.
+    /// A fishing spot lies in water at least this deep, found by walking from the biome's land
+    /// in steps of ShoreStep, up to ShoreReach, in ShoreDirections directions.
     /// </summary>
     private const float FishingDepth = 1.5f;
-    private const float ShoreStep = 4f;
-    private const float ShoreReach = 40f;
+    private const float ShoreStep = 5f;
+    private const float ShoreReach = 200f;
     private const int ShoreDirections = 8;
     private const float FullTurnDegrees = 360f;
     /// <summary>
@@ -68,7 +68,7 @@ internal static class LocationFinder
                     found = IsOpenSea(sample);
                     break;
                 case HuntKind.Fishing:
-                    found = IsLand(sample, biome) && TryShore(sample, out sample);
+                    found = IsLand(sample, biome) && TryShore(sample, biome, out sample);
                     break;
                 default:
                     found = IsLand(sample, biome);
@@ -150,10 +150,11 @@ internal static class LocationFinder
     }
 
     /// <summary>
-    /// Walks out from a point on land, starting in a random direction, and returns the first spot
-    /// whose water is FishingDepth deep, so the spot sits just off that biome's shore.
+    /// Walks out from a point on the biome's land, starting in a random direction, and returns the
+    /// first spot whose water is FishingDepth deep. A walk that reaches another biome's land first
+    /// is given up, so the spot sits just off that biome's own shore.
     /// </summary>
-    private static bool TryShore(Vector3 land, out Vector3 water)
+    private static bool TryShore(Vector3 land, Heightmap.Biome biome, out Vector3 water)
     {
         float start = UnityEngine.Random.Range(0f, FullTurnDegrees);
         for (int d = 0; d < ShoreDirections; d++)
@@ -162,10 +163,16 @@ internal static class LocationFinder
             for (float distance = ShoreStep; distance <= ShoreReach; distance += ShoreStep)
             {
                 Vector3 sample = land + direction * distance;
-                if (Depth(sample) >= FishingDepth)
+                float depth = Depth(sample);
+                if (depth >= FishingDepth)
                 {
                     water = sample;
                     return true;
+                }
+
+                if (depth <= 0f && WorldGenerator.instance.GetBiome(sample.x, sample.z) != biome)
+                {
+                    break;
                 }
             }
         }

@@ -8,9 +8,9 @@ using UnityEngine;
 var pluginTypes = new List<Type> { typeof(TreasureMaps.TreasureMapsPlugin) };
 int seed = 1;
 string dir = null, script = null;
-for (int i = 0; i + 1 < args.Length; i += 2)
+for (int i = 0; i < args.Length; i += 2)
 {
-    switch (args[i])
+    switch (i + 1 < args.Length ? args[i] : "")
     {
         case "--mods":
             foreach (string name in args[i + 1].Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))

@@ -12,6 +12,7 @@ namespace Mods
             { "dvergrredux", typeof(DvergrRedux.DvergrReduxPlugin) },
             { "tradersextended", typeof(TradersExtended.TradersExtendedPlugin) },
             { "configsync", typeof(ConditionalConfigSync.ConditionalConfigSyncPlugin) },
+            { "jatify", typeof(Jatify.UI.Plugin) },
         };
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the game's Destructible: an object with health that breaks when hit enough (rocks, trees, pots), maybe leaving something behind.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Destructible : MonoBehaviour, IDestructible, Hoverable
@@ -30,6 +31,7 @@ public class Destructible : MonoBehaviour, IDestructible, Hoverable
     public string GetHoverName() => m_name;
 
     /// <summary>Applies the hit after its resistances; at zero health the object breaks.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_destroyed || hit == null || hit.m_toolTier < m_minToolTier)

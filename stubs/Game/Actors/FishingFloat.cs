@@ -18,7 +18,6 @@ public class FishingFloat : MonoBehaviour
     public float m_lineLength;
     public bool m_reeling;
     public Character m_owner;
-    public Fish m_catch;
 
     private void Awake()
     {

@@ -380,6 +380,9 @@ public class GameContent
         {
             drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = Find("Ruby"), m_amountMin = 1, m_amountMax = 3, m_chance = 1f, m_levelMultiplier = false });
         }
+        string trophyName = "Trophy" + name.Replace("_", "");
+        GameObject trophy = Item(trophyName, "$item_trophy_" + name.ToLowerInvariant().Replace("_", ""), ItemDrop.ItemData.ItemType.Trophy, 20, 0.5f, 5 * tier.Number);
+        drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = trophy, m_amountMin = 1, m_amountMax = 1, m_chance = boss ? 1f : 0.1f, m_levelMultiplier = false });
 
         GameObject visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
@@ -417,6 +420,10 @@ public class GameContent
         Chest("TreasureChest_charredfortress", Tiers[6], 5, 3);
         GameObject wood = Chest("piece_chest_wood", Tiers[0], 5, 2);
         wood.GetComponent<Container>().m_name = "$piece_chestwood";
+        Piece chestPiece = wood.AddComponent<Piece>();
+        chestPiece.m_name = "$piece_chestwood";
+        chestPiece.m_icon = blank;
+        chestPiece.m_resources = new[] { new Piece.Requirement { m_resItem = Find("Wood").GetComponent<ItemDrop>(), m_amount = 10 } };
         wood.GetComponent<Container>().m_defaultItems = new DropTable { m_dropMin = 0, m_dropMax = 0, m_dropChance = 0f };
     }
 
@@ -514,6 +521,14 @@ public class GameContent
         ZNetView karveView = karve.AddComponent<ZNetView>();
         Ship ship = karve.AddComponent<Ship>();
         ship.m_name = "$ship_karve";
+        Piece karvePiece = karve.AddComponent<Piece>();
+        karvePiece.m_name = "$ship_karve";
+        karvePiece.m_icon = blank;
+        karvePiece.m_resources = new[]
+        {
+            new Piece.Requirement { m_resItem = Find("FineWood").GetComponent<ItemDrop>(), m_amount = 30 },
+            new Piece.Requirement { m_resItem = Find("Bronze").GetComponent<ItemDrop>(), m_amount = 10 },
+        };
         WearNTear wear = karve.AddComponent<WearNTear>();
         wear.m_health = 1000f;
         GameObject hold = new GameObject("piece_chest");

@@ -59,7 +59,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public string m_setName = "";
             public int m_setSize;
             public float m_armor;
-            public float m_armorPerLevel = 1f;
+            public float m_armorPerLevel;
             public float m_blockPower;
             public float m_blockPowerPerLevel;
             public float m_deflectionForce;

@@ -34,12 +34,12 @@ public static class BuiltinCommands
         { "inv", new Entry("the inventory, with each item's tooltip", true, Inv) },
         { "use", new Entry("use <item>: uses an item from the inventory", true, Use) },
         { "nearby", new Entry("nearby [radius]: numbered list of what is around the player", true, Nearby) },
-        { "interact", new Entry("interact <n|name>: uses a thing (trader, chest, table, door, teleport)", true, Interact) },
+        { "interact", new Entry("interact <n|name>: walks up to a thing and uses it (trader, chest, table, door, teleport)", true, Interact) },
         { "take", new Entry("take [item|all]: takes items from the open container", true, Take) },
         { "hit", new Entry("hit <n|name> [damage]: hits a creature or object", true, Hit) },
         { "kill", new Entry("kill <n|name>: kills a creature", true, Kill) },
         { "fish", new Entry("fish <x> <z> [bait]: casts a fishing float there", true, Fish) },
-        { "reel", new Entry("reel: reels the fishing float in", true, Reel) },
+        { "reel", new Entry("reels the fishing float in until it is landed", true, Reel) },
         { "map", new Entry("the map's pins", false, Map) },
         { "removepin", new Entry("removepin <x> <z>: right-click on the map there", false, RemovePin) },
         { "close", new Entry("Escape: closes what is open", false, Close) },
@@ -180,7 +180,7 @@ public static class BuiltinCommands
             return;
         }
         player.UseItem(player.GetInventory(), item, true);
-        terminal.AddString("Used " + ItemName(item) + ".");
+        terminal.AddString("Use " + ItemName(item) + ".");
     }
 
     private static void Nearby(Terminal terminal, Player player, string[] args)
@@ -212,8 +212,19 @@ public static class BuiltinCommands
             terminal.AddString(Name(target) + " cannot be used.");
             return;
         }
+        Approach(player, target);
         bool done = interactable.Interact(player, false, false);
         terminal.AddString("Interact with " + Name(target) + ": " + (done ? "done" : "nothing happened") + ".");
+    }
+
+    /// <summary>The player walks up to the thing: it stands Reach metres from it, on the side it came from.</summary>
+    private static void Approach(Player player, GameObject target)
+    {
+        const float Reach = 1.5f;
+        Vector3 there = target.transform.position;
+        Vector3 away = player.transform.position - there;
+        away.y = 0f;
+        player.transform.position = there + (away.sqrMagnitude > 0.01f ? away.normalized : Vector3.back) * Reach;
     }
 
     private static void Take(Terminal terminal, Player player, string[] args)
@@ -284,9 +295,11 @@ public static class BuiltinCommands
             terminal.AddString(Name(target) + " cannot be hit.");
             return;
         }
+        string name = Name(target);
         destructible.Damage(hit);
         Engine.Step();
-        terminal.AddString("Hit " + Describe(target, player));
+        Character character = target != null ? target.GetComponent<Character>() : null;
+        terminal.AddString(target == null || (character != null && character.IsDead()) ? name + " is gone." : "Hit " + Describe(target, player));
     }
 
     private static void Fish(Terminal terminal, Player player, string[] args)
@@ -297,7 +310,9 @@ public static class BuiltinCommands
             return;
         }
         string bait = args.Length > 2 ? args[2] : "";
-        FishingFloat fishingFloat = FishingFloat.Cast(player, new Vector3(x, ZoneSystem.instance.m_waterLevel, z), bait);
+        Vector3 spot = new Vector3(x, 0f, z);
+        spot.y = Mathf.Max(ZoneSystem.instance.GetGroundHeight(spot), ZoneSystem.instance.m_waterLevel);
+        FishingFloat fishingFloat = FishingFloat.Cast(player, spot, bait);
         terminal.AddString(fishingFloat != null ? "The float is out at " + F(x) + ", " + F(z) + "." : "Could not cast there.");
     }
 
@@ -309,8 +324,14 @@ public static class BuiltinCommands
             terminal.AddString("No float is out.");
             return;
         }
+        const float GiveUpSeconds = 30f;
         fishingFloat.ReelIn();
-        terminal.AddString("Reeled in.");
+        float until = Time.time + GiveUpSeconds;
+        while (fishingFloat != null && Time.time < until)
+        {
+            Engine.Step();
+        }
+        terminal.AddString(fishingFloat == null ? "The float is in." : "Still reeling.");
     }
 
     private static void Map(Terminal terminal, Player player, string[] args)

@@ -9,9 +9,11 @@ public class Console : Terminal
     /// <summary>Every console line and hud message as it is written; the host prints them.</summary>
     public static event Action<string> Output;
 
+    /// <summary>A new console is a new session: cheats start off.</summary>
     private void Awake()
     {
         instance = this;
+        m_cheat = false;
     }
 
     private void OnDestroy()

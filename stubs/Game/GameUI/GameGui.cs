@@ -27,7 +27,6 @@ public static class GameGui
         AddScreen<InventoryGui>("Inventory");
         AddScreen<TextsDialog>("TextsDialog");
         AddScreen<MessageHud>("MessageHud");
-        AddScreen<TextInput>("TextInput");
         AddScreen<Menu>("Menu");
         AddScreen<Console>("Console");
     }

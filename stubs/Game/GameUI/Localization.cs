@@ -1,9 +1,12 @@
 // Stand-in for the game's Localization: `$word` tokens to texts (Jotunn's words over the game's own), `$1..$n` arguments.
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 
 public class Localization
 {
+    private static readonly Regex Token = new Regex(@"\$([A-Za-z_][A-Za-z0-9_]*)");
+
     private static Localization m_instance;
 
     public static Localization instance => m_instance ??= new Localization();
@@ -69,26 +72,7 @@ public class Localization
         {
             return text;
         }
-        StringBuilder result = new StringBuilder(text.Length);
-        int i = 0;
-        while (i < text.Length)
-        {
-            int end = i + 1;
-            while (text[i] == '$' && end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_'))
-            {
-                end++;
-            }
-            if (text[i] != '$' || end == i + 1 || char.IsDigit(text[i + 1]))
-            {
-                result.Append(text[i]);
-                i++;
-                continue;
-            }
-            string key = text.Substring(i + 1, end - i - 1);
-            result.Append(TryTranslate(key, out string word) ? word : "[" + key + "]");
-            i = end;
-        }
-        return result.ToString();
+        return Token.Replace(text, match => TryTranslate(match.Groups[1].Value, out string word) ? word : "[" + match.Groups[1].Value + "]");
     }
 
     /// <summary>Localizes the text, then puts the words in for `$1`, `$2`... (from the highest number down, so `$1` never eats `$10`).</summary>
@@ -105,8 +89,6 @@ public class Localization
     public bool TryTranslate(string key, out string word)
     {
         key = key.TrimStart('$');
-        Dictionary<string, string> mods = Jotunn.Managers.LocalizationManager.Texts;
-        return (mods != null && (mods.TryGetValue(key, out word) || mods.TryGetValue("$" + key, out word)))
-            || m_translations.TryGetValue(key, out word);
+        return Jotunn.Managers.LocalizationManager.Texts.TryGetValue(key, out word) || m_translations.TryGetValue(key, out word);
     }
 }

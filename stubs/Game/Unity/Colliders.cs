@@ -1,4 +1,4 @@
-// Stand-in for the engine's colliders and Rigidbody: box, sphere and capsule shapes in world space, and a body that moves.
+// Stand-in for the engine's colliders and Rigidbody: box and capsule shapes in world space, and a body that moves.
 using System;
 
 namespace UnityEngine
@@ -87,57 +87,6 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 m_center = Vector3.zero;
-        public float m_radius = 0.5f;
-
-        public Vector3 center { get => m_center; set => m_center = value; }
-        public float radius { get => m_radius; set => m_radius = value; }
-
-        private float WorldRadius
-        {
-            get
-            {
-                Vector3 s = transform.lossyScale;
-                return m_radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-            }
-        }
-
-        public override Bounds bounds => new Bounds(transform.TransformPoint(m_center), Vector3.one * (2f * WorldRadius));
-
-        internal override bool RaycastShape(Ray ray, float maxDistance, out float distance, out Vector3 normal)
-        {
-            Vector3 c = transform.TransformPoint(m_center);
-            return RaySphere(ray, c, WorldRadius, maxDistance, out distance, out normal);
-        }
-
-        internal static bool RaySphere(Ray ray, Vector3 c, float r, float maxDistance, out float distance, out Vector3 normal)
-        {
-            distance = 0f;
-            normal = Vector3.up;
-            Vector3 oc = ray.origin - c;
-            float b = Vector3.Dot(oc, ray.direction);
-            float q = oc.sqrMagnitude - r * r;
-            if (q > 0f && b > 0f) return false;
-            float disc = b * b - q;
-            if (disc < 0f) return false;
-            float t = Math.Max(0f, -b - (float)Math.Sqrt(disc));
-            if (t > maxDistance) return false;
-            distance = t;
-            normal = (ray.GetPoint(t) - c).normalized;
-            return true;
-        }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = transform.TransformPoint(m_center);
-            Vector3 d = position - c;
-            float r = WorldRadius;
-            return d.sqrMagnitude <= r * r ? position : c + d.normalized * r;
-        }
-    }
-
     // An upright capsule (along local Y).
     public class CapsuleCollider : Collider
     {
@@ -177,7 +126,7 @@ namespace UnityEngine
             return d.sqrMagnitude <= m_radius * m_radius ? position : c + d.normalized * m_radius;
         }
 
-        // Marches the ray against the capsule's nearest spheres.
+        // Tests the ray against spheres spaced along the capsule's axis.
         internal override bool RaycastShape(Ray ray, float maxDistance, out float distance, out Vector3 normal)
         {
             Segment(out Vector3 a, out Vector3 b);
@@ -188,7 +137,7 @@ namespace UnityEngine
             for (int i = 0; i <= steps; i++)
             {
                 Vector3 c = Vector3.Lerp(a, b, i / (float)steps);
-                if (SphereCollider.RaySphere(ray, c, m_radius, maxDistance, out float t, out Vector3 n) && (!hit || t < distance))
+                if (RaySphere(ray, c, m_radius, maxDistance, out float t, out Vector3 n) && (!hit || t < distance))
                 {
                     hit = true;
                     distance = t;
@@ -197,25 +146,23 @@ namespace UnityEngine
             }
             return hit;
         }
-    }
 
-    // A mesh collider uses the mesh's bounds as its shape.
-    public class MeshCollider : BoxCollider
-    {
-        public Mesh m_sharedMesh;
-        public bool m_convex;
-
-        public Mesh sharedMesh
+        private static bool RaySphere(Ray ray, Vector3 c, float r, float maxDistance, out float distance, out Vector3 normal)
         {
-            get => m_sharedMesh;
-            set
-            {
-                m_sharedMesh = value;
-                if (value != null) { m_center = value.bounds.center; m_size = value.bounds.size; }
-            }
+            distance = 0f;
+            normal = Vector3.up;
+            Vector3 oc = ray.origin - c;
+            float b = Vector3.Dot(oc, ray.direction);
+            float q = oc.sqrMagnitude - r * r;
+            if (q > 0f && b > 0f) return false;
+            float disc = b * b - q;
+            if (disc < 0f) return false;
+            float t = Math.Max(0f, -b - (float)Math.Sqrt(disc));
+            if (t > maxDistance) return false;
+            distance = t;
+            normal = (ray.GetPoint(t) - c).normalized;
+            return true;
         }
-
-        public bool convex { get => m_convex; set => m_convex = value; }
     }
 
     public class Rigidbody : Component
@@ -224,6 +171,8 @@ namespace UnityEngine
         public Vector3 m_velocity;
         public bool m_isKinematic;
         public bool m_useGravity = true;
+        private bool sleeping;
+        private Vector3 restPosition;
 
         public float mass { get => m_mass; set => m_mass = value; }
         public Vector3 velocity { get => m_velocity; set => m_velocity = value; }
@@ -256,6 +205,9 @@ namespace UnityEngine
         internal void Simulate(float dt)
         {
             if (m_isKinematic || destroyed) return;
+            // A body that came to rest sleeps until it is moved or pushed.
+            if (sleeping && m_velocity == Vector3.zero && transform.position == restPosition) return;
+            sleeping = false;
             if (m_useGravity) m_velocity += Physics.gravity * dt;
             Vector3 step = m_velocity * dt;
             float length = step.magnitude;
@@ -265,9 +217,30 @@ namespace UnityEngine
             {
                 transform.position = hit.point;
                 m_velocity = Vector3.zero;
+                Sleep();
                 return;
             }
-            transform.position = from + step;
+            Vector3 to = from + step;
+            if (Physics.GroundHeight != null)
+            {
+                // Never below the ground (a body that starts under it is put back on top).
+                float ground = Physics.GroundHeight(to.x, to.z);
+                if (to.y < ground)
+                {
+                    to.y = ground;
+                    m_velocity = Vector3.zero;
+                    transform.position = to;
+                    Sleep();
+                    return;
+                }
+            }
+            transform.position = to;
+        }
+
+        private void Sleep()
+        {
+            sleeping = true;
+            restPosition = transform.position;
         }
     }
 }

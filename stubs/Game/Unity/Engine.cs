@@ -11,7 +11,7 @@ namespace UnityEngine
         private static readonly List<GameObject> objects = new List<GameObject>();
         private static readonly List<Transform> roots = new List<Transform>();
         private static readonly List<Component> pendingStart = new List<Component>();
-        private static readonly List<Component> updaters = new List<Component>();
+        private static readonly List<Updater> updaters = new List<Updater>();
         internal static readonly List<Collider> colliders = new List<Collider>();
         internal static readonly List<Rigidbody> bodies = new List<Rigidbody>();
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
@@ -20,8 +20,19 @@ namespace UnityEngine
         internal static readonly List<ScriptableObject> scriptables = new List<ScriptableObject>();
         private static readonly Dictionary<(Type, string), MethodInfo> messageCache = new Dictionary<(Type, string), MethodInfo>();
         private static GameObject prefabRoot;
-        private static bool inFrame;
+        private static int frameDepth;
         private static bool pastEndOfFrame;
+        private static double clock;
+        private static double unscaledClock;
+
+        // A component with frame messages, and the methods found for them.
+        private sealed class Updater
+        {
+            public Component component;
+            public MethodInfo fixedUpdate;
+            public MethodInfo update;
+            public MethodInfo lateUpdate;
+        }
 
         private sealed class Invocation
         {
@@ -61,38 +72,40 @@ namespace UnityEngine
         // coroutines, then the destroys that are due.
         public static void Step()
         {
-            inFrame = true;
+            frameDepth++;
             pastEndOfFrame = false;
             try
             {
                 Time.frameCount++;
                 Time.unscaledDeltaTime = Time.Step;
-                Time.unscaledTime += Time.Step;
+                unscaledClock += Time.Step;
+                Time.unscaledTime = (float)unscaledClock;
                 Time.deltaTime = Time.Step * Time.timeScale;
-                Time.time += Time.deltaTime;
+                clock += (double)Time.Step * Time.timeScale;
+                Time.time = (float)clock;
 
                 RunStarts();
                 if (Time.timeScale > 0f)
                 {
-                    CallOnUpdaters("FixedUpdate");
+                    CallOnUpdaters(0);
                     Physics.Simulate(Time.fixedDeltaTime);
                 }
-                CallOnUpdaters("Update");
+                CallOnUpdaters(1);
                 RunCoroutines(false);
                 RunInvokes();
-                CallOnUpdaters("LateUpdate");
+                CallOnUpdaters(2);
                 pastEndOfFrame = true;
                 RunCoroutines(true);
                 RunDestroys(false);
                 objects.RemoveAll(o => o.destroyed);
-                updaters.RemoveAll(c => c.destroyed);
+                updaters.RemoveAll(u => u.component.destroyed);
                 colliders.RemoveAll(c => c.destroyed);
                 bodies.RemoveAll(c => c.destroyed);
                 coroutines.RemoveAll(c => c.finished);
             }
             finally
             {
-                inFrame = false;
+                frameDepth--;
             }
         }
 
@@ -124,6 +137,8 @@ namespace UnityEngine
             scriptables.Clear();
             prefabRoot = null;
             Physics.Reset();
+            clock = 0.0;
+            unscaledClock = 0.0;
             Time.time = 0f;
             Time.unscaledTime = 0f;
             Time.frameCount = 0;
@@ -131,7 +146,7 @@ namespace UnityEngine
             Time.deltaTime = Time.Step;
         }
 
-        internal static bool InFrameBeforeEnd => inFrame && !pastEndOfFrame;
+        internal static bool InFrameBeforeEnd => frameDepth > 0 && !pastEndOfFrame;
 
         // ---- Registry ----
 
@@ -146,8 +161,14 @@ namespace UnityEngine
             if (c is Collider collider) colliders.Add(collider);
             if (c is Rigidbody body) bodies.Add(body);
             Type t = c.GetType();
-            if (FindMessage(t, "Update") != null || FindMessage(t, "FixedUpdate") != null || FindMessage(t, "LateUpdate") != null)
-                updaters.Add(c);
+            Updater u = new Updater
+            {
+                component = c,
+                fixedUpdate = FindMessage(t, "FixedUpdate"),
+                update = FindMessage(t, "Update"),
+                lateUpdate = FindMessage(t, "LateUpdate"),
+            };
+            if (u.fixedUpdate != null || u.update != null || u.lateUpdate != null) updaters.Add(u);
         }
 
         internal static Component CreateComponent(Type type)
@@ -335,12 +356,14 @@ namespace UnityEngine
             }
         }
 
-        private static void CallOnUpdaters(string message)
+        // 0 FixedUpdate, 1 Update, 2 LateUpdate: on started components that are enabled and active.
+        private static void CallOnUpdaters(int phase)
         {
-            foreach (Component c in updaters.ToArray())
+            foreach (Updater u in updaters.ToArray())
             {
+                Component c = u.component;
                 if (c.destroyed || !c.started || !c.enableCalled) continue;
-                MethodInfo m = FindMessage(c.GetType(), message);
+                MethodInfo m = phase == 0 ? u.fixedUpdate : phase == 1 ? u.update : u.lateUpdate;
                 if (m != null) Call(c, m, null);
             }
         }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's small enums: text anchoring and wrapping, key codes, force modes, trigger queries.
+// Stand-in for the engine's small enums: text anchoring and wrapping, force modes.
 namespace UnityEngine
 {
     public enum TextAnchor
@@ -13,12 +13,4 @@ namespace UnityEngine
     public enum VerticalWrapMode { Truncate, Overflow }
 
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, WindowsServer = 44, LinuxServer = 46 }
-
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 }

@@ -69,11 +69,6 @@ namespace UnityEngine
             if (destroyed) return null;
             if (typeof(Transform).IsAssignableFrom(componentType))
                 return componentType.IsInstanceOfType(m_transform) ? m_transform : ReplaceTransform(componentType);
-            foreach (RequireComponent req in (RequireComponent[])componentType.GetCustomAttributes(typeof(RequireComponent), true))
-            {
-                foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
-            }
             Component c = Engine.CreateComponent(componentType);
             Attach(c);
             if (activeInHierarchy) Engine.Wake(c);
@@ -174,7 +169,6 @@ namespace UnityEngine
 
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) return null;
             Component c = GetComponent(type);
             if (c != null) return c;
             foreach (Transform child in m_transform.m_children)
@@ -311,21 +305,6 @@ namespace UnityEngine
         {
             foreach (Component c in components.ToArray())
                 if (!c.destroyed) Engine.SendMessage(c, methodName, value);
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0;
-        public Type m_Type1;
-        public Type m_Type2;
-
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-        {
-            m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3;
         }
     }
 }

@@ -5,8 +5,6 @@ namespace UnityEngine
 {
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
-
         // Runs the routine at once up to its first yield; the frame loop resumes it. Needs an active object.
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -43,8 +41,6 @@ namespace UnityEngine
         public bool IsInvoking() => Engine.IsInvoking(this, null);
 
         public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction
@@ -141,47 +137,5 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction
     {
-    }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-
-        public object Current => null;
-
-        public bool MoveNext() => keepWaiting;
-
-        public void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly System.Func<bool> predicate;
-
-        public WaitUntil(System.Func<bool> predicate) { this.predicate = predicate; }
-
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly System.Func<bool> predicate;
-
-        public WaitWhile(System.Func<bool> predicate) { this.predicate = predicate; }
-
-        public override bool keepWaiting => predicate();
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float until;
-
-        public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
     }
 }

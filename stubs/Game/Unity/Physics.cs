@@ -76,8 +76,6 @@ namespace UnityEngine
         // Ground height at (x, z), set by the world; a ray meets it when the mask holds the "terrain" layer.
         public static Func<float, float, float> GroundHeight;
 
-        public static bool queriesHitTriggers { get; set; } = true;
-
         private static IEnumerable<Collider> LiveColliders()
         {
             foreach (Collider c in Engine.colliders.ToArray())
@@ -86,7 +84,7 @@ namespace UnityEngine
 
         private static bool InMask(Collider c, int layerMask) => (layerMask & (1 << c.gameObject.layer)) != 0;
 
-        // The nearest hit of a ray on the ground or on a non-trigger collider in the mask (skipping one body's own).
+        // The nearest hit of a ray on the ground or on a collider in the mask (skipping one body's own).
         internal static bool Cast(Ray ray, float maxDistance, int layerMask, Rigidbody ignore, out RaycastHit hit)
         {
             hit = default;
@@ -164,22 +162,13 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) =>
             Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers);
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
-            Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
-            QueryTriggerInteraction queryTriggerInteraction)
+        // Rays pass through trigger colliders (the content keeps its triggers on the Default layer).
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             if (direction.sqrMagnitude < 1e-12f) { hitInfo = default; return false; }
             if (float.IsInfinity(maxDistance)) maxDistance = 100000f;
             return Cast(new Ray(origin, direction), maxDistance, layerMask, null, out hitInfo);
         }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, DefaultRaycastLayers);
 
         // Colliders of live objects that reach within radius of the position (triggers too).
         public static Collider[] OverlapSphere(Vector3 position, float radius) => OverlapSphere(position, radius, AllLayers);
@@ -190,21 +179,6 @@ namespace UnityEngine
             foreach (Collider c in LiveColliders())
                 if (InMask(c, layerMask) && c.Overlaps(position, radius)) list.Add(c);
             return list.ToArray();
-        }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask)
-        {
-            Collider[] found = OverlapSphere(position, radius, layerMask);
-            int n = Math.Min(found.Length, results.Length);
-            Array.Copy(found, results, n);
-            return n;
-        }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask)
-        {
-            foreach (Collider c in LiveColliders())
-                if (!c.isTrigger && InMask(c, layerMask) && c.Overlaps(position, radius)) return true;
-            return false;
         }
 
         // ---- Simulation, called by the frame loop after FixedUpdate ----
@@ -221,17 +195,20 @@ namespace UnityEngine
         // A trigger reports OnTriggerEnter/Exit for non-trigger colliders that have a Rigidbody, on both sides.
         private static void UpdateTriggers()
         {
-            List<Collider> triggers = new List<Collider>();
             List<Collider> bodies = new List<Collider>();
-            foreach (Collider c in LiveColliders())
+            foreach (Rigidbody body in Engine.bodies.ToArray())
             {
-                if (c.isTrigger) triggers.Add(c);
-                else if (c.attachedRigidbody != null) bodies.Add(c);
+                if (body.destroyed || !body.gameObject.activeInHierarchy) continue;
+                foreach (Collider c in body.GetComponentsInChildren<Collider>())
+                    if (!c.isTrigger && c.Live && c.attachedRigidbody == body) bodies.Add(c);
             }
+            List<Collider> triggers = new List<Collider>();
+            if (bodies.Count > 0)
+                foreach (Collider c in Engine.colliders.ToArray())
+                    if (c.isTrigger && c.Live) triggers.Add(c);
             HashSet<(Collider, Collider)> now = new HashSet<(Collider, Collider)>();
             foreach (Collider t in triggers)
             {
-                if (bodies.Count == 0) break;
                 Bounds tb = t.bounds;
                 foreach (Collider b in bodies)
                 {

@@ -5,18 +5,10 @@ namespace UnityEngine
 {
     public static class Random
     {
-        [Serializable]
-        public struct State
-        {
-            public int s0;
-            public int s1;
-            public int s2;
-            public int s3;
-        }
-
         private static uint s0, s1, s2, s3;
 
-        static Random() { InitState(Environment.TickCount); }
+        // A fixed start, so runs repeat; the world seeds it with InitState.
+        static Random() { InitState(0); }
 
         public static void InitState(int seed)
         {
@@ -28,12 +20,6 @@ namespace UnityEngine
                 s3 = s2 * 1812433253u + 1u;
                 if ((s0 | s1 | s2 | s3) == 0) s3 = 1;
             }
-        }
-
-        public static State state
-        {
-            get => new State { s0 = (int)s0, s1 = (int)s1, s2 = (int)s2, s3 = (int)s3 };
-            set { s0 = (uint)value.s0; s1 = (uint)value.s1; s2 = (uint)value.s2; s3 = (uint)value.s3; }
         }
 
         private static uint Next()
@@ -78,9 +64,5 @@ namespace UnityEngine
         }
 
         public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
-
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
     }
 }

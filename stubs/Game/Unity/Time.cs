@@ -8,15 +8,10 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = Step;
         public static float fixedDeltaTime { get; set; } = Step;
-        public static float fixedTime => time;
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = Step;
         public static float realtimeSinceStartup => unscaledTime;
-        public static double timeAsDouble => time;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float timeSinceLevelLoad => time;
-        public static float smoothDeltaTime => deltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
     }
 }

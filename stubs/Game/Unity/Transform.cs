@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         internal Vector3 m_localPosition = Vector3.zero;
@@ -14,26 +12,24 @@ namespace UnityEngine
         internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
 
-        public bool hasChanged { get; set; }
-
         // ---- Local pose ----
 
         public Vector3 localPosition
         {
             get => m_localPosition;
-            set { m_localPosition = value; hasChanged = true; }
+            set => m_localPosition = value;
         }
 
         public Quaternion localRotation
         {
             get => m_localRotation;
-            set { m_localRotation = value.normalized; hasChanged = true; }
+            set => m_localRotation = value.normalized;
         }
 
         public Vector3 localScale
         {
             get => m_localScale;
-            set { m_localScale = value; hasChanged = true; }
+            set => m_localScale = value;
         }
 
         public Vector3 localEulerAngles
@@ -88,18 +84,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-        {
-            position = this.position;
-            rotation = this.rotation;
-        }
-
         // ---- Space conversions (parent transforms composed one level at a time) ----
 
         public Vector3 TransformPoint(Vector3 position)
@@ -126,67 +110,8 @@ namespace UnityEngine
 
         public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
 
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            Vector3 v = m_localRotation * Vector3.Scale(m_localScale, vector);
-            return m_parent == null ? v : m_parent.TransformVector(v);
-        }
-
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            Vector3 v = m_parent == null ? vector : m_parent.InverseTransformVector(vector);
-            return Vector3.Scale(Reciprocal(m_localScale), Quaternion.Inverse(m_localRotation) * v);
-        }
-
         private static Vector3 Reciprocal(Vector3 s) =>
             new Vector3(s.x != 0f ? 1f / s.x : 0f, s.y != 0f ? 1f / s.y : 0f, s.z != 0f ? 1f / s.z : 0f);
-
-        // ---- Movement ----
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo) =>
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion r = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_localRotation * r;
-            else rotation = r * rotation;
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
-
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion r = Quaternion.AngleAxis(angle, axis);
-            position = point + r * (position - point);
-            rotation = r * rotation;
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 dir = worldPosition - position;
-            if (dir.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(dir, worldUp);
-        }
 
         // ---- Hierarchy ----
 
@@ -233,7 +158,6 @@ namespace UnityEngine
                 Vector3 parentScale = parent == null ? Vector3.one : parent.lossyScale;
                 localScale = Vector3.Scale(scale, Reciprocal(parentScale));
             }
-            hasChanged = true;
             Engine.SendToComponents(m_gameObject, "OnTransformParentChanged");
             if (old != null) Engine.SendToComponents(old.m_gameObject, "OnTransformChildrenChanged");
             if (parent != null) Engine.SendToComponents(parent.m_gameObject, "OnTransformChildrenChanged");
@@ -247,11 +171,6 @@ namespace UnityEngine
             for (Transform t = this; t != null; t = t.m_parent)
                 if (t == parent) return true;
             return false;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in m_children.ToArray()) child.SetParent(null, true);
         }
 
         // A direct child by name, or a path of names ("A/B/C"); inactive children count.

@@ -14,16 +14,25 @@ public static class Boot
 
     public static int Seed { get; private set; }
 
-    /// <summary>Boots a fresh world from the seed with the game folder at dir, loading the given plugin types through the mod loader.</summary>
+    /// <summary>Boots a fresh world from the seed with the game folder at dir (a fresh temporary one when null), loading the given plugin types through the mod loader.</summary>
     public static void Start(int seed, string dir, IEnumerable<Type> pluginTypes)
     {
         Seed = seed;
         Engine.Reset();
+        // What the previous world left in static fields goes with it.
         ZDOMan.instance = null;
         ZRoutedRpc.instance = null;
         WorldGenerator.instance = null;
+        ZNet.instance = null;
+        ZNetScene.instance = null;
+        ZoneSystem.instance = null;
+        EnvMan.instance = null;
+        Game.instance = null;
         Location.s_allLocations.Clear();
-        Paths.SetRoot(dir);
+        if (!string.IsNullOrEmpty(dir))
+        {
+            Paths.SetRoot(dir);
+        }
 
         // The mod loader loads the plugins (their Awake runs).
         Chainloader.LoadPlugins(pluginTypes ?? Array.Empty<Type>());
@@ -44,6 +53,7 @@ public static class Boot
         main.AddComponent<EnvMan>();
         ZNet net = main.AddComponent<ZNet>();
         main.SetActive(true);
+        GameGui.Create();
 
         // Mods hear that the game's prefabs and locations are there.
         PrefabManager.RaiseVanillaPrefabsAvailable();

@@ -128,7 +128,7 @@ public class DungeonGenerator : MonoBehaviour
         go.transform.localPosition = local;
         go.transform.localRotation = Quaternion.identity;
         Room room = go.AddComponent<Room>();
-        room.m_size = new Vector3Int(m_roomSize, m_roomHeight, m_roomSize);
+        room.m_size = new Vector3(m_roomSize, m_roomHeight, m_roomSize);
         room.m_entrance = entrance;
 
         float half = m_roomSize / 2f;

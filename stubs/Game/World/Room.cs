@@ -3,7 +3,7 @@ using UnityEngine;
 
 public class Room : MonoBehaviour
 {
-    public Vector3Int m_size = new Vector3Int(16, 6, 16);
+    public Vector3 m_size = new Vector3(16f, 6f, 16f);
     public bool m_entrance;
     public RoomConnection[] m_connections = new RoomConnection[0];
 

@@ -8,8 +8,6 @@ public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
 
-    public static string m_world = "World";
-
     public double m_netTime;
     public long m_worldUID;
     public string m_worldName = "World";
@@ -31,7 +29,6 @@ public class ZNet : MonoBehaviour
     {
         m_isServer = true;
         m_worldName = worldName;
-        m_world = worldName;
         m_worldUID = worldUID;
         m_netTime = StartTime;
         m_peers.Clear();
@@ -76,14 +73,6 @@ public class ZNet : MonoBehaviour
 
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
 
-    public float GetWrappedDayTimeSeconds()
-    {
-        float day = EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec : 1800f;
-        return (float)(m_netTime % day);
-    }
-
-    public void SetNetTime(double time) => m_netTime = time;
-
     /// <summary>The stand-in's way to let time pass at once (the console's skipdays, tests): world time moves on by this many seconds.</summary>
     public void SkipTime(double seconds)
     {
@@ -98,8 +87,6 @@ public class ZNet : MonoBehaviour
 
     public List<ZNetPeer> GetPeers() => m_peers;
 
-    public List<ZNetPeer> GetConnectedPeers() => m_peers;
-
     public ZNetPeer GetPeer(long uid)
     {
         foreach (ZNetPeer peer in m_peers)
@@ -111,20 +98,6 @@ public class ZNet : MonoBehaviour
         }
         return null;
     }
-
-    public ZNetPeer GetPeerByPlayerName(string name)
-    {
-        foreach (ZNetPeer peer in m_peers)
-        {
-            if (peer.m_playerName == name)
-            {
-                return peer;
-            }
-        }
-        return null;
-    }
-
-    public int GetNrOfPlayers() => m_peers.Count;
 
     /// <summary>A peer leaves the session.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -110,8 +110,6 @@ public class ZNetScene : MonoBehaviour
         return view != null ? view.gameObject : null;
     }
 
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
-
     /// <summary>Destroys a networked object together with its ZDO (or just the object when it has none).</summary>
     public void Destroy(GameObject go)
     {
@@ -138,8 +136,4 @@ public class ZNetScene : MonoBehaviour
             }
         }
     }
-
-    public bool IsAreaReady(Vector3 point) => true;
-
-    public bool InActiveArea(Vector2i zone, Vector3 refPoint) => true;
 }

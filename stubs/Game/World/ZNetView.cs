@@ -13,6 +13,7 @@ public class ZNetView : MonoBehaviour
     public bool m_distant;
     public bool m_syncInitialScale;
 
+    [NonSerialized]
     public ZDO m_zdo;
 
     private readonly Dictionary<int, ZRoutedRpc.RoutedMethod> m_functions = new Dictionary<int, ZRoutedRpc.RoutedMethod>();

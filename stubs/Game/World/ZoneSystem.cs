@@ -213,18 +213,6 @@ public class ZoneSystem : MonoBehaviour
         return closest != null;
     }
 
-    public ZoneLocation GetLocation(string name)
-    {
-        foreach (ZoneLocation location in m_locations)
-        {
-            if (location.m_prefabName == name)
-            {
-                return location;
-            }
-        }
-        return null;
-    }
-
     // ----- ground -----
 
     public float GetGroundHeight(Vector3 p)
@@ -253,11 +241,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool IsLava(Vector3 p) => WorldGenerator.instance != null && WorldGenerator.instance.IsLava(p.x, p.z);
 
-    public bool IsBlocked(Vector3 p)
-    {
-        return Physics.Raycast(p + Vector3.up * 2000f, Vector3.down, out RaycastHit _, 4000f, LayerMask.GetMask("Default", "static_solid", "piece"));
-    }
-
     // ----- global keys -----
 
     public bool GetGlobalKey(string name) => !string.IsNullOrEmpty(name) && m_globalKeys.Contains(name);
@@ -265,6 +248,4 @@ public class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
 
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
-
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 }
