@@ -444,6 +444,8 @@ namespace TreasureMaps
                 return;
             }
 
+            // Sent after the loop: the answers may replace Hunts at once.
+            List<string> claims = new List<string>();
             foreach (Hunt hunt in Hunts)
             {
                 if (hunt.State != HuntState.Pending || hunt.Fishing
@@ -453,7 +455,12 @@ namespace TreasureMaps
                 }
 
                 hunt.NextClaimTime = Time.time + ClaimRetrySeconds;
-                Rpc.ToServer(Rpc.ClaimSpawn, hunt.Id);
+                claims.Add(hunt.Id);
+            }
+
+            foreach (string id in claims)
+            {
+                Rpc.ToServer(Rpc.ClaimSpawn, id);
             }
         }
 
@@ -477,7 +484,9 @@ namespace TreasureMaps
             }
 
             bool bounty = kind == HuntKind.Bounty;
-            if (!def.Enabled.Value || !BiomeCatalog.Offers(def, kind) || !BiomeCatalog.IsUnlocked(def, player))
+            // Bounties are always available; maps wait for the biome's unlock.
+            if (!def.Enabled.Value || !BiomeCatalog.Offers(def, kind)
+                || (!bounty && !BiomeCatalog.IsUnlocked(def, player)))
             {
                 return Localization.instance.Localize("$tm_msg_locked");
             }

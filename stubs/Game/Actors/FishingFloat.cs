@@ -149,6 +149,12 @@ public class FishingFloat : MonoBehaviour
         {
             m_pickupEffect.Create(position, Quaternion.identity);
             m_nview.Destroy();
+            return;
+        }
+        if (!IsInWater())
+        {
+            // A float on dry ground (cast onto land or pulled out of the water) is gone.
+            m_nview.Destroy();
         }
     }
 }

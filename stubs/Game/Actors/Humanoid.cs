@@ -16,6 +16,9 @@ public class Humanoid : Character
     public Inventory m_inventory;
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
+    /// <summary>The hand items while put away (the stand-in has no sheathing, so these stay empty).</summary>
+    public ItemDrop.ItemData m_hiddenRightItem;
+    public ItemDrop.ItemData m_hiddenLeftItem;
     public ItemDrop.ItemData m_chestItem;
     public ItemDrop.ItemData m_legItem;
     public ItemDrop.ItemData m_helmetItem;

@@ -27,7 +27,7 @@ public static class BuiltinCommands
         { "help", new Entry("lists the commands", false, Help) },
         { "devcommands", new Entry("turns cheat commands on or off", false, DevCommands) },
         { "pos", new Entry("the player's position", true, Pos) },
-        { "goto", new Entry("goto <x> <z>: moves the player there, on the ground", true, Goto) },
+        { "goto", new Entry("goto <x> <z> [y]: moves the player there, on the ground or at height y", true, Goto) },
         { "wait", new Entry("wait <seconds>: lets the game run", false, Wait) },
         { "skipdays", new Entry("skipdays <n>: moves the world time on by n days", false, SkipDays) },
         { "spawnitem", new Entry("spawnitem <item> [amount] [quality]: puts items in the inventory", true, SpawnItem) },
@@ -101,11 +101,11 @@ public static class BuiltinCommands
     {
         if (args.Length < 2 || !TryFloat(args[0], out float x) || !TryFloat(args[1], out float z))
         {
-            terminal.AddString("goto <x> <z>");
+            terminal.AddString("goto <x> <z> [y]");
             return;
         }
         Vector3 target = new Vector3(x, 0f, z);
-        target.y = ZoneSystem.instance.GetGroundHeight(target);
+        target.y = args.Length > 2 && TryFloat(args[2], out float y) ? y : ZoneSystem.instance.GetGroundHeight(target);
         player.transform.position = target;
         Engine.Run(1f);
         Pos(terminal, player, args);
