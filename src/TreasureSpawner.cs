@@ -467,7 +467,11 @@ internal static class TreasureSpawner
     internal static void ApplyBossStats(Character character)
     {
         character.m_health *= Mathf.Max(1f, TreasureMapsPlugin.BossHealthMultiplier.Value);
-        character.transform.localScale *= Mathf.Max(1f, TreasureMapsPlugin.BossScale.Value);
+        // CreatureSize applies BossScale itself when it manages sizes; scaling here too made it twice.
+        if (!CreatureSize.Managed)
+        {
+            character.transform.localScale *= Mathf.Max(1f, TreasureMapsPlugin.BossScale.Value);
+        }
     }
 
     /// <summary>

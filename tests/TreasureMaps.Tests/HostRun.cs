@@ -63,5 +63,16 @@ namespace TreasureMaps.Tests
             if (end < 0) end = output.IndexOf("--- log ---", at, StringComparison.Ordinal);
             return output.Substring(at, end - at);
         }
+
+        /// <summary>What the console printed from the first <paramref name="from"/> line up to the next <paramref name="to"/> line
+        /// (for commands that run more than once).</summary>
+        internal static string Between(string output, string from, string to)
+        {
+            int start = output.IndexOf("> " + from, StringComparison.Ordinal);
+            Assert.True(start >= 0, "no '" + from + "' in:\n" + output);
+            int end = output.IndexOf("> " + to, start + 2, StringComparison.Ordinal);
+            Assert.True(end >= 0, "no '" + to + "' after '" + from + "' in:\n" + output);
+            return output.Substring(start, end - start);
+        }
     }
 }

@@ -165,7 +165,9 @@ public class BaseAI : MonoBehaviour
         {
             m_updateTargetTimer = 2f;
             Character found = FindEnemy();
-            if (found != null || m_targetCreature == null || m_targetCreature.IsDead())
+            // A target gone past what the creature can sense (far beyond its view unless it hunts players) is lost.
+            bool lost = m_targetCreature != null && Vector3.Distance(m_targetCreature.transform.position, transform.position) > (m_huntPlayer ? m_viewRange * 3f : m_viewRange);
+            if (found != null || m_targetCreature == null || m_targetCreature.IsDead() || lost)
             {
                 m_targetCreature = found;
             }

@@ -140,7 +140,12 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
 
     public bool InInterior() => transform.position.y > InteriorHeight;
 
-    public bool IsOnGround() => true;
+    /// <summary>Standing on something: the ground, rock, a building or a ship, within a short step under the feet.</summary>
+    public bool IsOnGround()
+    {
+        int mask = LayerMask.GetMask("static_solid", "Default_small", "piece", "terrain", "vehicle");
+        return Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, 1.2f, mask);
+    }
 
     public bool IsFlying() => m_flying;
 

@@ -295,7 +295,7 @@ public class GameContent
             ("Goblin", 5, 'M'), ("GoblinBrute", 5, 'M'), ("GoblinShaman", 5, 'M'), ("Lox", 5, 'M'), ("Deathsquito", 5, 'M'), ("GoblinKing", 5, 'B'),
             ("Seeker", 6, 'M'), ("SeekerBrute", 6, 'M'), ("Tick", 6, 'M'), ("Dverger", 6, 'D'), ("SeekerQueen", 6, 'B'),
             ("Charred_Melee", 7, 'M'), ("Charred_Archer", 7, 'M'), ("Charred_Mage", 7, 'M'), ("Morgen", 7, 'M'), ("Asksvin", 7, 'M'), ("Fader", 7, 'B'),
-            ("Serpent", 4, 'S'),
+            ("Serpent", 4, 'S'), ("BonemawSerpent", 7, 'S'),
         };
         foreach ((string name, int tier, char kind) in creatures)
         {
@@ -343,7 +343,8 @@ public class GameContent
         character.m_inventoryHeight = 2;
         if (boss)
         {
-            character.m_defeatSetGlobalKey = "defeated_" + name.ToLowerInvariant();
+            // The keys the mod's boss list names: gd_king sets defeated_gdking, SeekerQueen defeated_queen.
+            character.m_defeatSetGlobalKey = "defeated_" + name.ToLowerInvariant().Replace("_", "").Replace("seekerqueen", "queen");
             character.m_bossEvent = "boss_" + name.ToLowerInvariant();
         }
         if (tier.Number >= 3 && character.m_faction == Character.Faction.Undead)

@@ -36,14 +36,14 @@ public static class BuiltinCommands
         { "nearby", new Entry("nearby [radius]: numbered list of what is around the player", true, Nearby) },
         { "interact", new Entry("interact <n|name>: walks up to a thing and uses it (trader, chest, table, door, teleport)", true, Interact) },
         { "take", new Entry("take [item|all]: takes items from the open container", true, Take) },
-        { "hit", new Entry("hit <n|name> [damage]: hits a creature or object", true, Hit) },
+        { "hit", new Entry("hit <n|name> [damage]: hits a creature or object (without damage, a creature is struck with the weapon in hand)", true, Hit) },
         { "kill", new Entry("kill <n|name>: kills a creature", true, Kill) },
         { "fish", new Entry("fish <x> <z> [bait]: casts a fishing float there", true, Fish) },
         { "reel", new Entry("reels the fishing float in until it is landed", true, Reel) },
         { "map", new Entry("the map's pins", false, Map) },
         { "removepin", new Entry("removepin <x> <z>: right-click on the map there", false, RemovePin) },
         { "close", new Entry("Escape: closes what is open", false, Close) },
-        { "ui", new Entry("what is on screen", false, Ui) },
+        { "ui", new Entry("ui [name]: what is on screen, or where the named thing is on it", false, Ui) },
         { "click", new Entry("click <label>: clicks a button on screen", false, Click) },
         { "hover", new Entry("hover <label>: points at something on screen", false, Hover) },
         { "texts", new Entry("texts [topic]: the compendium's topics, or one topic's text", true, Texts) },
@@ -159,7 +159,7 @@ public static class BuiltinCommands
         terminal.AddString("Inventory (" + items.Count + " items):");
         foreach (ItemDrop.ItemData item in items)
         {
-            terminal.AddString("- " + ItemName(item) + (item.m_quality > 1 ? " (quality " + item.m_quality + ")" : ""));
+            terminal.AddString("- " + ItemName(item) + (item.m_quality > 1 ? " (quality " + item.m_quality + ")" : "") + (item.m_equipped ? " (equipped)" : ""));
             string tooltip = Localization.instance.Localize(item.GetTooltip());
             foreach (string line in tooltip.Split('\n'))
             {
@@ -169,6 +169,8 @@ public static class BuiltinCommands
                 }
             }
         }
+        // As the inventory screen shows them: the weight carried against the most that can be carried, and the armor.
+        terminal.AddString("Weight " + F(player.GetInventory().GetTotalWeight()) + "/" + F(player.GetMaxCarryWeight()) + ", armor " + F(player.GetBodyArmor()) + ".");
     }
 
     private static void Use(Terminal terminal, Player player, string[] args)
@@ -259,12 +261,34 @@ public static class BuiltinCommands
     private static void Hit(Terminal terminal, Player player, string[] args)
     {
         float damage = 10f;
-        if (args.Length > 1 && TryFloat(args[args.Length - 1], out float given))
+        bool stated = args.Length > 1 && TryFloat(args[args.Length - 1], out damage);
+        if (stated)
         {
-            damage = given;
             args = args.Take(args.Length - 1).ToArray();
         }
+        else
+        {
+            damage = 10f;
+        }
         GameObject target = Target(terminal, player, args);
+        Character creature = target != null ? target.GetComponent<Character>() : null;
+        bool armed = (player.m_rightItem != null && player.m_rightItem.IsWeapon()) || (player.m_leftItem != null && player.m_leftItem.IsWeapon());
+        if (!stated && armed && creature != null)
+        {
+            // No damage given and a weapon in hand: the player walks up and swings it.
+            Approach(player, target);
+            if (!player.StartAttack(creature, false))
+            {
+                terminal.AddString("The attack did not start.");
+                return;
+            }
+            for (int i = 0; i < 200 && player.InAttack(); i++)
+            {
+                Engine.Step();
+            }
+            terminal.AddString(creature == null || creature.IsDead() ? Name(target) + " is gone." : "Hit " + Describe(target, player));
+            return;
+        }
         if (target != null)
         {
             HitData hit = new HitData();
@@ -331,7 +355,9 @@ public static class BuiltinCommands
         {
             Engine.Step();
         }
-        terminal.AddString(fishingFloat == null ? "The float is in." : "Still reeling.");
+        // A float that went with a long line was lost on the way (out of the water or the line broke).
+        terminal.AddString(fishingFloat != null ? "Still reeling."
+            : fishingFloat.m_lineLength <= fishingFloat.m_landedLineLength ? "The float is in." : "The float is lost.");
     }
 
     private static void Map(Terminal terminal, Player player, string[] args)
@@ -404,7 +430,7 @@ public static class BuiltinCommands
 
     private static void Ui(Terminal terminal, Player player, string[] args)
     {
-        terminal.AddString(UnityEngine.UI.UiProbe.Describe());
+        terminal.AddString(args.Length > 0 ? UnityEngine.UI.UiProbe.Where(string.Join(" ", args)) : UnityEngine.UI.UiProbe.Describe());
     }
 
     private static void Click(Terminal terminal, Player player, string[] args)
@@ -503,6 +529,15 @@ public static class BuiltinCommands
                 text += " (" + ShownStars(hud) + " shown)";
             }
             text += character.IsDead() ? ", dead" : "";
+            // How big it looks: its body with the level looks' own scale.
+            LevelEffects looks = go.GetComponentInChildren<LevelEffects>();
+            float size = (looks != null ? looks.transform : go.transform).lossyScale.x;
+            text += Mathf.Abs(size - 1f) > 0.001f ? ", size " + size.ToString("0.##", CultureInfo.InvariantCulture) : "";
+        }
+        WearNTear wear = go.GetComponent<WearNTear>();
+        if (wear != null)
+        {
+            text += " health " + F(wear.GetHealth()) + "/" + F(wear.m_health);
         }
         ItemDrop drop = go.GetComponent<ItemDrop>();
         if (drop != null && drop.m_itemData.m_stack > 1)

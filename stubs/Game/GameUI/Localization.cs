@@ -58,6 +58,7 @@ public class Localization
             }
             m_translations["biome_" + name.ToLowerInvariant()] = words.ToString();
         }
+        ContentWords.AddTo(this);
     }
 
     public void AddWord(string key, string value)

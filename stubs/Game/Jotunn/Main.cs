@@ -21,6 +21,7 @@ namespace Jotunn
             ItemManager.Instance = new ItemManager();
             ZoneManager.Instance = new ZoneManager();
             GUIManager.Instance = new GUIManager();
+            CommandManager.Instance.AddConsoleCommand(new SettingsCommand());
         }
     }
 }

@@ -82,6 +82,29 @@ namespace UnityEngine.UI
             return sb.Length == 0 ? "(nothing on screen)" : sb.ToString().TrimEnd('\n');
         }
 
+        /// <summary>Where each shown object of that name is on screen: its corners in screen pixels and its size.</summary>
+        public static string Where(string name)
+        {
+            LayoutRebuilder.RebuildAll();
+            var sb = new StringBuilder();
+            var corners = new Vector3[4];
+            foreach (RectTransform root in Roots())
+                foreach (RectTransform rt in root.GetComponentsInChildren<RectTransform>(false))
+                {
+                    if (!string.Equals(Name(rt.gameObject), (name ?? "").Trim(), StringComparison.OrdinalIgnoreCase)) continue;
+                    rt.GetWorldCorners(corners);
+                    sb.Append(Name(rt.gameObject)).Append(": x ").Append(Px(corners[0].x)).Append("..").Append(Px(corners[2].x))
+                        .Append(", y ").Append(Px(corners[0].y)).Append("..").Append(Px(corners[2].y))
+                        .Append(" (").Append(Px(corners[2].x - corners[0].x)).Append(" x ").Append(Px(corners[2].y - corners[0].y)).Append(")\n");
+                }
+            return sb.Length == 0 ? "nothing called '" + (name ?? "").Trim() + "' on screen" : sb.ToString().TrimEnd('\n');
+        }
+
+        private static string Px(float value)
+        {
+            return Mathf.RoundToInt(value).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         public static bool Click(string label)
         {
             LastError = null;
