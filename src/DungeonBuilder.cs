@@ -159,7 +159,6 @@ namespace TreasureMaps
                 ZDO zdo = InSlot(area, slot);
                 if (zdo != null) zdo.Set(DungeonKeys.TierKey, tier);
             }
-            TreasureMapsPlugin.Log.LogWarning("DBG spawners " + UnityEngine.Object.FindObjectsByType<CreatureSpawner>(FindObjectsSortMode.None).Length + " areas " + UnityEngine.Object.FindObjectsByType<SpawnArea>(FindObjectsSortMode.None).Length + " champ " + (champion != null) + " far " + farthest + " at " + (champion != null ? champion.GetPosition().ToString() : "") + " entrance " + entrance + " rooms " + UnityEngine.Object.FindObjectsByType<Room>(FindObjectsSortMode.None).Length);
             if (champion != null)
             {
                 champion.Set(ChampionKey, true);

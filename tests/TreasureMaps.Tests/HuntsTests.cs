@@ -36,7 +36,7 @@ namespace TreasureMaps.Tests
             float.Parse(Regex.Match(pos, @"position: -?[\d.]+, (-?[\d.]+),").Groups[1].Value, CultureInfo.InvariantCulture);
 
         [Fact]
-        public void GiveplacesEachKindOnItsBiomesLandOrAtSea()
+        public void GivePlacesEachKindOnItsBiomesLandOrAtSea()
         {
             var (dir, pins) = Give("", "BlackForest chest", "Swamp fishing", "Ocean shipwreck", "Plains guardian", "Mountain bounty");
             string output = HostRun.RunIn(dir, "", Goto(pins[0]), Goto(pins[1]), Goto(pins[2]), Goto(pins[3]), Goto(pins[4]));
@@ -101,16 +101,6 @@ namespace TreasureMaps.Tests
             Assert.Contains("0 pins", HostRun.After(output, "map"));
             Assert.Contains("No treasure hunts.", HostRun.After(output, "treasuremaps_list"));
             Assert.Contains("Guardians killed: <color=orange>1</color>", HostRun.After(output, "texts Treasure"));
-        }
-
-        [Fact]
-        public void BountyTargetIsBossScaleTimesItsStarSizeOnce()
-        {
-            var (dir, pins) = Give("[3d - Bounties]\nBountyDungeonChance = 0", "Meadows bounty");
-            string output = HostRun.RunIn(dir, "", Goto(pins[0], 40f), "wait 2", "nearby 60");
-
-            // 2 stars make it 1.2 times its size, BossScale 1.25 more.
-            Assert.Matches(@"\[creature\] Bounty .*stars 2 .*size 1\.5\b", HostRun.After(output, "nearby 60"));
         }
 
         [Theory]

@@ -178,18 +178,23 @@ namespace TreasureMaps.Tests
         [Fact]
         public void KeysPanelSellsAKeyIntoTheInventory()
         {
-            string output = HostRun.RunIn(HostRun.NewDir(), "tradersextended", With(OpenStore, "spawnitem Coins 1000",
-                "click Buy#8", "ui", "inv", "devcommands", "treasuremaps_restock_keys", "spawnitem Coins 2000", "treasuremaps_spawn SwordIron 40",
-                "wait 1", "click Buy#8", "ui", "ui Store", "ui TreasureMaps_HildirPanel"));
+            // The second chest unlocks the keys; the first, kept, fills the last slot until it is handed over.
+            string output = HostRun.RunIn(HostRun.NewDir(), "tradersextended", "spawnitem chest_hildir1", "spawnitem chest_hildir2",
+                "interact Hildir", "close", "use chest_hildir2", "spawnitem Coins 1000", "spawnitem SwordIron 29", "interact Hildir",
+                "click Buy#8", "inv", "close", "use chest_hildir1", "interact Hildir", "ui", "click Buy#17", "ui", "inv",
+                "ui Store", "ui TreasureMaps_HildirPanel");
 
-            string after = Nth(output, "ui", 1);
+            Assert.Contains("You need a free inventory slot.", HostRun.After(output, "click Buy#8"));
+            string full = Nth(output, "inv", 1);
+            Assert.DoesNotContain("Dungeon Key", full);
+            Assert.Equal(1300, Coins(full));
+            Assert.Matches(@"Map_Dungeon_BlackForest: ""Black Forest \(Tier 3\)""  ""1050""  \[Buy#17\]\n", Nth(output, "ui", 1));
+            string after = Nth(output, "ui", 2);
             Assert.Matches(@"Map_Dungeon_BlackForest: ""Black Forest \(Tier 3\)""  ""1050""  \[Sold out", after);
             Assert.Contains("TreasureMaps_HildirPanel:", after);
-            string inv = HostRun.After(output, "inv");
+            string inv = Nth(output, "inv", 2);
             Assert.Contains("Dungeon Key (Black Forest) (quality 3)", inv);
             Assert.Equal(1300 - 1050, Coins(inv));
-            Assert.Contains("You need a free inventory slot.", HostRun.After(output, "click Buy#8"));
-            Assert.Matches(@"Map_Dungeon_BlackForest: .*\[Buy#8\]", Nth(output, "ui", 2));
             // PanelNudgeXTradersExtended (380) leaves no room right of the store, so the maps panel goes left of it.
             Match store = Regex.Match(HostRun.After(output, "ui Store"), @"Store: x (\d+)\.\.\d+, y \d+\.\.\d+ \(400 x 500\)");
             Match maps = Regex.Match(HostRun.After(output, "ui TreasureMaps_HildirPanel"), @"x \d+\.\.(\d+),");
