@@ -79,14 +79,15 @@ namespace TreasureMaps.Tests
         [Fact]
         public void RestockCommandsRefillTheStock()
         {
-            string output = HostRun.Run(With(OpenStore, "spawnitem Coins 2000", "click Buy#2", "click Buy#8", "ui",
+            // Once the Meadows chest map is sold out the key's Buy is the 7th.
+            string output = HostRun.Run(With(OpenStore, "spawnitem Coins 2000", "click Buy#2", "click Buy#7", "ui",
                 "treasuremaps_restock", "devcommands", "treasuremaps_restock_maps", "wait 1", "ui",
                 "treasuremaps_restock_keys", "wait 1", "ui", "treasuremaps_restock_bounties"));
 
             string sold = Nth(output, "ui", 1);
             Assert.Contains("Map_Meadows_Chest: \"Treasure Chest\"  \"190\"  [Sold out", sold);
             Assert.Matches(@"Map_Dungeon_BlackForest: .*\[Sold out", sold);
-            Assert.Contains("run devcommands first", HostRun.After(output, "treasuremaps_restock"));
+            Assert.Contains("run devcommands first", HostRun.After(output, "treasuremaps_restock\n"));
             Assert.Contains("Treasure map stock refreshed.", HostRun.After(output, "treasuremaps_restock_maps"));
             string maps = Nth(output, "ui", 2);
             Assert.Matches(@"Map_Meadows_Chest: ""Treasure Chest""  ""\d+""  \[Buy#2\]", maps);
@@ -138,7 +139,8 @@ namespace TreasureMaps.Tests
             string output = HostRun.RunIn(dir, "", "spawnitem chest_hildir2", "interact Hildir", "ui", "close",
                 "spawnitem chest_hildir1", "use chest_hildir1", "interact Hildir", "ui", "click Buy#6", "spawnitem Coins 1000",
                 "click Buy#2", "click Buy#5", "ui", "click Buy#1", "inv", "map", "ui Fill", "hover Map_BlackForest_Guardian",
-                "skipdays 2", "wait 1", "ui", "ui Fill", "close", "ui", "use chest_hildir2", "interact Hildir", "ui");
+                "skipdays 2", "wait 1", "ui", "ui Fill", "close", "ui", "use chest_hildir2", "interact Hildir", "ui", "click Abandon#1",
+                "ui", "click Sure?", "wait 1", "treasuremaps_list");
 
             Assert.DoesNotContain("TreasureMaps_HildirPanel", Nth(output, "ui", 1));
             string open = Nth(output, "ui", 2);
@@ -171,6 +173,11 @@ namespace TreasureMaps.Tests
             string unlocked = Nth(output, "ui", 6);
             Assert.Contains("Map_Swamp_Chest: \"Treasure Chest\"", unlocked);
             Assert.Contains("(2/3 returned)", unlocked);
+            // Abandon asks "Sure?" first; the second press drops the hunt.
+            Assert.Contains("[Sure?]  [Add to Map#1] (disabled)  \"Meadows Treasure Chest\"", Nth(output, "ui", 7));
+            string left = HostRun.After(output, "treasuremaps_list");
+            Assert.DoesNotContain("Meadows", left);
+            Assert.Contains("0: BlackForest guardian", left);
         }
 
         // Issue 8: the keys panel: a full inventory refuses, a bought key is in the inventory and its price taken;

@@ -396,6 +396,8 @@ public class GameContent
         CapsuleCollider body = go.AddComponent<CapsuleCollider>();
         body.radius = character.m_radius;
         body.height = character.m_height;
+        // Characters have their own layer, which ground and wall probes leave out.
+        go.layer = LayerMask.NameToLayer("character");
 
         Prefabs.Add(go);
         byName[name] = go;
@@ -496,6 +498,7 @@ public class GameContent
         CapsuleCollider body = player.AddComponent<CapsuleCollider>();
         body.radius = 0.5f;
         body.height = 1.8f;
+        player.layer = LayerMask.NameToLayer("character");
         PlayerPrefab = player;
         Prefabs.Add(player);
         byName["Player"] = player;
