@@ -46,7 +46,7 @@ namespace TreasureMaps.Tests
             Assert.Contains("[container]", Nth(second, "nearby 40", 2));
             Assert.Contains("*0: Meadows chest, Spawned", Nth(second, "treasuremaps_list", 1));
             Assert.Contains("No treasure hunts.", Nth(second, "treasuremaps_list", 2));
-            Assert.Contains("0 pins", HostRun.After(second, "map"));
+            Assert.Contains(", 0 pins", HostRun.After(second, "map"));
             Assert.DoesNotContain("Exception", first + second);
         }
 
@@ -65,14 +65,14 @@ namespace TreasureMaps.Tests
             Assert.Contains("*1: BlackForest guardian, Pending", both);
             Assert.Contains("Marker removed from your map.", HostRun.After(output, "treasuremaps_map 1"));
             Assert.Contains(" 1: BlackForest guardian, Pending", Nth(output, "treasuremaps_list", 3));
-            Assert.Contains("1 pins", Nth(output, "map", 1));
+            Assert.Contains(", 1 pins", Nth(output, "map", 1));
             Assert.Contains("treasuremaps_map <index>", HostRun.After(output, "treasuremaps_map 2"));
             Assert.Contains("treasuremaps_abandon <index|all>", HostRun.After(output, "treasuremaps_abandon -1"));
             string left = Nth(output, "treasuremaps_list", 4);
             Assert.Contains("0: BlackForest guardian", left);
             Assert.DoesNotContain("Meadows", left);
             Assert.Contains("No treasure hunts.", Nth(output, "treasuremaps_list", 5));
-            Assert.Contains("0 pins", Nth(output, "map", 2));
+            Assert.Contains(", 0 pins", Nth(output, "map", 2));
         }
 
         // Issue 7: the restock cheats refill the maps' and the keys' stock (refused before devcommands).
@@ -161,7 +161,7 @@ namespace TreasureMaps.Tests
             Assert.Contains("Map_Ocean_Shipwreck: \"Derelict Karve\"  \"190\"  [Buy#1] (disabled)", bought);
             Assert.Contains("button 'Buy' is disabled", HostRun.After(output, "click Buy#1"));
             Assert.Equal(1300 - 190 - 490, Coins(HostRun.After(output, "inv")));
-            Assert.Contains("2 pins", HostRun.After(output, "map"));
+            Assert.Contains(", 2 pins", HostRun.After(output, "map"));
             // The restock bar fills as the restock nears: 1.8 of 3 days left, then 2.8 after it.
             Assert.Matches(@"Fill: .* \(11\d x 8\)", Nth(output, "ui Fill", 1));
             Assert.Contains("\"A Black Forest creature guards its treasure.\"", HostRun.After(output, "hover"));
