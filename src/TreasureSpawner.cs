@@ -246,27 +246,8 @@ internal static class TreasureSpawner
 
         spot.y = Mathf.Max(spot.y, ZoneSystem.instance.m_waterLevel);
 
-        SpawningChest = true;
-        GameObject created;
-        try
+        if (!PlaceChest(prefab, spot, out ZNetView view, out Container container))
         {
-            created = UnityEngine.Object.Instantiate(prefab, spot, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
-        }
-        finally
-        {
-            SpawningChest = false;
-        }
-
-        ZNetView view = created.GetComponent<ZNetView>();
-        if (view == null)
-        {
-            view = created.GetComponentInChildren<ZNetView>();
-        }
-
-        Container container = created.GetComponentInChildren<Container>();
-        if (view == null || view.GetZDO() == null || container == null)
-        {
-            UnityEngine.Object.Destroy(created);
             return false;
         }
 
@@ -670,6 +651,24 @@ internal static class TreasureSpawner
             return false;
         }
 
+        if (!PlaceChest(prefab, position, out ZNetView view, out Container container))
+        {
+            return false;
+        }
+
+        Mark(view, hunt);
+        // The chest removes itself once emptied.
+        container.m_autoDestroyEmpty = true;
+        Loot.FillChest(container, hunt.Biome);
+        return true;
+    }
+
+    /// <summary>
+    /// Places a chest prefab networked, or destroys it and returns false when it has no view or
+    /// container.
+    /// </summary>
+    private static bool PlaceChest(GameObject prefab, Vector3 position, out ZNetView view, out Container container)
+    {
         SpawningChest = true;
         GameObject created;
         try
@@ -681,7 +680,7 @@ internal static class TreasureSpawner
             SpawningChest = false;
         }
 
-        ZNetView view = created.GetComponent<ZNetView>();
+        view = created.GetComponent<ZNetView>();
         // Some chest prefabs keep their ZNetView on a child, so the child is checked when the root
         // has none.
         if (view == null)
@@ -689,17 +688,13 @@ internal static class TreasureSpawner
             view = created.GetComponentInChildren<ZNetView>();
         }
 
-        Container container = created.GetComponentInChildren<Container>();
+        container = created.GetComponentInChildren<Container>();
         if (view == null || view.GetZDO() == null || container == null)
         {
             UnityEngine.Object.Destroy(created);
             return false;
         }
 
-        Mark(view, hunt);
-        // The chest removes itself once emptied.
-        container.m_autoDestroyEmpty = true;
-        Loot.FillChest(container, hunt.Biome);
         return true;
     }
 }
