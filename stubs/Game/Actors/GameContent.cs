@@ -137,7 +137,6 @@ public class GameContent
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
         shared.m_name = token;
-        shared.m_description = token + "_description";
         shared.m_itemType = type;
         shared.m_maxStackSize = maxStack;
         shared.m_weight = weight;

@@ -7,6 +7,8 @@
 public static class ContentWords
 {
     private const string Table = @"
+inventory_damage=Damage|inventory_blunt=Blunt|inventory_slash=Slash|inventory_pierce=Pierce|inventory_chop=Chop
+inventory_pickaxe=Pickaxe|inventory_fire=Fire|inventory_frost=Frost|inventory_lightning=Lightning|inventory_poison=Poison|inventory_spirit=Spirit
 item_coins=Coins|item_amber=Amber|item_amberpearl=Amber Pearl|item_ruby=Ruby|item_silvernecklace=Silver Necklace
 item_wood=Wood|item_roundlog=Round Log|item_finewood=Fine Wood|item_stone=Stone|item_resin=Resin|item_coal=Coal
 item_bonefragments=Bone Fragments|item_greydwarfeye=Greydwarf Eye|item_guck=Guck|item_entrails=Entrails|item_feathers=Feathers
