@@ -60,7 +60,7 @@ namespace TreasureMaps.Tests
             string output = HostRun.RunIn(dir, "",
                 "spawnitem chest_hildir1", "interact Hildir", "close", "use chest_hildir1", "spawnitem Coins 2000",
                 "interact Hildir", "ui", "click Buy#8", "close",
-                "use TM_DungeonKey_BlackForest", "wait 4", "pos", "nearby 60", "kill 4", "kill 5", "kill 6",
+                "use TM_DungeonKey_BlackForest", "wait 4", "pos", "nearby 60", "kill 4", "kill 5", "kill 6", "kill 7", "kill 8",
                 "interact Sealed door", "wait 3", "pos", "wait 5", "nearby 20000",
                 // A second key, to fall out of its dungeon.
                 "spawnitem TM_DungeonKey_BlackForest 1 1", "use TM_DungeonKey_BlackForest", "wait 4", "goto 0 0 4000", "wait 3", "pos", "inv");
@@ -105,9 +105,11 @@ namespace TreasureMaps.Tests
             string dir = HostRun.NewDir(SmallCave.Concat(new[] { "[3f - Dungeon Champion Loot]", "Weapons = SwordBronze", "ArmorChance = 0" }).ToArray());
             string output = HostRun.RunIn(dir, "",
                 "spawnitem TM_DungeonKey_BlackForest 3 3",
-                "use TM_DungeonKey_BlackForest", "wait 4", "nearby 60", "kill Bounty Troll", "interact Bronze Sword", "inv",
+                "use TM_DungeonKey_BlackForest", "wait 4", "nearby 60", "kill 2", "kill 3", "kill 4", "kill 5", "kill 6",
+                "interact Bronze Sword", "inv",
                 "relog", "wait 4", "pos",
-                "use TM_DungeonKey_BlackForest", "wait 4", "pos", "nearby 60", "kill 2", "kill 3", "kill 4", "interact exit", "wait 3", "pos",
+                "use TM_DungeonKey_BlackForest", "wait 4", "pos", "nearby 60", "kill 2", "kill 3", "kill 4", "kill 5", "kill 6",
+                "interact exit", "wait 3", "pos",
                 "use TM_DungeonKey_BlackForest", "wait 4", "pos", "die", "wait 8", "pos", "nearby 20");
 
             // Tier 3: 3 or 4 stars, the champion 4.
@@ -150,8 +152,9 @@ namespace TreasureMaps.Tests
             Assert.Matches(@"champion's weapon</color>\n\s+\+\d+ damage", champion);
 
             // A swing of the champion's sword deals the damage its tooltip shows, more than the plain sword's.
-            float shown = Sum(champion, @"\[inventory_\w+\]: <color=orange>([\d.]+)");
-            Assert.True(shown > Sum(plain, @"\[inventory_\w+\]: <color=orange>([\d.]+)"), inv);
+            const string Damage = @"(?:Blunt|Slash|Pierce|Fire|Frost|Lightning|Poison|Spirit): <color=orange>([\d.]+)";
+            float shown = Sum(champion, Damage);
+            Assert.True(shown > Sum(plain, Damage), inv);
             Match hit = Regex.Match(Nth(output, "hit Troll", 0), @"health ([\d.]+)/([\d.]+)");
             Assert.True(hit.Success, Nth(output, "hit Troll", 0));
             Assert.Equal(shown, float.Parse(hit.Groups[2].Value, CultureInfo.InvariantCulture) - float.Parse(hit.Groups[1].Value, CultureInfo.InvariantCulture));
