@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -35,7 +36,10 @@ namespace TreasureMaps.Tests
             Assert.Contains("Menu opened.", HostRun.After(first, "close"));
 
             (string pin, string camp) = PinAndCamp(first);
-            string second = HostRun.RunIn(dir, "", "goto " + pin, "wait 1", "nearby 40", "kill Bounty", "treasuremaps_list",
+            // Beside the entrance, not in it: walking into it would take you inside.
+            string[] at = pin.Split(' ');
+            string beside = (double.Parse(at[0], CultureInfo.InvariantCulture) + 8).ToString(CultureInfo.InvariantCulture) + " " + at[1];
+            string second = HostRun.RunIn(dir, "", "goto " + beside, "wait 1", "nearby 40", "kill Bounty", "treasuremaps_list",
                 "goto " + camp, "wait 3", "interact Bounty Table", "ui", "click Turn In", "inv", "treasuremaps_list");
 
             // Level 3 (two stars shown) and BossScale 1.25 on the two-star size.
@@ -60,7 +64,10 @@ namespace TreasureMaps.Tests
                 HostRun.After(first, "ui"));
 
             (string pin, string camp) = PinAndCamp(first);
-            string second = HostRun.RunIn(dir, "", "goto " + pin, "wait 1", "nearby 60", "treasuremaps_list",
+            // Beside the entrance, not in it: walking into it would take you inside.
+            string[] at = pin.Split(' ');
+            string beside = (double.Parse(at[0], CultureInfo.InvariantCulture) + 8).ToString(CultureInfo.InvariantCulture) + " " + at[1];
+            string second = HostRun.RunIn(dir, "", "goto " + beside, "wait 1", "nearby 60", "treasuremaps_list",
                 "interact entrance", "wait 2", "pos", "nearby 60", "kill Bounty", "interact exit", "wait 2",
                 "goto " + camp, "wait 3", "interact Bounty Table", "click Turn In", "inv");
 

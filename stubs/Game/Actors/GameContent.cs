@@ -497,6 +497,8 @@ public class GameContent
         CapsuleCollider body = player.AddComponent<CapsuleCollider>();
         body.radius = 0.5f;
         body.height = 1.8f;
+        // Kinematic, so that walking into a trigger (a dungeon's entrance or exit) is noticed.
+        player.AddComponent<Rigidbody>().isKinematic = true;
         player.layer = LayerMask.NameToLayer("character");
         PlayerPrefab = player;
         Prefabs.Add(player);
