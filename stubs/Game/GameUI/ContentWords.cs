@@ -62,7 +62,7 @@ piece_chestwood=Wood Chest|piece_chesttreasure=Treasure Chest|piece_tombstone=To
 piece_cartographytable=Cartography Table|piece_hildir_maptable=Hildir's Map Table|piece_darkwoodgate=Darkwood Gate
 piece_woodgate=Wood Gate|piece_irongrate=Iron Grate|piece_stonewall4x2=Stone Wall 4x2|piece_stonewall2x1=Stone Wall 2x1
 piece_woodwall=Wood Wall|ship_karve=Karve|msg_stored=Stored|location_crypt=Crypt|npc_hildir=Hildir
-npc_hildir_randombuy=Have a look, friend.|npc_hildir_randomsell=A fine trade!|npc_alreadyrecieved=You already gave me that.
+npc_hildir_randombuy=A fine choice, friend.|npc_hildir_randomsell=A fine trade!|npc_alreadyrecieved=You already gave me that.
 npc_hildir_chest1=My lost chest! Thank you, I have new wares for you.|npc_hildir_chest2=My second chest! More wares are yours to buy.
 npc_hildir_chest3=My last chest! Now all my wares are yours to buy.
 ";
