@@ -11,10 +11,8 @@ namespace TreasureMaps
     {
         /// <summary>The generator stands this high, well above the interior height of the slots.</summary>
         private const float BuildHeight = 5000f;
-        /// <summary>Players arrive this far in from the entrance and this far above its floor, as in DungeonSealDoor.</summary>
-        private const float EntryDepth = 4f;
+        /// <summary>With no entrance doorway, players arrive this far above the entrance room's floor.</summary>
         private const float EntryLift = 0.5f;
-        private const float SmallestFacingSquared = 0.01f;
 
         // A bool on the one spawner whose creature becomes the dungeon's champion.
         internal static readonly int ChampionKey = "TreasureMaps_DungeonChampion".GetStableHashCode();
@@ -81,7 +79,7 @@ namespace TreasureMaps
                 location.m_prefab.Release();
             }
 
-            Room entrance = EntranceRoom(slot);
+            Room entrance = DungeonSealDoor.EntranceRoom(slot);
             if (entrance == null)
             {
                 TreasureMapsPlugin.Log.LogWarning("The " + name + " dungeon has no entrance room.");
@@ -111,12 +109,7 @@ namespace TreasureMaps
                 if (location == null || !location.m_enable) continue;
                 string name = LocationName(location);
                 if (name.Length == 0 || names.Contains(name)) continue;
-                bool listed = false;
-                foreach (string prefix in prefixes)
-                {
-                    if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) { listed = true; break; }
-                }
-                if (!listed || !IsSkyDungeon(location)) continue;
+                if (!StartsWithAny(name, prefixes) || !IsSkyDungeon(location)) continue;
                 names.Add(name);
                 candidates.Add(location);
             }
@@ -127,13 +120,14 @@ namespace TreasureMaps
             return candidates[new System.Random(seed).Next(candidates.Count)];
         }
 
-        private static Room EntranceRoom(int slot)
+        // True when the location name starts with one of the prefixes, in any case.
+        internal static bool StartsWithAny(string name, List<string> prefixes)
         {
-            foreach (Room room in UnityEngine.Object.FindObjectsByType<Room>(FindObjectsSortMode.None))
+            foreach (string prefix in prefixes)
             {
-                if (room != null && room.m_entrance && DungeonSlots.SlotAt(room.transform.position) == slot) return room;
+                if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return true;
             }
-            return null;
+            return false;
         }
 
         // Every spawner and spawn area in the slot gets the tier; the spawner farthest from the
@@ -173,7 +167,7 @@ namespace TreasureMaps
             return view != null ? view.GetZDO() : null;
         }
 
-        // Just inside the entrance, facing into the dungeon, found as DungeonSealDoor.Seal does.
+        // Just inside the entrance, facing into the dungeon, as DungeonSealDoor.Seal places it.
         private static void Arrival(Room room, out Vector3 entry, out Quaternion rotation)
         {
             RoomConnection door = room.GetEntrance();
@@ -183,13 +177,7 @@ namespace TreasureMaps
                 rotation = room.transform.rotation;
                 return;
             }
-            Vector3 inward = room.transform.position - door.transform.position;
-            inward.y = 0f;
-            if (inward.sqrMagnitude < SmallestFacingSquared) inward = -door.transform.forward;
-            inward.y = 0f;
-            inward.Normalize();
-            entry = door.transform.position + inward * EntryDepth + Vector3.up * EntryLift;
-            rotation = Quaternion.LookRotation(inward);
+            DungeonSealDoor.Arrival(door, DungeonSealDoor.Inward(room, door), out entry, out rotation);
         }
     }
 }

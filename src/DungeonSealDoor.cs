@@ -107,17 +107,7 @@ namespace TreasureMaps
             entry = Vector3.zero;
             rotation = Quaternion.identity;
 
-            // The first entrance room whose position falls in the slot is used.
-            Room instance = null;
-            foreach (Room room in Object.FindObjectsByType<Room>(FindObjectsSortMode.None))
-            {
-                if (room != null && room.m_entrance && DungeonSlots.SlotAt(room.transform.position) == slot)
-                {
-                    instance = room;
-                    break;
-                }
-            }
-
+            Room instance = EntranceRoom(slot);
             RoomConnection entrance = instance != null ? instance.GetEntrance() : null;
             if (entrance == null)
             {
@@ -125,19 +115,8 @@ namespace TreasureMaps
                 return false;
             }
 
-            // Points from the entrance towards the room's position, flattened. It sets the walls'
-            // facing and moves the arrival point into the dungeon.
-            Vector3 outward = instance.transform.position - entrance.transform.position;
-            outward.y = 0f;
-            // A room position within 0.1 m of the entrance horizontally gives no usable direction,
-            // so the entrance's backward axis is used instead.
-            if (outward.sqrMagnitude < SmallestFacingSquared)
-            {
-                outward = -entrance.transform.forward;
-            }
-            // Flattened again because the fallback axis may tilt.
-            outward.y = 0f;
-            outward.Normalize();
+            // It sets the walls' facing and moves the arrival point into the dungeon.
+            Vector3 outward = Inward(instance, entrance);
 
             GameObject source = Prefab();
             if (source == null)
@@ -232,10 +211,45 @@ namespace TreasureMaps
                 FillToCeiling(wallPrefab, sideLocal, wallScale, sideWidth, overlap, floor, side, facing, wallHeight, columns);
             }
 
-            // Players arrive a few metres in from the entrance, facing into the dungeon.
+            Arrival(entrance, outward, out entry, out rotation);
+            return true;
+        }
+
+        // The first entrance room whose position falls in the slot.
+        internal static Room EntranceRoom(int slot)
+        {
+            foreach (Room room in Object.FindObjectsByType<Room>(FindObjectsSortMode.None))
+            {
+                if (room != null && room.m_entrance && DungeonSlots.SlotAt(room.transform.position) == slot)
+                {
+                    return room;
+                }
+            }
+            return null;
+        }
+
+        // Points from the entrance towards the room's position, flattened.
+        internal static Vector3 Inward(Room room, RoomConnection entrance)
+        {
+            Vector3 outward = room.transform.position - entrance.transform.position;
+            outward.y = 0f;
+            // A room position within 0.1 m of the entrance horizontally gives no usable direction,
+            // so the entrance's backward axis is used instead.
+            if (outward.sqrMagnitude < SmallestFacingSquared)
+            {
+                outward = -entrance.transform.forward;
+            }
+            // Flattened again because the fallback axis may tilt.
+            outward.y = 0f;
+            outward.Normalize();
+            return outward;
+        }
+
+        // Players arrive a few metres in from the entrance, facing into the dungeon.
+        internal static void Arrival(RoomConnection entrance, Vector3 outward, out Vector3 entry, out Quaternion rotation)
+        {
             entry = entrance.transform.position + outward * EntryDepth + Vector3.up * EntryLift;
             rotation = Quaternion.LookRotation(outward);
-            return true;
         }
 
         // Adds rows on top of each column until the ceiling above it is reached.

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -103,7 +102,7 @@ internal static class LocationFinder
         foreach (ZoneSystem.LocationInstance instance in ZoneSystem.instance.m_locationInstances.Values)
         {
             string name = DungeonBuilder.LocationName(instance.m_location);
-            if (name.Length == 0 || !StartsWithAny(name, prefixes) || UsedByHunt(instance.m_position, existing))
+            if (name.Length == 0 || !DungeonBuilder.StartsWithAny(name, prefixes) || UsedByHunt(instance.m_position, existing))
             {
                 continue;
             }
@@ -209,19 +208,6 @@ internal static class LocationFinder
         foreach (Hunt hunt in existing)
         {
             if (hunt.Dungeon && Utils.DistanceXZ(position, hunt.Target) < SameSpot)
-            {
-                return true;
-            }
-        }
-
-        return false;
-    }
-
-    private static bool StartsWithAny(string name, List<string> prefixes)
-    {
-        foreach (string prefix in prefixes)
-        {
-            if (name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
