@@ -310,9 +310,7 @@ namespace TreasureMaps
 
         private static string PinLabel(Hunt hunt)
         {
-            BiomeDef def = BiomeCatalog.Get(hunt.Biome);
-            string biome = def != null ? def.DisplayName : hunt.Biome.ToString();
-            string label = Localization.instance.Localize(HuntKinds.PinToken(hunt.Kind), biome);
+            string label = Localization.instance.Localize(HuntKinds.PinToken(hunt.Kind), BiomeName(hunt.Biome));
             if (hunt.Owner == LocalId)
             {
                 return label;

@@ -40,8 +40,6 @@ internal static class TreasureSpawner
     internal const int RoleEscort = 1;
     /// <summary>How far from its guardian a guarded chest stands.</summary>
     private const float GuardedChestDistance = 3f;
-    /// <summary>How many boss keys BiomeCatalog.BossMask holds, one bit each.</summary>
-    private const int MostBossKeys = 30;
 
     /// <summary>
     /// Returns false when nothing was placed, so the caller can retry. Shipwreck takes priority
@@ -469,15 +467,8 @@ internal static class TreasureSpawner
 
         BiomeDef def = BiomeCatalog.Get(biome);
         int tier = def != null ? def.Tier : 1;
-        int mask = BiomeCatalog.BossMask();
-        int beaten = 0;
-        for (int i = Mathf.Max(0, tier - 1); i < MostBossKeys; i++)
-        {
-            if ((mask & (1 << i)) != 0)
-            {
-                beaten++;
-            }
-        }
+        // The mask never has its sign bit set, so the shifted bits are exactly those bosses.
+        int beaten = System.Numerics.BitOperations.PopCount((uint)BiomeCatalog.BossMask() >> Mathf.Max(0, tier - 1));
 
         character.m_health *= 1f + TreasureMapsPlugin.GuardianHealthPerBoss.Value / 100f * beaten;
     }
