@@ -87,8 +87,13 @@ namespace TreasureMaps
 			var tab = Box(tabs, TabName, new Color(0.17f, 0.17f, 0.20f, 0.9f), Accent, 6f, out _);
 			var button = tab.gameObject.AddComponent<Button>();
 			button.targetGraphic = tab;
-			Text(tab.transform, "Label", Label, Medium(), 13f, Color.white);
-			Img((RectTransform)tab.transform, "Icon", null, Color.white).name = IconName;
+			// A small icon at the tab's left edge, the label in the rest, centred on the tab's height.
+			var label = Text(tab.transform, "Label", Label, Medium(), 13f, Color.white);
+			label.alignment = TextAlignmentOptions.Left;
+			At(label.rectTransform, 28f, 0f, 66f, 32f);
+			var icon = Img((RectTransform)tab.transform, "Icon", null, Color.white);
+			icon.name = IconName;
+			At(icon.rectTransform, 6f, 8f, 16f, 16f);
 			// The tab shows this page and hides Jatify's other pages.
 			button.onClick.AddListener(() =>
 			{

@@ -18,7 +18,7 @@ namespace Jatify.UI
             Theme theme = Plugin.Instance.ThemeData;
             (Image line, Image fill) = Kit.Box(root, "jatify-inventory", Theme.Colour(theme.glass), Theme.Colour(theme.glassLine), theme.radius);
             screen = line.gameObject;
-            line.rectTransform.sizeDelta = new Vector2(680f, 640f);
+            line.rectTransform.sizeDelta = new Vector2(680f, 860f);
             Knots.Corners(line, fill, 12, Theme.Colour(theme.accent), null);
 
             // Tab buttons sit in a row along the top; a mounted tab joins the row.
@@ -29,8 +29,9 @@ namespace Jatify.UI
             row.childControlWidth = false;
             row.childForceExpandWidth = false;
 
+            // Tall enough for the tallest page a mod lays out (the Treasure page's foot ends at 774).
             pages = Kit.Holder(screen.transform, "Pages");
-            Kit.At(pages, 20f, 60f, 640f, 560f);
+            Kit.At(pages, 20f, 60f, 640f, 780f);
 
             items = Page("items", "Items", tabs, theme);
             recipes = Page("crafting", "Crafting", tabs, theme);
