@@ -57,7 +57,7 @@ namespace TreasureMaps.Tests
 
         /// <summary>The screen rectangles (x0, x1, y0, y1) that "ui name" printed.</summary>
         private static int[][] Rects(string output, string name) =>
-            Regex.Matches(HostRun.After(output, "ui " + name + "\n"), @"x (\d+)\.\.(\d+), y (\d+)\.\.(\d+)")
+            Regex.Matches(HostRun.After(output, "ui " + name + "\n"), @"x (-?\d+)\.\.(-?\d+), y (-?\d+)\.\.(-?\d+)")
                 .Select(m => Enumerable.Range(1, 4).Select(i => int.Parse(m.Groups[i].Value)).ToArray()).ToArray();
 
         private static bool Inside(int[] r, int[] outer) => r[0] >= outer[0] && r[1] <= outer[1] && r[2] >= outer[2] && r[3] <= outer[3];
