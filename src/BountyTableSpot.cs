@@ -103,7 +103,8 @@ namespace TreasureMaps
         Prepare();
       }
 
-      if (template == null || !haveSpot)
+      // A Position set by hand places the board even when no spot was found in the camp.
+      if (template == null || (!haveSpot && string.IsNullOrWhiteSpace(TreasureMapsPlugin.BountyTablePosition.Value)))
       {
         return;
       }

@@ -160,8 +160,9 @@ internal static class ChampionWeaponHitPatch
 {
     private static void Prefix(Character __instance, HitData hit)
     {
-        // Runs before the hit is applied, and only for hits on creatures, never on players.
-        if (hit == null || __instance == null || __instance is Player) return;
+        // Runs before the hit is applied, and only for weapon hits on creatures, never on players. A hit with no
+        // skill, such as the damage thorns send back, is not a weapon's.
+        if (hit == null || __instance == null || __instance is Player || hit.m_skill == Skills.SkillType.None) return;
 
         Character attacker = hit.GetAttacker();
         if (attacker == null || attacker != Player.m_localPlayer) return;

@@ -329,8 +329,8 @@ namespace TreasureMaps
                 if (__instance.m_mode != Minimap.MapMode.None)
                 {
                     __instance.SetMapMode(Minimap.MapMode.None);
+                    hidden = true;
                 }
-                hidden = true;
                 return;
             }
             if (hidden)

@@ -117,7 +117,9 @@ internal static class ExtraStarsPatch
             template = level2 != null && level2.childCount > 0 ? level2.GetChild(0) as RectTransform : level2;
             if (template == null) return;
             step = new Vector2(template.rect.width, 0f);
-            start = new Vector2(level3.rect.width / 2f - step.x / 2f, 0f);
+            // Copies sit at start + step * 1..extra around the bar's centre, so the row is centred when
+            // start is (extra + 1) / 2 steps to the left.
+            start = -step * (extra + 1) / 2f;
         }
 
         if (step.sqrMagnitude < 1f)

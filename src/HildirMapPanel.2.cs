@@ -213,6 +213,7 @@ namespace TreasureMaps
         private static float tooltipShowAt;
 
         private static string builtSignature;
+        private static string activeSignature;
 
         // Values seen at the last rebuild; a change in any of them marks the panel dirty.
         private static int lastCoins = -1;
@@ -1104,9 +1105,10 @@ namespace TreasureMaps
             Transform host = JatifyCompat.Host() ?? parent;
             // Built before Jatify settled, or under a different host: make it again, since
             // the panel's parent is the one thing that cannot be changed afterwards. The
-            // bounty and keys panels are rebuilt along with the maps panel.
+            // bounty and keys panels are rebuilt along with the maps panel, and so is the maps
+            // panel when the bounty panel is gone or under another parent.
             if (root != null
-                && (root.transform.parent != host || bountyRoot == null))
+                && (root.transform.parent != host || bountyRoot == null || bountyRoot.transform.parent != parent))
             {
                 UnityEngine.Object.Destroy(root);
                 root = null;
@@ -2326,6 +2328,14 @@ namespace TreasureMaps
                 }
             }
 
+            // The rows are rebuilt only when a hunt, its state or its marker has changed, so a
+            // click or a tooltip on them is not lost to the once-a-second check.
+            string signature = string.Join("|", hunts.ConvertAll(hunt => hunt.Id + ":" + hunt.State + ":" + manager.OnMap(hunt)));
+            if (signature == activeSignature && activeRoot.childCount > 0)
+            {
+                return;
+            }
+            activeSignature = signature;
             ClearChildren(activeRoot);
             if (hunts.Count == 0)
             {

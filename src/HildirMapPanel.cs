@@ -345,6 +345,7 @@ namespace TreasureMaps
         // What the list holds, so a refresh that changes nothing does not rebuild it:
         // a rebuild frees the row being clicked, which would silently eat the click.
         private static string builtSignature;
+        private static string activeSignature;
 
         private static float nextActiveRefresh;  // the hunts list is redrawn on a timer: its count changes with no event
 
@@ -1302,8 +1303,8 @@ namespace TreasureMaps
             // bounty panel always stays on the canvas parent.
             Transform mountTarget = JatifyCompat.Host() ?? parent;
             // A maps panel whose parent no longer matches is destroyed and rebuilt, and so is one
-            // that has lost its bounty partner.
-            if (root != null && (root.transform.parent != mountTarget || bountyRoot == null))
+            // whose bounty partner is lost or under another parent.
+            if (root != null && (root.transform.parent != mountTarget || bountyRoot == null || bountyRoot.transform.parent != parent))
             {
                 UnityEngine.Object.Destroy(root);
                 root = null;
@@ -2583,6 +2584,14 @@ namespace TreasureMaps
                 }
             }
 
+            // The rows are rebuilt only when a hunt, its state or its marker has changed, so a
+            // click or a tooltip on them is not lost to the once-a-second check.
+            string signature = string.Join("|", active.ConvertAll(hunt => hunt.Id + ":" + hunt.State + ":" + manager.OnMap(hunt)));
+            if (signature == activeSignature && activeRoot.childCount > 0)
+            {
+                return;
+            }
+            activeSignature = signature;
             // Cleared after the list is gathered, so destroyed rows are not read again.
             ClearChildren(activeRoot);
 

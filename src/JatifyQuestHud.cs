@@ -252,12 +252,12 @@ namespace TreasureMaps
 			// Jatify lays children out by sibling order, the slots now vacant, so set the
 			// order to the stack's own sort, the name, and the next mod's card comes out
 			// in the right place too.
-			var names = new List<string>();
-			// Example: children named "B" and "A" sort to [A, B], so B is given index 1 and A
-			// index 0. Children with the same name look up the same index.
-			foreach (Transform child in container) names.Add(child.name);
-			names.Sort(StringComparer.Ordinal);
-			foreach (Transform child in container) child.SetSiblingIndex(names.IndexOf(child.name));
+			var children = new List<Transform>();
+			// Example: children named "B" and "A" sort to [A, B], so A is given index 0 and B
+			// index 1. The children are listed first, as moving one reorders the container.
+			foreach (Transform child in container) children.Add(child);
+			children.Sort((a, b) => StringComparer.Ordinal.Compare(a.name, b.name));
+			for (int i = 0; i < children.Count; i++) children[i].SetSiblingIndex(i);
 		}
 
 		private void Render(bool collapsed)

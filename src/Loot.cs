@@ -186,7 +186,7 @@ internal static class Loot
         {
             if (ObjectDB.instance.GetItemPrefab(reward.Prefab) != null)
             {
-                inventory.AddItem(reward.Prefab, reward.Amount, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+                GiveStack(inventory, reward.Prefab, reward.Amount, container.transform.position);
             }
         }
     }
@@ -207,7 +207,7 @@ internal static class Loot
         {
             if (ObjectDB.instance.GetItemPrefab(reward.Prefab) != null)
             {
-                inventory.AddItem(reward.Prefab, reward.Amount, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false);
+                GiveStack(inventory, reward.Prefab, reward.Amount, container.transform.position);
             }
         }
     }

@@ -652,6 +652,9 @@ namespace TreasureMaps
         internal static void OnAdmin(long sender, ZPackage package)
         {
             if (!IsServer) return;
+            // Only the server's own player or an admin may restock, clear or give.
+            var peer = ZNet.instance.GetPeer(sender);
+            if (sender != ZNet.instance.GetUID() && (peer == null || !ZNet.instance.IsAdmin(peer.m_socket.GetHostName()))) return;
             string action = package.ReadString();
             var current = State;
             if (action == "restock")

@@ -511,6 +511,14 @@ namespace TreasureMaps
                 return;
             }
 
+            // Only the server's own player or an admin may restock, clear or give.
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            if (sender != ZNet.instance.GetUID()
+                && (peer == null || !ZNet.instance.IsAdmin(peer.m_socket.GetHostName())))
+            {
+                return;
+            }
+
             string action = package.ReadString();
             SharedState current = State;
 

@@ -15,6 +15,8 @@ public class ZNet : MonoBehaviour
     public bool m_dedicated;
     public ZNetPeer m_localPeer;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    /// <summary>The host names of the players who are admins on this server.</summary>
+    public readonly List<string> m_adminList = new List<string>();
 
     /// <summary>The world time a new world starts at: the morning of day 1.</summary>
     public const double StartTime = 2160.0;
@@ -86,6 +88,8 @@ public class ZNet : MonoBehaviour
     }
 
     public List<ZNetPeer> GetPeers() => m_peers;
+
+    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
 
     public ZNetPeer GetPeer(long uid)
     {

@@ -8,6 +8,8 @@ public class ZNetPeer
     public ZDOID m_characterID = ZDOID.None;
     public Vector3 m_refPos;
     public bool m_server;
+    /// <summary>The peer's connection; the local peer has none.</summary>
+    public ISocket m_socket;
 
     public ZNetPeer(long uid, string playerName, bool server)
     {
