@@ -184,10 +184,8 @@ internal static class Loot
         }
         foreach (Reward reward in RollBonus(biome, TreasureMapsPlugin.ChestIdolChance.Value))
         {
-            if (ObjectDB.instance.GetItemPrefab(reward.Prefab) != null)
-            {
-                GiveStack(inventory, reward.Prefab, reward.Amount, container.transform.position);
-            }
+            // GiveStack skips a prefab that ObjectDB does not know.
+            GiveStack(inventory, reward.Prefab, reward.Amount, container.transform.position);
         }
     }
 
@@ -205,10 +203,8 @@ internal static class Loot
         }
         foreach (Reward reward in RollBonus(biome, TreasureMapsPlugin.ChestIdolChance.Value))
         {
-            if (ObjectDB.instance.GetItemPrefab(reward.Prefab) != null)
-            {
-                GiveStack(inventory, reward.Prefab, reward.Amount, container.transform.position);
-            }
+            // GiveStack skips a prefab that ObjectDB does not know.
+            GiveStack(inventory, reward.Prefab, reward.Amount, container.transform.position);
         }
     }
 
