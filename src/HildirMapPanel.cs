@@ -1,186 +1,132 @@
-/*
- * Builds and drives three Unity UI panels for the local player: treasure maps, dungeon keys and
- * bounties. Show and Hide put the maps and keys panels beside a treasure trader's store window.
- * OpenBountyBoard and CloseBountyBoard run the bounty panel centred on screen, with the player's
- * input blocked while it is open. Each frame, Tick (store) or BoardTick (board) watches coins,
- * restock periods and the dirty flag, and Refresh rebuilds the map rows only when a signature of
- * what they show has changed. All state is held in static fields, so Ensure must build the panels
- * before any refresh or placement runs. Purchases go out as TreasureHuntManager requests, while
- * GiveKey, OnPurchased and OnTurnedIn are the entry points that complete a key sale, a purchase or
- * a turn-in.
- */
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using BepInEx.Configuration;
 using Jotunn.Managers;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TreasureMaps
 {
     /// <summary>
-    /// Three panels beside the treasure trader's store:
-    ///
-    ///   Treasure maps  maps for sale per biome, each with its price and the number left,
-    ///                  a countdown to the next restock, and the hunts already in flight.
-    ///   Bounties       contracts against beasts, taken one at a time and turned in when
-    ///                  done. Refreshes on its own clock and is opened from a Bounty Board,
-    ///                  not from the counter.
-    ///   Dungeon keys   one key per dungeon, sold beside the maps.
-    ///
-    /// The maps and keys panels sit beside the store's window and shrink when there is not
-    /// enough room for them; the bounty panel is centred on screen while a board is open.
+    /// Panels are shared statics. The maps panel (root) is the anchor that the bounty and keys
+    /// panels are built and destroyed with.
     /// </summary>
     internal static class HildirMapPanel
     {
-        /// <summary>
-        /// What BuildPanel hands back, so Ensure can wire each built panel's countdown text, bar
-        /// fill, bar width and list content into the static fields for that panel's kind.
-        /// </summary>
+        // One builder for every panel: a plain woodpanel, a header, a countdown line
+        // with its restock bar, and a scroll area. The pieces differ only in wording
+        // and size.
         private sealed class PanelParts
         {
             public GameObject Root;
-            /// <summary>
-            /// Built empty; UpdateCountdown fills it for the maps and bounty panels, and Ensure
-            /// hides it on the keys panel.
-            /// </summary>
             public Text Countdown;
-            /// <summary>
-            /// Child of the countdown trough, anchored to its left edge; UpdateCountdown sets its
-            /// width to BarWidth times the share of the period that has passed.
-            /// </summary>
             public RectTransform Fill;
-            /// <summary>
-            /// Full width of the trough: the panel width less 60 on each side.
-            /// </summary>
             public float BarWidth;
-            /// <summary>
-            /// The scroll view's content, not the scroll view itself; ScrollOf walks up from here
-            /// to find the view that MatchHeight and FitDungeonHeight resize.
-            /// </summary>
             public RectTransform List;
         }
 
-        private static GameObject root;       // the maps panel
-        /// <summary>
-        /// Content of the maps scroll list. Biome headers, map rows and the locked hint are all its
-        /// children, and Refresh clears it only when the list signature changes.
-        /// </summary>
+        private static GameObject root;
         private static RectTransform listContent;
-        private static RectTransform activeRoot;  // hunts already in flight
-        private static Text restockText;      // countdown to the next restock
-        private static RectTransform restockFill; // bar that fills as the restock
-        private static float restockBarWidth;     // approaches
-        /// <summary>
-        /// Time.time at which the countdown is next redrawn. UpdateCountdown pushes it a quarter
-        /// second ahead, and Tick also reuses it to limit how often the panels are re-placed when
-        /// Jatify is not loaded.
-        /// </summary>
+        private static RectTransform activeRoot;
+        private static Text restockText;
+        private static RectTransform restockFill;
+        private static float restockBarWidth;
         private static float nextCountdown;
-        private static Text activeHeader;     // maps in flight: n out of the maximum allowed
+        private static Text activeHeader;
 
-        private static readonly Color ReadyColour = new Color(0.55f, 0.85f, 0.45f);
-        private static readonly Color TakenColour = new Color(0.85f, 0.4f, 0.3f);    // done by someone else
-        private static readonly Color UnmappedColour = new Color(0.75f, 0.75f, 0.7f); // in flight, off the map
-        private static readonly Color SpacerColour = new Color(0.55f, 0.55f, 0.55f, 0.7f);
-        private static readonly Color BarBackColour = new Color(0f, 0f, 0f, 0.55f);   // trough behind a countdown fill
-        private static readonly Vector2 Centre = new Vector2(0.5f, 0.5f);
-        private static readonly Vector2 TopCentre = new Vector2(0.5f, 1f);
-        private static readonly Vector2 BottomCentre = new Vector2(0.5f, 0f);
-        private static readonly Vector2 MiddleLeft = new Vector2(0f, 0.5f);
-        private static readonly Vector2 MiddleRight = new Vector2(1f, 0.5f);
-        private static readonly Vector2 TopLeft = new Vector2(0f, 1f);
-        private static Vector3 mapsBaseScale = Vector3.zero;     // zero: not built yet
+        // The bounty panel is its own menu, opened from a board, and it is where every
+        // bounty is bought.
+        private static GameObject bountyRoot;
+        private static RectTransform bountyList;
+        private static Text bountyCountdown;
+        private static RectTransform bountyFill;
+        private static float bountyBarWidth;
+
+        private static Trader trader;
+
+        private static GameObject dungeonRoot;
+        private static RectTransform dungeonList;
+        private static RectTransform dungeonScroll;
+
         /// <summary>
-        /// Ensure resets both of these to zero after building, so the next PositionNextToStore
-        /// captures the new panels' own scale before it multiplies that scale by the layout factor.
+        /// While the board is open, Hide, Tick and UpdateAccess do nothing, so store events cannot
+        /// disturb the bounty panel.
         /// </summary>
-        private static Vector3 dungeonBaseScale = Vector3.zero;
-        private static readonly Vector2 TopRight = new Vector2(1f, 1f);
-        private static readonly Vector2 BottomLeft = new Vector2(0f, 0f);
-        private const float RowHeight = 48f;  // a map row; buy buttons fill it
+        private static bool boardOpen;
+        private static Transform board;
+        private static bool boardBlocksInput;
+        private static int unblockAfterFrame;
+        private static Button boardClose;
+        private const float BoardRange = 6f;
+
+        private static float nextActiveRefresh;
+
+        private const float RowHeight = 48f;
         private const float BountyRowHeight = 60f;
         private const float HeaderHeight = 32f;
-        private const float ButtonGap = 4f;    // between side-by-side action buttons
-        private const string StatusSeparator = " · ";
-        private const float ScrollSpeed = 40f; // wheel notch, pixels: default 10 crawls on a long list
-        private const float ButtonPadding = 28f;  // room beyond the label for the button frame's own borders
-
-        private const float ActiveRowPadding = 8f;
-        private const float ActiveTitleHeight = 26f;    // the hunt's name, full width under its buttons
-        private const int ActiveTitleFontSize = 18;
-        private const float ActiveTitleGap = 4f;        // between the buttons and the name beneath
+        private const float ButtonGap = 4f;
+        private const float ButtonPadding = 28f;
+        private const float ActiveRowHeight = 40f;
         private const float ActiveButtonHeight = 30f;
-        private const float ActiveRowHeight = 76f;
-        private const float ActiveEmptyHeight = 40f;    // the empty state's "no hunts" line
-        private const int ActiveVisibleRows = 3;        // no more than this many hunts tall before the list scrolls
-
-        // Fixed list sizing, regardless of how many rows are present.
-        private const float ActiveListHeight = 244f;
-        private const float ActiveListBottom = 24f;
         /// <summary>
-        /// The hunts list hangs from its top-centre pivot at this height above the panel's foot.
-        /// Its height is 244, so it ends 268 - 244 = 24 above the foot, which is ActiveListBottom.
+        /// The hunts list is 176 tall and its top sits at ActiveListTop, so 176 + 24 = 200 leaves a
+        /// 24 margin at the bottom.
         /// </summary>
-        private const float ActiveListTop = 268f;
-
+        private const float ActiveListHeight = 176f;
+        private const float ActiveListBottom = 24f;
+        private const float ActiveListTop = 200f;
         private const int ButtonFontSize = 16;
         private const float AbandonConfirmSeconds = 3f;
-        private const int CornerCount = 4;              // GetWorldCorners: bottom-left, top-left, top-right, bottom-right
+        /// <summary>
+        /// The indices follow the order of RectTransform.GetWorldCorners: bottom-left, top-left,
+        /// top-right, bottom-right.
+        /// </summary>
+        private const int CornerCount = 4;
         private const int CornerBottomLeft = 0;
         private const int CornerTopLeft = 1;
         private const int CornerTopRight = 2;
         private const int CornerBottomRight = 3;
-
-        // Panel layout: how the two sit side by side against the store.
-        private const float PanelMargin = 20f;   // space above and below each panel
-        private const float StoreGap = 8f;       // clear space between store and each panel
-        private const float LargestStoreShare = 0.85f; // larger than any window we'd sit beside
-        private const float SmallestStoreSide = 200f;  // smaller than any panel, let alone either side of one
+        private const float PanelMargin = 20f;
+        private const float StoreGap = 8f;
+        private const float LargestStoreShare = 0.85f;
+        private const float SmallestStoreSide = 200f;
         /// <summary>
-        /// PositionNextToStore never shrinks the panels below this factor, even when they then no
-        /// longer fit their gap and have to be clamped to the screen edge instead.
+        /// Panels beside the store never shrink below 45% of their base scale, even if they then
+        /// overflow.
         /// </summary>
         private const float SmallestPanelScale = 0.45f;
-
-        // Settlement when the panels do not fit beside the store at full size: each panel
-        // sits in a gap and shrinks to the room it is given.
-        private const int LayoutBothRight = 0;   // both right of the store
-        private const int LayoutSplit = 1;       // one on each side of the store
-        private const int LayoutBothLeft = 2;    // left of the store, for when the store fills its side
-
+        private const int LayoutBothRight = 0;
+        private const int LayoutSplit = 1;
+        private const int LayoutBothLeft = 2;
         private const float RowSpacing = 4f;
         private const float ListPadding = 12f;
-        private const float ListBottomPadding = 20f;   // between the last row and the panel's foot, on every panel
-        private const float SmallestScrollExtra = 16f; // the least a scrolling list is taller than the panel around it
-        private const float SizeTolerance = 0.5f;      // below this the panel is already the right height
-        private const float SmallestScale = 0.0001f;   // a scale's smallest divisor, to avoid dividing by zero
+        private const float ListBottomPadding = 20f;
+        private const float SmallestScrollExtra = 16f;
+        private const float SizeTolerance = 0.5f;
+        private const float SmallestScale = 0.0001f;
         private const float SmallestScrollHeight = 120f;
-
-        // How much of a scroll view's height counts as the scroll view being the body.
         private const float ScrollMatchShare = 0.75f;
-        /// <summary>
-        /// GrowScroll counts a child as the scroll body when its height is between 75% of the
-        /// view's height and one pixel above it. For a 300-high view, that is anything from 225 to
-        /// 301.
-        /// </summary>
         private const float ScrollMatchSlack = 1f;
-
         private const float TitleTop = 38f;
         private const float TitleHeight = 44f;
         private const int TitleFontSize = 32;
         private const float SubtitleTop = 72f;
-        private const float CountdownTop = 106f;
+        private const float CountdownTop = 94f;
         private const float SmallTextHeight = 22f;
         private const int SmallFontSize = 15;
         private const float BarSideMargin = 60f;
         private const float BarHeight = 8f;
-        private const float BarTop = 124f;
-        private const float PanelListTop = 138f;
-
+        private const float BarTop = 112f;
+        private const float PanelListTop = 126f;
+        private const float ListShade = 0.35f;
+        private const float ActiveListShade = 0.2f;
+        private const float ScrollbarWidth = 8f;
+        private const float ScrollbarHandle = 6f;
+        private const int ListPaddingLeft = 4;
+        private const int ListPaddingRight = 14;
+        private const int ListPaddingVertical = 4;
         private const float HuntsHeaderGap = 42f;
         private const float SpacerHeight = 2f;
         private const float SpacerOffset = 35f;
@@ -193,16 +139,18 @@ namespace TreasureMaps
         private const float PanelBottomPadding = 16f;
         private const float ScreenMargin = 40f;
         private const float SmallestPanelHeight = 520f;
-        /// <summary>
-        /// Sort offset for the tooltip when it is drawn on top. The panels are drawn on top with
-        /// offset zero, so the tooltip sorts above them.
-        /// </summary>
         private const int TooltipSortOffset = 600;
         private const float LockedHintHeight = 60f;
         private const float LockedHintShade = 0.2f;
         private const float LockedHintMargin = 80f;
         private const float LockedHintTextHeight = 52f;
-
+        private const float BiomeHeaderShade = 0.45f;
+        private const float BiomeHeaderLeft = 124f;
+        private const float BiomeHeaderWidth = 228f;
+        private const float BiomeHeaderTextHeight = 26f;
+        private const int BiomeHeaderFontSize = 20;
+        private const float RowShade = 0.25f;
+        private const float BountyRowShade = 0.3f;
         private const float NarrowestRowText = 120f;
         private const float NarrowestKeyText = 80f;
         private const float MapRowButtonSpace = 160f;
@@ -237,167 +185,101 @@ namespace TreasureMaps
         private const float StartButtonWidth = 10f;
         private const float StretchedTextSize = 10f;
         private const float ActiveRefreshSeconds = 1f;
+        private const float ActiveButtonEdge = 4f;
         private const float ActiveTextInset = 6f;
+        private const float ActiveTextGap = 8f;
         private const float NoHuntsShade = 0f;
+        private const float DungeonListTop = 100f;
+        private const float BountyListTop = 126f;
+        private const float BountyListBottom = 24f;
+        private const float TooltipDelay = 0.5f;
+        private const float TooltipGap = 18f;
 
         /// <summary>
-        /// Values seen at the last Refresh. Starting at -1 means the first Tick always sees a
-        /// change, because a coin count or period is never negative.
-        /// </summary>
-        private static int lastCoins = -1;
-        private static int lastPeriod = -1;
-        private static int lastBountyPeriod = -1;
-        /// <summary>
-        /// Starts true so the first update after the panels appear builds their rows.
-        /// </summary>
-        private static bool dirty = true;
-
-        /// <summary>Rebuild the panel on the next update.</summary>
-        internal static void MarkDirty()
-        {
-            // Only sets the flag. The rebuild happens in Tick or BoardTick, and only while a store
-            // or board is showing the panels.
-            dirty = true;
-        }
-
-        /// <summary>
-        /// Id of the hunt whose abandon button has been pressed once; a second press before
-        /// abandonPendingUntil confirms it. The hunts list and the bounty list share this field, so
-        /// only one hunt is ever armed at a time.
+        /// At most one abandon confirmation is pending. It is keyed by hunt id so that it survives
+        /// row rebuilds.
         /// </summary>
         private static string abandonPendingId;
         private static float abandonPendingUntil;
-        /// <summary>
-        /// Label of the armed button. ExpireAbandonConfirm sets it back to the plain abandon text,
-        /// and so does OnAbandon when another hunt is armed.
-        /// </summary>
         private static Text abandonPendingLabel;
 
-        // The dungeon-key panel, beside the maps panel - its own list and buy buttons,
-        // none of it mixed with the map catalogue.
-        private const float DungeonListTop = 100f;
-        private static GameObject dungeonRoot;
-        private static RectTransform dungeonList;
-        /// <summary>
-        /// The keys panel's scroll view. FitDungeonHeight grows it, and Ensure places it 100 below
-        /// the panel's top.
-        /// </summary>
-        private static RectTransform dungeonScroll;   // the whole scroll view, for moving and the anchor
-
-        // The maps panel grows to the height of the store's window.
-        private static RectTransform mapsScroll;  // the whole maps scroll view: the piece that grows
-        /// <summary>
-        /// Height the maps panel and its scroll view were built at. MatchHeight changes the scroll
-        /// view by exactly as much as the panel's height moves away from this base.
-        /// </summary>
+        private static RectTransform mapsScroll;
         private static float baseHeight;
         private static float baseScrollHeight;
 
-        // The bounty panel. It is opened from a Bounty Board, not with the counter, so it is
-        // centred on screen rather than anchored to the store, and blocks the player's input
-        // while open - hence the Escape handling below.
-        private static GameObject bountyRoot;
-        private static RectTransform bountyList;
-        private static Text bountyCountdown;
-        private static RectTransform bountyFill;  // bar that fills as the bounty refresh approaches
-        private static float bountyBarWidth;
-
-        private const float BountyListTop = 138f;
-        private const float BountyListBottom = 24f;
-
-        /// <summary>
-        /// Non-null only while the store panels are up for a treasure trader. IsVisible,
-        /// OnPurchased and OnTurnedIn all check it, and a board visit clears it.
-        /// </summary>
-        private static Trader trader;
-        private static bool boardOpen;
-        private static Transform board;   // the board it was opened at: walking off closes it
-        private const float BoardRange = 6f;
-        /// <summary>
-        /// True while this class holds an input block. ReleaseInput clears it, but no sooner than
-        /// the frame after unblockAfterFrame.
-        /// </summary>
-        private static bool boardBlocksInput;
-        private static int unblockAfterFrame;
-        /// <summary>
-        /// Close button on the bounty panel. Ensure creates it hidden, and it is shown only while a
-        /// board is open.
-        /// </summary>
-        private static Button boardClose;
-
-        // The hover tooltip: Valheim's own prefab.
         private static GameObject tooltipPrefab;
-        private const float TooltipDelay = 0.5f;
-        private const float TooltipGap = 18f;   // pixels between the pointer and the tooltip
-
-        /// <summary>
-        /// The one tooltip instance, reused by every row. CreateTooltip makes it again only when
-        /// the panels' parent has changed.
-        /// </summary>
         private static GameObject tooltip;
         private static MapTooltipTrigger tooltipOwner;
-        /// <summary>
-        /// Time.time at which a tooltip for the current owner may first appear; FollowPointer waits
-        /// for it.
-        /// </summary>
         private static float tooltipShowAt;
 
-        // What the list holds, so a refresh that changes nothing does not rebuild it:
-        // a rebuild frees the row being clicked, which would silently eat the click.
         private static string builtSignature;
         private static string activeSignature;
 
-        private static float nextActiveRefresh;  // the hunts list is redrawn on a timer: its count changes with no event
+        // Values seen at the last rebuild; a change in any of them marks the panel dirty.
+        private static int lastCoins = -1;
+        private static int lastPeriod = -1;
+        private static int lastBountyPeriod = -1;
+
+        // The panel is laid out from counts and lists, so each of those signals a rebuild.
+        private static bool dirty = true;
+
+        private static readonly Color ReadyColour = new Color(0.55f, 0.85f, 0.45f);
+        private static readonly Color TakenColour = new Color(0.85f, 0.4f, 0.3f);
+        private static readonly Color UnmappedColour = new Color(0.75f, 0.75f, 0.7f);
+        private static readonly Color SpacerColour = new Color(0.55f, 0.55f, 0.55f, 0.7f);
+        private static readonly Color BarBackColour = new Color(0f, 0f, 0f, 0.55f);
+        private static readonly Vector2 Centre = new Vector2(0.5f, 0.5f);
+        private static readonly Vector2 TopCentre = new Vector2(0.5f, 1f);
+        private static readonly Vector2 BottomCentre = new Vector2(0.5f, 0f);
+        private static readonly Vector2 MiddleLeft = new Vector2(0f, 0.5f);
+        private static readonly Vector2 MiddleRight = new Vector2(1f, 0.5f);
+        private static readonly Vector2 TopLeft = new Vector2(0f, 1f);
+        private static readonly Vector2 TopRight = new Vector2(1f, 1f);
+        private static readonly Vector2 BottomLeft = new Vector2(0f, 0f);
+
+        private static Vector3 mapsBaseScale = Vector3.zero;
+        private static Vector3 dungeonBaseScale = Vector3.zero;
+
+        internal static void MarkDirty() { dirty = true; }
 
         /// <summary>
-        /// True only means a maps panel exists and a trader is set. UpdateAccess can still have
-        /// hidden the maps panel itself.
+        /// The trader is null at the board, so the store's buy and sell effects play only at the
+        /// trader.
         /// </summary>
-        private static bool IsVisible => root != null && trader != null;
+        private static bool IsVisible
+        {
+            get { return root != null && trader != null; }
+        }
 
         internal static void Show(StoreGui gui, Trader newTrader)
         {
-            // A board visit ends before the counter opens, so the bounty panel and the store
-            // panels never run at once.
+            // The board is closed first, because Hide does nothing while the board is open.
             CloseBountyBoard();
-
-            // For any other trader the panels are cleared, so none left from an earlier treasure
-            // trader stay on screen.
             if (!IsTreasureTrader(newTrader))
             {
                 Hide();
                 return;
             }
-
-            // Ensure can rebuild or create the panels under the store's canvas. When it fails,
-            // nothing is shown and trader keeps its old value.
             if (!Ensure(gui))
             {
                 return;
             }
-
+            // The trader is set only after Ensure succeeds, so IsVisible never reports a panel
+            // that was not built.
             trader = newTrader;
             root.SetActive(true);
-            // SetAsLastSibling draws the panel after everything else under its parent, including
-            // the store's window.
             root.transform.SetAsLastSibling();
             JatifyCompat.DrawOnTop(root, 0);
             if (bountyRoot != null)
             {
                 bountyRoot.SetActive(false);
             }
-
             if (dungeonRoot != null)
             {
-                // The keys panel follows the dungeon setting here. UpdateAccess, called from
-                // Refresh, may still hide either panel once it has checked what is unlocked.
                 dungeonRoot.SetActive(TreasureMapsPlugin.DungeonsEnabled.Value);
                 dungeonRoot.transform.SetAsLastSibling();
                 JatifyCompat.DrawOnTop(dungeonRoot, 0);
             }
-
-            // Placement runs before the refresh so the panels start beside the store. Refresh
-            // places them again, through UpdateAccess, if a panel's visibility changes.
             PositionNextToStore(gui);
             dirty = true;
             Refresh();
@@ -405,26 +287,21 @@ namespace TreasureMaps
 
         internal static void Hide()
         {
+            // While the board is open, closing the store must not hide the bounty panel.
             if (boardOpen)
             {
-                return;   // a Bounty Board is its own, longer visit
+                return;
             }
-
-            // Passing null hides the tooltip whoever owns it.
             HideTooltip(null);
-            // Clearing trader makes IsVisible false, so Tick stops refreshing until Show runs
-            // again.
             trader = null;
             if (root != null)
             {
                 root.SetActive(false);
             }
-
             if (dungeonRoot != null)
             {
                 dungeonRoot.SetActive(false);
             }
-
             if (bountyRoot != null)
             {
                 bountyRoot.SetActive(false);
@@ -433,83 +310,64 @@ namespace TreasureMaps
 
         internal static void Tick(StoreGui gui)
         {
-            if (boardOpen)
-            {
-                return;   // the board drives itself
-            }
-
-            if (!IsVisible)
+            // Tick does nothing while the board is open, and BoardTick does nothing else, so each
+            // one drives only one of the two modes.
+            if (boardOpen || !IsVisible)
             {
                 return;
             }
-
-            // The tooltip follows the pointer and an armed abandon times out on every frame,
-            // whether or not the rows need rebuilding.
             FollowPointer();
             ExpireAbandonConfirm();
-
-            // If the store closes without a Hide call, or the local player goes away, the panels
-            // are torn down here.
-            if (gui == null || gui.m_rootPanel == null || !gui.m_rootPanel.activeSelf || Player.m_localPlayer == null)
+            if (gui == null
+                || gui.m_rootPanel == null
+                || !gui.m_rootPanel.activeSelf
+                || Player.m_localPlayer == null)
             {
                 Hide();
                 return;
             }
-
             int coins = PlayerCoins();
             int period = TreasureHuntManager.CurrentPeriod();
             int bountyPeriod = TreasureHuntManager.CurrentBountyPeriod();
-            // A change in coins, the map period or the bounty period forces a rebuild, because
-            // affordability and stock on every row depend on them.
+            // A change in coins or in either period forces a full Refresh. ListSignature then
+            // decides whether the map and key lists are actually rebuilt.
             if (coins != lastCoins || period != lastPeriod || bountyPeriod != lastBountyPeriod)
             {
                 dirty = true;
             }
-
-            // Jatify can move the store's window after it opens, with no event when it does.
+            // Placement is checked before UpdateCountdown moves nextCountdown on. Without Jatify
+            // the panels are then repositioned every quarter second, on the same frame as the
+            // countdown. Under Jatify they are repositioned every frame.
             if (JatifyCompat.Loaded || Time.time >= nextCountdown)
             {
-                // Without Jatify, placement is redone only when the countdown is due, about four
-                // times a second.
                 PositionNextToStore(gui);
             }
-
             if (dirty)
             {
                 Refresh();
             }
             else if (Time.time >= nextActiveRefresh)
             {
-                // Between rebuilds, which panels are shown and the hunts list are rechecked once a
-                // second. Hunts can start or end without anything marking the panel dirty.
                 UpdateAccess(Player.m_localPlayer);
                 RefreshActive();
             }
-
             if (Time.time >= nextCountdown)
             {
-                // Refresh calls UpdateCountdown itself, which pushes nextCountdown forward, so
-                // this only fires on frames without a rebuild.
                 UpdateCountdown();
             }
         }
 
-        /// <summary>
-        /// Shows the maps panel only when there is a map to buy or a hunt in flight, and the
-        /// keys panel only when a key can be bought, re-placing both when either changes.
-        /// </summary>
+        // The maps panel shows once a map is unlocked or owned, the keys panel once a
+        // key is on offer.
         private static void UpdateAccess(Player player)
         {
-            // During a board visit there is no trader, so the store panels are never turned back
-            // on from here.
             if (boardOpen || trader == null || root == null || player == null)
             {
                 return;
             }
-
             TreasureHuntManager manager = TreasureHuntManager.Instance;
-            // The maps panel stays up while the manager reports any owned hunt, even with every
-            // biome locked, so hunts in flight can still be managed.
+            // Owning any hunt keeps the maps panel open even with no biome unlocked, so those
+            // hunts can still be managed.
             bool showMaps = AnyMapsUnlocked(player) || (manager != null && manager.OwnedCount() > 0);
             bool showKeys = TreasureMapsPlugin.DungeonsEnabled.Value && AnyKeysUnlocked(player);
             bool changed = false;
@@ -518,36 +376,26 @@ namespace TreasureMaps
                 root.SetActive(showMaps);
                 changed = true;
             }
-
             if (dungeonRoot != null && dungeonRoot.activeSelf != showKeys)
             {
                 dungeonRoot.SetActive(showKeys);
                 changed = true;
             }
-
-            // Tooltip and placement work is done only when a panel actually toggled, not on every
-            // once-a-second check.
             if (!changed)
             {
                 return;
             }
-
+            // A hidden panel may own the tooltip, so the tooltip is dropped whenever either panel
+            // is hidden.
             if (!showMaps || !showKeys)
             {
-                // The tooltip may belong to a row in a panel that has just been hidden, so it is
-                // dropped.
                 HideTooltip(null);
             }
-
-            // Either panel appearing or vanishing changes the widths that PositionNextToStore lays
-            // out.
             PositionNextToStore(StoreGui.instance);
         }
 
         private static bool AnyMapsUnlocked(Player player)
         {
-            // True as soon as one enabled biome is unlocked for the player; false when the
-            // catalogue is empty.
             foreach (BiomeDef def in BiomeCatalog.All)
             {
                 if (def.Enabled.Value && BiomeCatalog.IsUnlocked(def, player))
@@ -555,7 +403,6 @@ namespace TreasureMaps
                     return true;
                 }
             }
-
             return false;
         }
 
@@ -563,58 +410,50 @@ namespace TreasureMaps
         {
             foreach (BiomeDef def in BiomeCatalog.All)
             {
-                // A key counts only when its biome offers one, the biome is unlocked, and an item
-                // prefab named TM_DungeonKey_ plus the biome's key is registered. RefreshDungeons
-                // applies the same test to each row.
-                if (DungeonKeys.Offers(def) && BiomeCatalog.IsUnlocked(def, player)
-                    && ObjectDB.instance != null && ObjectDB.instance.GetItemPrefab("TM_DungeonKey_" + def.Key) != null)
+                // The key prefab must be registered in ObjectDB, otherwise the key could not be
+                // created.
+                if (DungeonKeys.Offers(def)
+                    && BiomeCatalog.IsUnlocked(def, player)
+                    && ObjectDB.instance != null
+                    && ObjectDB.instance.GetItemPrefab("TM_DungeonKey_" + def.Key) != null)
                 {
                     return true;
                 }
             }
-
             return false;
         }
 
         internal static void OpenBountyBoard(Transform source)
         {
+            // The board will not open while the store window is showing.
             if (source == null || StoreGui.IsVisible())
             {
-                return;   // no board, or a store already open
+                return;
             }
-
-            // The panels are built against the store's canvas even though the store itself is
-            // closed.
             if (!Ensure(StoreGui.instance))
             {
                 return;
             }
-
-            trader = null;   // the counter is closed: no trader for the panel to rest beside
+            // The trader is cleared so that the store-only paths, such as effects and trader
+            // reactions, stay off while the board is open.
+            trader = null;
             board = source;
             boardOpen = true;
-            // The maps panel is hidden, and the bounty panel is raised above its siblings.
             root.SetActive(false);
             bountyRoot.SetActive(true);
             bountyRoot.transform.SetAsLastSibling();
-            // The bounty panel ignores the store's window and sits in the middle of the canvas.
             CenterBountyPanel();
-
             if (boardClose != null)
             {
                 boardClose.gameObject.SetActive(true);
             }
-
-            // The block is taken once and remembered, so opening the board again before it is
-            // released does not stack a second block.
+            // Input is blocked only once. A flag tracks it, so reopening the board does not stack
+            // blocks.
             if (!boardBlocksInput)
             {
                 GUIManager.BlockInput(true);
                 boardBlocksInput = true;
             }
-
-            // Forces a full rebuild, so the bounty rows reflect the current period and hunts as
-            // the board opens.
             dirty = true;
             Refresh();
         }
@@ -625,9 +464,6 @@ namespace TreasureMaps
             {
                 return;
             }
-
-            // boardOpen goes false first, so Hide and Tick stop deferring to the board from here
-            // on.
             boardOpen = false;
             board = null;
             HideTooltip(null);
@@ -635,26 +471,23 @@ namespace TreasureMaps
             {
                 bountyRoot.SetActive(false);
             }
-
             if (boardClose != null)
             {
                 boardClose.gameObject.SetActive(false);
             }
-
-            // Unblocking in the same frame that closed the board lets the Escape that
-            // closed it also reach the pause menu. Next update.
+            // Input stays blocked for one more frame, so the closing key press is not
+            // handled by the game as well.
             unblockAfterFrame = Time.frameCount + 1;
         }
 
         private static void ReleaseInput()
         {
-            // Closing at frame F sets unblockAfterFrame to F+1, so the block lifts at frame F+2 at
-            // the earliest, through BoardTick's closed branch.
+            // For a board closed on frame 100, input is released at the first BoardTick from frame
+            // 102 on.
             if (!boardBlocksInput || Time.frameCount <= unblockAfterFrame)
             {
                 return;
             }
-
             GUIManager.BlockInput(false);
             boardBlocksInput = false;
         }
@@ -663,41 +496,34 @@ namespace TreasureMaps
         {
             if (!boardOpen)
             {
-                // With the board closed, BoardTick's only job is to lift the input block once its
-                // frame has passed, so it must keep being called after the board closes.
                 ReleaseInput();
                 return;
             }
-
             Player player = Player.m_localPlayer;
-            // Moving more than BoardRange, 6 units, from the board counts as walking away from it.
-            bool walked = player != null && board != null
+            bool walkedAway = player != null
+                && board != null
                 && Vector3.Distance(player.transform.position, board.position) > BoardRange;
-
-            // Death, a destroyed board, a panel hidden by something else, walking away, or Escape
-            // all end the visit. Escape is read here because the board holds the input block.
-            if (player == null || player.IsDead() || board == null || bountyRoot == null || !bountyRoot.activeSelf
-                || walked || ZInput.GetKeyDown(KeyCode.Escape, false))
+            if (player == null
+                || player.IsDead()
+                || board == null
+                || bountyRoot == null
+                || !bountyRoot.activeSelf
+                || walkedAway
+                || ZInput.GetKeyDown(KeyCode.Escape, false))
             {
                 CloseBountyBoard();
                 return;
             }
-
             FollowPointer();
             ExpireAbandonConfirm();
-
-            // Coins and the map period do not affect the board's rows; only a new bounty period
-            // forces a rebuild.
             if (TreasureHuntManager.CurrentBountyPeriod() != lastBountyPeriod)
             {
                 dirty = true;
             }
-
             if (dirty)
             {
                 Refresh();
             }
-
             if (Time.time >= nextCountdown)
             {
                 UpdateCountdown();
@@ -706,34 +532,27 @@ namespace TreasureMaps
 
         private static void ExpireAbandonConfirm()
         {
-            // Runs every frame, but does nothing until an armed abandon's three seconds have
-            // passed.
+            // After three seconds an unanswered confirmation lapses and its button's label
+            // reverts.
             if (abandonPendingId == null || Time.time < abandonPendingUntil)
             {
                 return;
             }
-
             abandonPendingId = null;
             if (abandonPendingLabel != null)
             {
-                // The armed button goes back to its plain caption, so the next press starts the
-                // two-press cycle again.
                 abandonPendingLabel.text = Localization.instance.Localize("$tm_abandon");
             }
-
             abandonPendingLabel = null;
         }
 
         private static void CenterBountyPanel()
         {
-            RectTransform rect = (RectTransform)bountyRoot.transform;
-            Vector2 centre = Centre;
-            rect.anchorMin = centre;
-            rect.anchorMax = centre;
-            rect.pivot = centre;
-            // With anchors and pivot at the centre and a zero offset, the panel's middle sits on
-            // the canvas's middle whatever its size.
-            rect.anchoredPosition = Vector2.zero;
+            RectTransform rt = (RectTransform)bountyRoot.transform;
+            rt.anchorMin = Centre;
+            rt.anchorMax = Centre;
+            rt.pivot = Centre;
+            rt.anchoredPosition = Vector2.zero;
         }
 
         internal static bool IsTreasureTrader(Trader candidate)
@@ -742,850 +561,863 @@ namespace TreasureMaps
             {
                 return false;
             }
-
-            // Spawned copies carry a (Clone) suffix on their object name; stripping it lets a
-            // configured prefab name match.
+            // Unity adds "(Clone)" to instantiated objects, so it is removed before comparing.
             string objectName = candidate.gameObject.name.Replace("(Clone)", "").Trim();
-            string configuredName = candidate.m_name ?? "";
-            // The raw m_name may be a localization token, so both the raw name and its localized
-            // text are tried.
-            string localizedName = Localization.instance.Localize(configuredName);
-
-            // Each configured entry matches in one of three ways: the exact object name, the exact
-            // localized name, or anywhere inside the raw m_name, all ignoring case. For example,
-            // an entry of "hildir" matches an m_name of "$npc_hildir".
-            foreach (string configured in BiomeCatalog.SplitList(TreasureMapsPlugin.TraderNames.Value))
+            string token = candidate.m_name ?? "";
+            string localized = Localization.instance.Localize(token);
+            foreach (string name in BiomeCatalog.SplitList(TreasureMapsPlugin.TraderNames.Value))
             {
-                if (string.Equals(objectName, configured, System.StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(objectName, name, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
-
-                if (string.Equals(localizedName, configured, System.StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(localized, name, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
-
-                if (configuredName.IndexOf(configured, System.StringComparison.OrdinalIgnoreCase) >= 0)
+                // The raw name token matches on a substring, while the object name and localized
+                // name must match exactly. All comparisons ignore case.
+                if (token.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;
                 }
             }
-
             return false;
         }
 
         private static Transform PanelParent(StoreGui store)
         {
-            // The panels go on the root canvas above the store's window, so they share its
-            // scaling. Passing true finds the canvas even while the store is inactive.
-            Canvas canvas = store != null && store.m_rootPanel != null ? store.m_rootPanel.GetComponentInParent<Canvas>(true) : null;
+            Canvas canvas = store != null && store.m_rootPanel != null
+                ? store.m_rootPanel.GetComponentInParent<Canvas>(true)
+                : null;
             if (canvas != null)
             {
+                // The panels go on the store's root canvas. Jotunn's front GUI layer is used only
+                // when the store has no canvas.
                 return canvas.rootCanvas.transform;
             }
-
-            // Without a store canvas, Jotunn's front custom GUI layer is the fallback; null means
-            // there is nowhere to build.
             return GUIManager.CustomGUIFront != null ? GUIManager.CustomGUIFront.transform : null;
         }
 
+        // The store's root panel when it is a window of its own; otherwise the largest
+        // image inside it that is still narrower than the screen.
         private static RectTransform StorePanelRect(StoreGui store, RectTransform parent)
         {
             if (store == null || store.m_rootPanel == null || parent == null)
             {
                 return null;
             }
-
-            RectTransform rooted = store.m_rootPanel.transform as RectTransform;
-            // A root panel this wide or wider is taken for a full-screen backdrop. On a canvas
-            // 1920 wide, anything from 1632 up is rejected.
-            float ceiling = parent.rect.width * LargestStoreShare;
-            if (rooted != null && rooted.rect.width > 0f && rooted.rect.width < ceiling)
+            RectTransform rootRect = store.m_rootPanel.transform as RectTransform;
+            // Any rect at least 85% as wide as the parent is taken to be full-screen and is not
+            // used as the store window.
+            float widest = parent.rect.width * LargestStoreShare;
+            if (rootRect != null && rootRect.rect.width > 0f && rootRect.rect.width < widest)
             {
-                return rooted;   // the plain window
+                return rootRect;
             }
-
-            // Someone replaced the store's window and the root panel is a full-screen
-            // backdrop instead. The part of that replacement that is a window is its
-            // largest image that is neither tiny nor as wide as the screen.
-            RectTransform widest = null;
-            float widestArea = 0f;
-            // Inactive images are included, so a replacement window that is briefly hidden is
-            // still found.
+            RectTransform best = null;
+            float bestArea = 0f;
             foreach (Image image in store.m_rootPanel.GetComponentsInChildren<Image>(true))
             {
-                RectTransform candidate = image.rectTransform;
-                float width = candidate.rect.width;
-                float height = candidate.rect.height;
-                // Both sides must be at least 200, and the width must stay under the same 85%
-                // ceiling as the root panel.
-                if (width < SmallestStoreSide || width > ceiling || height < SmallestStoreSide)
+                RectTransform rt = image.rectTransform;
+                float w = rt.rect.width;
+                float h = rt.rect.height;
+                // Candidates must be at least 200 on each side. The largest area wins, and if none
+                // qualifies the result is null and the panels are centred.
+                if (w < SmallestStoreSide || w > widest || h < SmallestStoreSide)
                 {
                     continue;
                 }
-
-                // The largest area wins; on a tie, the first image found is kept.
-                if (width * height > widestArea)
+                if (w * h > bestArea)
                 {
-                    widest = candidate;
-                    widestArea = width * height;
+                    best = rt;
+                    bestArea = w * h;
                 }
             }
-
-            return widest;   // null when the window cannot be read, and then nothing is set aside
+            return best;
         }
 
+        // Both panels go right of the store if they fit, else maps right and keys left,
+        // else both left; whichever needs the least shrinking wins.
         private static void PositionNextToStore(StoreGui store)
         {
             if (root == null)
             {
                 return;
             }
-
-            RectTransform panel = (RectTransform)root.transform;
-            RectTransform parent = panel.parent as RectTransform;
+            RectTransform maps = (RectTransform)root.transform;
+            RectTransform parent = maps.parent as RectTransform;
             if (parent == null)
             {
                 return;
             }
-
-            // Anchored at the parent's centre, hanging from the panel's top-left corner.
-            Vector2 centred = Centre;
-            // With the anchor at the parent's centre, anchoredPosition is measured from the canvas
-            // centre, in the same local space that the store's corners are converted into below.
-            panel.anchorMin = centred;
-            panel.anchorMax = centred;
-            panel.pivot = TopLeft;
-
+            // With centre anchors and a top-left pivot, anchoredPosition is the panel's top-left
+            // corner in parent units, measured from the parent's centre. All the x and y sums
+            // below use that frame.
+            maps.anchorMin = Centre;
+            maps.anchorMax = Centre;
+            maps.pivot = TopLeft;
+            // Read once, before this method ever rescales the panel. Vector3.zero marks "not read
+            // yet", and Ensure resets it when the panel is rebuilt. A later read would pick up a
+            // shrunk scale and shrink again.
             if (mapsBaseScale == Vector3.zero)
             {
-                mapsBaseScale = panel.localScale;  // snapshot once, before scaling becomes conditional
+                mapsBaseScale = maps.localScale;
             }
+            RectTransform jatifyStore = JatifyCompat.StoreWindow();
+            MatchHeight(maps, jatifyStore, parent);
 
-            // A Jatify store window, when there is one, drives both the height match and the
-            // placement; otherwise StorePanelRect reads the store's own window.
-            RectTransform storeWindow = JatifyCompat.StoreWindow();
-            // Height is matched first because mapsHeight below is read from the panel's new
-            // sizeDelta.
-            MatchHeight(panel, storeWindow, parent);
-
-            // The keys panel takes part only while it is active; a hidden keys panel reserves no
-            // width and no gap.
-            RectTransform dungeons = dungeonRoot != null && dungeonRoot.activeSelf
-                ? (RectTransform)dungeonRoot.transform : null;
-            if (dungeons != null)
+            RectTransform keys = dungeonRoot != null && dungeonRoot.activeSelf
+                ? (RectTransform)dungeonRoot.transform
+                : null;
+            if (keys != null)
             {
-                dungeons.anchorMin = centred;
-                dungeons.anchorMax = centred;
-                dungeons.pivot = TopLeft;
+                keys.anchorMin = Centre;
+                keys.anchorMax = Centre;
+                keys.pivot = TopLeft;
                 if (dungeonBaseScale == Vector3.zero)
                 {
-                    dungeonBaseScale = dungeons.localScale;
+                    dungeonBaseScale = keys.localScale;
                 }
-
-                // The keys panel's height is fitted after the maps panel's, so its cap is the
-                // height just matched.
-                FitDungeonHeight(dungeons, panel);
+                FitDungeonHeight(keys, maps);
             }
 
-            // The offset comes from one of three settings: the Jatify one when its window was
-            // found, otherwise the one for when TradersExtendedLoaded is set, otherwise the plain
-            // one.
-            float offsetX = TreasureMapsPlugin.TradersExtendedLoaded ? TreasureMapsPlugin.PanelOffsetXTradersExtended.Value : TreasureMapsPlugin.PanelOffsetX.Value; // gap between the store window and the panel
-            if (storeWindow != null)
+            float offset = TreasureMapsPlugin.TradersExtendedLoaded
+                ? TreasureMapsPlugin.PanelOffsetXTradersExtended.Value
+                : TreasureMapsPlugin.PanelOffsetX.Value;
+            if (jatifyStore != null)
             {
-                offsetX = TreasureMapsPlugin.PanelOffsetXJatify.Value;
+                // When a Jatify store window exists, its offset replaces both other offsets.
+                offset = TreasureMapsPlugin.PanelOffsetXJatify.Value;
             }
+            RectTransform storeRect = jatifyStore != null ? jatifyStore : StorePanelRect(store, parent);
 
-            RectTransform store_ = storeWindow != null ? storeWindow : StorePanelRect(store, parent);
-            // The gap between the store and each panel is the 8 of StoreGap plus
-            // JatifyArt.FrameSpread.
-            float gap = StoreGap + JatifyArt.FrameSpread;
-            // Local x measured from the parent's own centre, which is where the panels are anchored.
-            float parentHalfWidth = parent.rect.width / 2f;
-            float parentHalfHeight = parent.rect.height / 2f;
-
-            // With no store window to read, storeLeft and storeRight stay at zero and storeTop
-            // sits 20 below the canvas top; the store_ == null branch further down centres the
-            // panels instead.
-            float storeLeft = 0f, storeRight = 0f, storeTop = parentHalfHeight - 20f;
-            if (store_ != null)
+            float halfWidth = parent.rect.width / 2f;
+            float halfHeight = parent.rect.height / 2f;
+            float storeLeft = 0f;
+            float storeRight = 0f;
+            // Without a store window, the panels' top sits one margin below the parent's top edge.
+            // Otherwise it follows the store's top edge, found below.
+            float top = halfHeight - PanelMargin;
+            if (storeRect != null)
             {
-                Vector3[] corners = new Vector3[4];
-                store_.GetWorldCorners(corners);
-                // Corner 1 is the top-left and corner 2 the top-right, converted from world space
-                // into the parent's local space so they compare directly with anchoredPosition.
-                storeLeft = parent.InverseTransformPoint(corners[1]).x;
-                storeRight = parent.InverseTransformPoint(corners[2]).x;
-                storeTop = parent.InverseTransformPoint(corners[1]).y;
+                Vector3[] corners = new Vector3[CornerCount];
+                storeRect.GetWorldCorners(corners);
+                storeLeft = parent.InverseTransformPoint(corners[CornerTopLeft]).x;
+                storeRight = parent.InverseTransformPoint(corners[CornerTopRight]).x;
+                top = parent.InverseTransformPoint(corners[CornerTopLeft]).y;
             }
-            // The configured vertical nudge, applied to the panels only.
-            storeTop += TreasureMapsPlugin.PanelOffsetY.Value;
+            top += TreasureMapsPlugin.PanelOffsetY.Value;
 
-            // What each box takes at its base scale.
-            float mapsWidth = panel.sizeDelta.x * mapsBaseScale.x;
-            // Widths and heights at base scale, before this call's scaling. sizeDelta is the
-            // panel's size here because its anchors are a single point.
-            float mapsHeight = panel.sizeDelta.y * mapsBaseScale.y;
-            float keysWidth = dungeons != null ? dungeons.sizeDelta.x * dungeonBaseScale.x : 0f;
-            float keysGap = dungeons != null ? gap : 0f;
-            // Free width on each side of the store.
-            float freeRight = Mathf.Max(0f, parentHalfWidth - storeRight - gap - Mathf.Max(0f, offsetX));
-            // Room on the left runs from the canvas's left edge at minus half the width to the
-            // store's left edge, less the gap. With storeLeft at -300 on the same canvas: -300 +
-            // 960 - 8 = 652.
-            float freeLeft = Mathf.Max(0f, storeLeft + parentHalfWidth - gap);
+            // Widths come from the base scale rather than the current one. Each placement is then
+            // computed from the unshrunk size, and the previous shrink does not compound.
+            float mapsWidth = maps.sizeDelta.x * mapsBaseScale.x;
+            float mapsHeight = maps.sizeDelta.y * mapsBaseScale.y;
+            float keysWidth = keys != null ? keys.sizeDelta.x * dungeonBaseScale.x : 0f;
+            float keysGap = keys != null ? StoreGap : 0f;
+            // A positive offset is reserved out of the room on the right. A negative offset
+            // reserves nothing. For example, a half width of 960, a store right edge of 300 and an
+            // offset of 50 give 960 − 300 − 8 − 50 = 602.
+            float roomRight = Mathf.Max(0f, halfWidth - storeRight - StoreGap - Mathf.Max(0f, offset));
+            // The distance from the parent's left edge to the store's left edge, less one gap. For
+            // example, a half width of 960 with the store's left edge at −300 gives 652.
+            float roomLeft = Mathf.Max(0f, storeLeft + halfWidth - StoreGap);
 
-            // Biggest scale at which every box still fits, for each layout.
-            float scaleRight = freeRight / Mathf.Max(1f, mapsWidth + keysGap + keysWidth);
-            // maps right, keys left
-            float scaleLeft = dungeons != null ? Mathf.Min(freeRight / Mathf.Max(1f, mapsWidth), freeLeft / Mathf.Max(1f, keysWidth)) : 0f;
-            // both left
-            float scaleBoth = freeLeft / Mathf.Max(1f, mapsWidth + keysGap + keysWidth);
+            // Each layout gets the scale at which its panels fit the free room. For example, with
+            // 500 free on the right, a 400-wide maps panel, a 300-wide keys panel and an 8 gap,
+            // the result is 500 / 708 ≈ 0.71. The Max(1) guards against a zero width.
+            float rightScale = roomRight / Mathf.Max(1f, mapsWidth + keysGap + keysWidth);
+            // Without a keys panel this is 0, so the split layout can never win, because it has to
+            // score strictly higher than the right-side layout.
+            float splitScale = keys != null
+                ? Mathf.Min(roomRight / Mathf.Max(1f, mapsWidth), roomLeft / Mathf.Max(1f, keysWidth))
+                : 0f;
+            float leftScale = roomLeft / Mathf.Max(1f, mapsWidth + keysGap + keysWidth);
 
-            // Both-right wins whenever it fits at full size; split and both-left are chosen only
-            // if they shrink less. With 632 free on the right, 652 on the left, maps 400, keys 300
-            // and gap 8: both-right gives 632 / 708 ≈ 0.89, split gives min(632/400, 652/300) =
-            // 1.58, so split is chosen and later clamped to 1.
             int layout = LayoutBothRight;
-            float scale = scaleRight;
-            if (scale < 1f && scaleLeft > scale)
+            float scale = rightScale;
+            // The split layout is tried only when both panels do not fit on the right. For
+            // example, with 600 free on the left it scores min(500 / 400, 600 / 300) = 1.25 and
+            // replaces the 0.71.
+            if (rightScale < 1f && splitScale > scale)
             {
-                layout = LayoutSplit;    // one either side of the store beats both shrinking on one
-                scale = scaleLeft;
+                layout = LayoutSplit;
+                scale = splitScale;
             }
-
-            if (scale < 1f && scaleBoth > scale)
+            // Both-left is tried only while the best scale still shrinks the panels. Ties keep the
+            // earlier layout, so right beats split and split beats left.
+            if (scale < 1f && leftScale > scale)
             {
-                layout = LayoutBothLeft; // maps then keys, both left
-                scale = scaleBoth;
+                layout = LayoutBothLeft;
+                scale = leftScale;
             }
-
-            // The maps panel must also fit the screen's height.
-            scale = Mathf.Min(scale, (2f * parentHalfHeight - PanelMargin) / Mathf.Max(1f, mapsHeight));
-            // Never above base size and never below 0.45. The same factor scales both panels, so
-            // they stay matched.
+            // The maps panel must also fit the parent's height less one margin. With a 1080-tall
+            // parent and an 800-tall panel, that caps the scale at 1060 / 800 = 1.325, which does
+            // not bind here.
+            scale = Mathf.Min(scale, (2f * halfHeight - PanelMargin) / Mathf.Max(1f, mapsHeight));
+            // Panels are never enlarged past their base scale, and never shrink below 0.45 even
+            // when that makes them overflow the room or the screen.
             scale = Mathf.Clamp(scale, SmallestPanelScale, 1f);
 
-            panel.localScale = mapsBaseScale * scale;
-            if (dungeons != null)
+            // The scale is always set from the base scale times the chosen factor, never
+            // multiplied onto the current value.
+            maps.localScale = mapsBaseScale * scale;
+            if (keys != null)
             {
-                dungeons.localScale = dungeonBaseScale * scale;
+                keys.localScale = dungeonBaseScale * scale;
             }
-
             mapsWidth *= scale;
             keysWidth *= scale;
             float scaledHeight = mapsHeight * scale;
-            // The panel hangs from its top-left pivot, so its top is kept no higher than the
-            // canvas's top and no lower than its scaled height above the canvas's bottom.
-            float clampedY = Mathf.Clamp(storeTop, -parentHalfHeight + scaledHeight, parentHalfHeight);
+            // y is the panel's top edge. The lowest allowed top keeps the scaled bottom on screen,
+            // and the highest keeps the top on screen.
+            float mapsY = Mathf.Clamp(top, -halfHeight + scaledHeight, halfHeight);
 
-            // Horizontal placement by layout. Both-right packs maps then keys to the right of
-            // the store; split puts maps right and keys left; both-left packs maps then keys
-            // leftward from the store's left edge.
             float mapsX;
-            float dungeonsX;
+            float keysX;
             if (layout == LayoutBothRight)
             {
-                // The configured offset is honoured only as far as the free space allows, and it
-                // never moves the panel closer to the store than the gap.
-                mapsX = storeRight + gap + Mathf.Max(0f, Mathf.Min(offsetX, freeRight - mapsWidth - keysGap - keysWidth));
-                dungeonsX = mapsX + mapsWidth + gap;
+                mapsX = storeRight + StoreGap
+                    + Mathf.Max(0f, Mathf.Min(offset, roomRight - mapsWidth - keysGap - keysWidth));
+                keysX = mapsX + mapsWidth + StoreGap;
             }
             else if (layout == LayoutSplit)
             {
-                mapsX = storeRight + gap + Mathf.Max(0f, Mathf.Min(offsetX, freeRight - mapsWidth));
-                // In the split layout, the keys panel's right edge sits one gap to the left of the
-                // store.
-                dungeonsX = storeLeft - gap - keysWidth;
+                mapsX = storeRight + StoreGap + Mathf.Max(0f, Mathf.Min(offset, roomRight - mapsWidth));
+                keysX = storeLeft - StoreGap - keysWidth;
             }
             else
             {
-                // Both-left puts the maps panel's right edge one gap left of the store, then the
-                // keys panel a further gap beyond it.
-                mapsX = storeLeft - gap - mapsWidth;
-                dungeonsX = mapsX - gap - keysWidth;
+                mapsX = storeLeft - StoreGap - mapsWidth;
+                keysX = mapsX - StoreGap - keysWidth;
             }
-
-            if (store_ == null)
+            // Without a known store window, the pair is centred as one block. For example, 400 + 8
+            // + 300 gives mapsX = −354 and keysX = 54.
+            if (storeRect == null)
             {
-                // Without a store rectangle, the pair is centred on the canvas, maps first and
-                // then keys.
                 mapsX = -(mapsWidth + keysGap + keysWidth) / 2f;
-                dungeonsX = mapsX + mapsWidth + gap;
+                keysX = mapsX + mapsWidth + StoreGap;
             }
-
-            if (!root.activeSelf && dungeons != null)
+            // With the maps panel hidden, the keys panel takes its place.
+            if (!root.activeSelf && keys != null)
             {
-                // With the maps panel hidden, the keys panel takes its place.
-                if (store_ == null)
+                if (storeRect == null)
                 {
-                    dungeonsX = -keysWidth / 2f;
+                    keysX = -keysWidth / 2f;
                 }
                 else if (layout == LayoutBothLeft)
                 {
-                    dungeonsX = storeLeft - gap - keysWidth;
+                    keysX = storeLeft - StoreGap - keysWidth;
                 }
                 else
                 {
-                    // Otherwise the keys panel takes the x position the maps panel would have had.
-                    dungeonsX = mapsX;
+                    keysX = mapsX;
                 }
             }
 
-            // The final clamp keeps the maps panel's left edge on the canvas, and its right edge
-            // too wherever the panel is narrower than the canvas. The inner Max covers a panel
-            // wider than the canvas.
-            panel.anchoredPosition = new Vector2(Mathf.Clamp(mapsX, -parentHalfWidth, Mathf.Max(-parentHalfWidth, parentHalfWidth - mapsWidth)), clampedY);
-            if (dungeons != null)
+            maps.anchoredPosition = new Vector2(
+                Mathf.Clamp(mapsX, -halfWidth, Mathf.Max(-halfWidth, halfWidth - mapsWidth)),
+                mapsY);
+            if (keys != null)
             {
-                // The keys panel's scaled height, used like scaledHeight above so its foot stays
-                // on screen.
-                float halfSize = dungeons.sizeDelta.y * dungeons.localScale.y;
-
-                dungeons.anchoredPosition = new Vector2(
-                    Mathf.Clamp(dungeonsX, -parentHalfWidth, Mathf.Max(-parentHalfWidth, parentHalfWidth - keysWidth)),
-                    Mathf.Clamp(storeTop, -parentHalfHeight + halfSize, parentHalfHeight)
-                );
+                float keysHeight = keys.sizeDelta.y * keys.localScale.y;
+                keys.anchoredPosition = new Vector2(
+                    Mathf.Clamp(keysX, -halfWidth, Mathf.Max(-halfWidth, halfWidth - keysWidth)),
+                    Mathf.Clamp(top, -halfHeight + keysHeight, halfHeight));
             }
         }
 
-        /// <summary>
-        /// Sizes the dungeon panel to its rows, never beyond the maps panel's height.
-        /// </summary>
+        // The keys panel is only as tall as its rows need, and never taller than the maps panel.
         private static void FitDungeonHeight(RectTransform keys, RectTransform maps)
         {
             int rows = dungeonList != null ? dungeonList.childCount : 0;
-            // Wanted height is 100 for the header, then one 52-high slot per row (at least one)
-            // plus 12, then 20 for the foot. For example, 4 rows give 100 + (208 + 12) + 20 = 340.
-            float wanted = 100f + (Mathf.Max(1, rows) * LockedHintTextHeight + 12f) + 20f;
-            // Never taller than the maps panel, whose height has already been matched to the
-            // store.
-            float maximum = maps.sizeDelta.y;
-
-            float fitted = Mathf.Min(maximum, wanted);
-            // Within half a pixel nothing is resized, so calling this on every placement costs
-            // little.
-            if (Mathf.Abs(keys.sizeDelta.y - fitted) < 0.5f) return;
-
-            keys.sizeDelta = new Vector2(keys.sizeDelta.x, fitted);
-
+            // At least one row's worth is kept, so an empty keys panel does not collapse. For
+            // example, 3 rows give 3 × (48 + 4) + 12 = 168, and a panel of min(maps height, 100 +
+            // 168 + 20) = 288.
+            float listHeight = Mathf.Max(1, rows) * (RowHeight + RowSpacing) + ListPadding;
+            float height = Mathf.Min(maps.sizeDelta.y, DungeonListTop + listHeight + ListBottomPadding);
+            // Changes under SizeTolerance are ignored, so placement, which can run every frame,
+            // does not rewrite a size that already matches.
+            if (Mathf.Abs(keys.sizeDelta.y - height) < SizeTolerance)
+            {
+                return;
+            }
+            keys.sizeDelta = new Vector2(keys.sizeDelta.x, height);
             if (dungeonScroll != null)
             {
-                // The scroll view gets the panel's height less the 100 header and 20 foot, but at
-                // least 64. GrowScroll then moves every part of the same height with it.
-                GrowScroll(dungeonScroll, dungeonList, Mathf.Max(64f, fitted - 100f - 20f));
+                GrowScroll(
+                    dungeonScroll,
+                    dungeonList,
+                    Mathf.Max(RowHeight + SmallestScrollExtra, height - DungeonListTop - ListBottomPadding));
             }
         }
 
-        /// <summary>
-        /// Sizes the maps panel to the height of the store's window, growing or shrinking its
-        /// list with it. A store window that cannot be read leaves the panel at its base height.
-        /// </summary>
+        // Under Jatify the maps panel takes the store window's height; the scroll area
+        // grows or shrinks with it.
         private static void MatchHeight(RectTransform panel, RectTransform store, RectTransform parent)
         {
-            // There is nothing to match against until Ensure has recorded a base height and found
-            // the maps scroll view.
+            // baseHeight stays 0 until Ensure has built the maps panel, so nothing is matched
+            // before then.
             if (mapsScroll == null || baseHeight <= 0f)
             {
                 return;
             }
-
-            float height = baseHeight;  // a store window that cannot be read leaves it alone
+            // With no Jatify store window, the panel goes back to the height it was built with.
+            float height = baseHeight;
             if (store != null)
             {
-                Vector3[] corners = new Vector3[4];
+                Vector3[] corners = new Vector3[CornerCount];
                 store.GetWorldCorners(corners);
-                float top = parent.InverseTransformPoint(corners[1]).y;
-                float bottom = parent.InverseTransformPoint(corners[0]).y;
-                // The store's height is in parent units; dividing by the panel's current scale
-                // gives the unscaled sizeDelta that renders at that height. A store 600 tall with
-                // the panel at scale 0.8 wants 750.
-                float wanted = (top - bottom) / Mathf.Max(SmallestScale, panel.localScale.y);
-                if (wanted > 0f)
+                float storeTop = parent.InverseTransformPoint(corners[CornerTopLeft]).y;
+                float storeBottom = parent.InverseTransformPoint(corners[CornerBottomLeft]).y;
+                // Divided by the panel's current scale so that the on-screen height equals the
+                // store's. For example, a store 600 tall at scale 0.8 gives a sizeDelta of 750.
+                // This runs before PositionNextToStore rescales, so the scale is the one set by
+                // the previous placement. SmallestScale guards against division by zero.
+                float matched = (storeTop - storeBottom) / Mathf.Max(SmallestScale, panel.localScale.y);
+                if (matched > 0f)
                 {
-                    height = wanted;
+                    height = matched;
                 }
             }
-
-            // Repeated placement at an unchanged height stops here, before touching the scroll
-            // view.
             if (Mathf.Abs(panel.sizeDelta.y - height) < SizeTolerance)
             {
                 return;
             }
-
             panel.sizeDelta = new Vector2(panel.sizeDelta.x, height);
-
-            // The scroll view changes by the same amount as the panel, but never goes below 120. A
-            // base panel of 700 with a 500 list, matched to 600, gives a 400 list.
-            float extra = Mathf.Max(SmallestScrollHeight, baseScrollHeight + (height - baseHeight));
-            GrowScroll(mapsScroll, listContent, extra);
+            // The scroll area changes by the same amount as the panel and is never less than 120.
+            // For example, a base of 700 with a 374 scroll, matched to 800, gives a 474 scroll.
+            float scrollHeight = Mathf.Max(SmallestScrollHeight, baseScrollHeight + height - baseHeight);
+            GrowScroll(mapsScroll, listContent, scrollHeight);
         }
 
-        /// <summary>
-        /// Resizes the scroll view and every non-stretched part inside it that is as tall as
-        /// the scroll view, leaving the content and its rows alone.
-        /// </summary>
+        // Resizes the scroll view and every part of it sized like it (viewport, scrollbar),
+        // leaving the list content alone.
         private static void GrowScroll(RectTransform scroll, RectTransform content, float height)
         {
-            // current is taken before anything is resized, so every part is measured against the
-            // view's old height.
             float current = scroll.sizeDelta.y;
-            float difference = height - current;
-            if (Mathf.Abs(difference) < 0.5f)
+            float delta = height - current;
+            if (Mathf.Abs(delta) < SizeTolerance)
             {
                 return;
             }
-
-            // The view itself is among the transforms returned; its height matches trivially, so
-            // it is resized along with its viewport and mask.
-            foreach (RectTransform inner in scroll.GetComponentsInChildren<RectTransform>(true))
+            // GetComponentsInChildren includes the scroll view itself, so it is resized along with
+            // its viewport and scrollbar.
+            foreach (RectTransform rt in scroll.GetComponentsInChildren<RectTransform>(true))
             {
-                // The content and its rows keep their own heights; the layout group and size
-                // fitter handle those.
-                if (inner == content || (content != null && inner.IsChildOf(content)))
+                // The list content is skipped because its ContentSizeFitter sets its height from
+                // the rows.
+                if (content != null && (rt == content || rt.IsChildOf(content)))
                 {
                     continue;
                 }
-
-                if (!Mathf.Approximately(inner.anchorMin.y, inner.anchorMax.y))
+                // Rects that stretch vertically follow their parent on their own. Only
+                // fixed-height rects are resized here.
+                if (!Mathf.Approximately(rt.anchorMin.y, rt.anchorMax.y))
                 {
-                    continue;   // stretched: already follows its parent
+                    continue;
                 }
-
-                float innerHeight = inner.sizeDelta.y;
-                if (innerHeight < current * ScrollMatchShare || innerHeight > current + ScrollMatchSlack)
+                float h = rt.sizeDelta.y;
+                // A rect counts as sized like the scroll view when its height lies between 75% of
+                // the current height and one unit above it. For a 300-tall view, that is 225 to
+                // 301.
+                if (h < current * ScrollMatchShare || h > current + ScrollMatchSlack)
                 {
-                    continue;   // not the same body as the scroll view
+                    continue;
                 }
-
-                // Each part grows by the view's difference rather than being set to the target
-                // height, so any slack it already had is kept.
-                inner.sizeDelta = new Vector2(inner.sizeDelta.x, innerHeight + difference);
+                rt.sizeDelta = new Vector2(rt.sizeDelta.x, h + delta);
             }
         }
 
-
-        /// <summary>The list's own scroll view: the ancestor whose parent is the panel.</summary>
-        private static RectTransform ScrollOf(RectTransform list, Transform root)
+        // The scroll view a list lives in: its ancestor directly under the panel root.
+        private static RectTransform ScrollOf(RectTransform list, Transform panelRoot)
         {
-            // Walks up from the content until the parent is the panel root; if the list is not
-            // under that root, the walk ends at null and null is returned.
             Transform current = list;
-            while (current != null && current.parent != root)
+            while (current != null && current.parent != panelRoot)
             {
                 current = current.parent;
             }
-
             return current as RectTransform;
         }
 
-        private static PanelParts BuildPanel(Transform parent, string name, string titleToken, string subtitleToken,
-            float width, float height, float listBottom)
+        private static PanelParts BuildPanel(
+            Transform parent,
+            string name,
+            string titleToken,
+            string subtitleToken,
+            float width,
+            float height,
+            float listBottom)
         {
-            GUIManager gui = GUIManager.Instance;
-            Vector2 centre = Centre;
-            Vector2 top = TopCentre;
-
+            var gui = GUIManager.Instance;
+            Vector2 middle = new Vector2(0.5f, 0.5f);
+            Vector2 top = new Vector2(0.5f, 1f);
             PanelParts panel = new PanelParts();
-            // The wood panel starts anchored to its parent's centre; Ensure and the placement code
-            // move it afterwards.
-            panel.Root = gui.CreateWoodpanel(parent, centre, centre, Vector2.zero, width, height, false);
+            panel.Root = gui.CreateWoodpanel(
+                parent,
+                middle,
+                middle,
+                Vector2.zero,
+                width,
+                height,
+                false);
             panel.Root.name = name;
 
-            // Titles, countdown and list span the panel's width less a 20 margin on each side.
-            float textWidth = width - 2f * PanelMargin;
-            MakeText(Localization.instance.Localize(titleToken), panel.Root.transform, top, new Vector2(0f, -38f), textWidth, 44f,
-                32, gui.ValheimOrange, TextAnchor.MiddleCenter, gui.NorseBold);
-            MakeText(Localization.instance.Localize(subtitleToken), panel.Root.transform, top, new Vector2(0f, -72f), textWidth, 22f,
-                15, gui.ValheimBeige, TextAnchor.MiddleCenter, gui.AveriaSerif);
+            float contentWidth = width - PanelMargin * 2;
+            MakeText(
+                Localization.instance.Localize(titleToken),
+                panel.Root.transform,
+                top,
+                new Vector2(0, -TitleTop),
+                contentWidth,
+                TitleHeight,
+                TitleFontSize,
+                gui.ValheimOrange,
+                TextAnchor.MiddleCenter,
+                gui.NorseBold);
+            MakeText(
+                Localization.instance.Localize(subtitleToken),
+                panel.Root.transform,
+                top,
+                new Vector2(0, -SubtitleTop),
+                contentWidth,
+                SmallTextHeight,
+                SmallFontSize,
+                gui.ValheimBeige,
+                TextAnchor.MiddleCenter,
+                gui.AveriaSerif);
+            panel.Countdown = MakeText(
+                "",
+                panel.Root.transform,
+                top,
+                new Vector2(0, -CountdownTop),
+                contentWidth,
+                SmallTextHeight,
+                SmallFontSize,
+                gui.ValheimYellow,
+                TextAnchor.MiddleCenter,
+                gui.AveriaSerif);
 
-            panel.Countdown = MakeText("", panel.Root.transform, top, new Vector2(0f, -106f), textWidth, 22f,
-                15, gui.ValheimYellow, TextAnchor.MiddleCenter, gui.AveriaSerif);
+            // The bar is inset 60 on each side. For example, a 420-wide panel has a 300-wide bar.
+            panel.BarWidth = width - BarSideMargin * 2;
+            GameObject barGo = new GameObject(
+                "CountdownBar",
+                typeof(RectTransform),
+                typeof(Image));
+            barGo.transform.SetParent(panel.Root.transform, false);
+            RectTransform barRt = (RectTransform)barGo.transform;
+            barRt.anchorMin = top;
+            barRt.anchorMax = top;
+            barRt.sizeDelta = new Vector2(panel.BarWidth, BarHeight);
+            barRt.anchoredPosition = new Vector2(0, -BarTop);
+            Image barImg = barGo.GetComponent<Image>();
+            barImg.color = BarBackColour;
+            barImg.raycastTarget = false;
 
-            panel.BarWidth = width - 120f;
-            GameObject barObject = new GameObject("CountdownBar", typeof(RectTransform), typeof(Image));
-            barObject.transform.SetParent(panel.Root.transform, false);
-            RectTransform barRect = (RectTransform)barObject.transform;
-            barRect.anchorMin = top;
-            barRect.anchorMax = top;
-            barRect.sizeDelta = new Vector2(panel.BarWidth, 8f);
-            barRect.anchoredPosition = new Vector2(0f, -124f);
-            Image barImage = barObject.GetComponent<Image>();
-            barImage.color = BarBackColour;
-            barImage.raycastTarget = false;
-
-            GameObject fillObject = new GameObject("Fill", typeof(RectTransform), typeof(Image));
-            fillObject.transform.SetParent(barObject.transform, false);
-            panel.Fill = (RectTransform)fillObject.transform;
-            // The fill stretches vertically across the trough and grows rightward from its left
-            // edge as UpdateCountdown sets its width.
-            panel.Fill.anchorMin = BottomLeft;
-            panel.Fill.anchorMax = TopLeft;
-            panel.Fill.pivot = MiddleLeft;
+            GameObject fillGo = new GameObject(
+                "Fill",
+                typeof(RectTransform),
+                typeof(Image));
+            fillGo.transform.SetParent(barGo.transform, false);
+            panel.Fill = (RectTransform)fillGo.transform;
+            // The fill is pinned to the bar's left edge and stretches over its full height. Its
+            // width is sizeDelta.x alone, so UpdateCountdown sets only that.
+            panel.Fill.anchorMin = new Vector2(0f, 0f);
+            panel.Fill.anchorMax = new Vector2(0f, 1f);
+            panel.Fill.pivot = new Vector2(0f, 0.5f);
             panel.Fill.anchoredPosition = Vector2.zero;
             panel.Fill.sizeDelta = Vector2.zero;
-            Image fillImage = fillObject.GetComponent<Image>();
-            fillImage.color = gui.ValheimOrange;
-            fillImage.raycastTarget = false;
+            Image fillImg = fillGo.GetComponent<Image>();
+            fillImg.color = gui.ValheimOrange;
+            fillImg.raycastTarget = false;
 
-            // The list starts 138 below the top and stops listBottom above the foot, and is at
-            // least 120 high. A 700-high panel with listBottom 310 gives 700 - 138 - 310 = 252.
-            float bodyHeight = Mathf.Max(120f, height - 138f - listBottom);
-            panel.List = MakeScrollList(panel.Root.transform, top, new Vector2(0f, -138f), textWidth, bodyHeight, ListShade);
-            // Panels are built hidden; Show, OpenBountyBoard and UpdateAccess decide when each one
-            // appears.
+            // The list fills the panel between its top at 126 and the given bottom margin, but it
+            // is never shorter than 120, even if that overruns the panel. For example, a height of
+            // 700 with a bottom margin of 242 gives 332.
+            float listHeight = Mathf.Max(
+                SmallestScrollHeight,
+                height - PanelListTop - listBottom);
+            panel.List = MakeScrollList(
+                panel.Root.transform,
+                top,
+                new Vector2(0, -PanelListTop),
+                contentWidth,
+                listHeight,
+                ListShade);
             panel.Root.SetActive(false);
+
             return panel;
         }
 
-        private const float ListShade = 0.35f;
-        private const float ActiveListShade = 0.2f;   // the maps-in-flight box: a touch lighter than a row
-        private const float ScrollbarWidth = 8f;
-        private const float ScrollbarHandle = 6f;
-
-        private const int ListPaddingLeft = 4;
-        private const int ListPaddingRight = 14;
-        private const int ListPaddingVertical = 4;
-
-        /// <summary>A vertical scroll view whose content stacks its rows top to bottom and
-        /// grows to fit them.</summary>
-        private static RectTransform MakeScrollList(Transform parent, Vector2 anchor, Vector2 topCenter, float width, float height, float shade)
+        private static RectTransform MakeScrollList(
+            Transform parent,
+            Vector2 anchor,
+            Vector2 topCenter,
+            float width,
+            float height,
+            float shade)
         {
-            GUIManager gui = GUIManager.Instance;
-            // Vertical scrolling only, with an 8-wide scrollbar and a black background at the
-            // given alpha.
-            GameObject container = gui.CreateScrollView(parent, false, true, ScrollbarWidth, ScrollbarHandle,
-                gui.ValheimScrollbarHandleColorBlock, new Color(0f, 0f, 0f, shade), width, height);
+            var gui = GUIManager.Instance;
+            GameObject scroll = gui.CreateScrollView(
+                parent,
+                false,
+                true,
+                ScrollbarWidth,
+                ScrollbarHandle,
+                gui.ValheimScrollbarHandleColorBlock,
+                new Color(0f, 0f, 0f, shade),
+                width,
+                height);
+            RectTransform scrollRt = (RectTransform)scroll.transform;
+            scrollRt.anchorMin = anchor;
+            scrollRt.anchorMax = anchor;
+            scrollRt.pivot = new Vector2(0.5f, 1f);
+            scrollRt.anchoredPosition = topCenter;
 
-            RectTransform containerRect = (RectTransform)container.transform;
-            containerRect.anchorMin = anchor;
-            containerRect.anchorMax = anchor;
-            containerRect.pivot = TopCentre;
-            containerRect.anchoredPosition = topCenter;
-
-            ScrollRect scroll = container.GetComponentInChildren<ScrollRect>();
-            // One wheel notch moves the list by ScrollSpeed, 40 pixels.
-            scroll.scrollSensitivity = ScrollSpeed;
-
-            RectTransform content = scroll.content;
-            // The content stretches across the view's width and hangs from its top, so rows start
-            // at the top and any overflow scrolls downward.
-            content.anchorMin = TopLeft;
-            content.anchorMax = TopRight;
-            content.pivot = TopCentre;
+            RectTransform content = scroll.GetComponentInChildren<ScrollRect>().content;
+            // The content is pinned to the top and stretched across the width. The
+            // ContentSizeFitter then grows it downward to fit its rows.
+            content.anchorMin = new Vector2(0f, 1f);
+            content.anchorMax = new Vector2(1f, 1f);
+            content.pivot = new Vector2(0.5f, 1f);
             content.anchoredPosition = Vector2.zero;
             content.sizeDelta = new Vector2(0f, content.sizeDelta.y);
-
             VerticalLayoutGroup layout = GetOrAdd<VerticalLayoutGroup>(content.gameObject);
-            // Rows take the full width but keep the heights their own LayoutElements ask for.
             layout.childControlWidth = true;
             layout.childForceExpandWidth = true;
             layout.childControlHeight = true;
             layout.childForceExpandHeight = false;
-            layout.spacing = RowSpacing;
-            layout.padding = new RectOffset(ListPaddingLeft, ListPaddingRight, ListPaddingVertical, ListPaddingVertical);
-
-            // PreferredSize grows the content to the height of its stacked rows, which gives the
-            // ScrollRect something to scroll.
+            // The spacing and padding here are written as literals. FitDungeonHeight and
+            // PanelHeight size panels with RowSpacing (4), the same gap, so change both together.
+            layout.spacing = 4f;
+            layout.padding = new RectOffset(4, 14, 4, 4);
             ContentSizeFitter fitter = GetOrAdd<ContentSizeFitter>(content.gameObject);
             fitter.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
             fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+
             return content;
         }
 
         private static bool Ensure(StoreGui store)
         {
             Transform parent = PanelParent(store);
-            // Jatify's host, when it offers one, is where the maps and keys panels end up; the
-            // bounty panel always stays on the canvas parent.
-            Transform mountTarget = JatifyCompat.Host() ?? parent;
-            // A maps panel whose parent no longer matches is destroyed and rebuilt, and so is one
-            // whose bounty partner is lost or under another parent.
-            if (root != null && (root.transform.parent != mountTarget || bountyRoot == null || bountyRoot.transform.parent != parent))
+            // Jatify hosts the maps and keys panels when it is present.
+            Transform host = JatifyCompat.Host() ?? parent;
+            // Built before Jatify settled, or under a different host: make it again, since
+            // the panel's parent is the one thing that cannot be changed afterwards. The
+            // bounty and keys panels are rebuilt along with the maps panel, and so is the maps
+            // panel when the bounty panel is gone or under another parent.
+            if (root != null
+                && (root.transform.parent != host || bountyRoot == null || bountyRoot.transform.parent != parent))
             {
                 UnityEngine.Object.Destroy(root);
                 root = null;
             }
-
-            // The bounty and keys panels are rebuilt whenever the maps panel is, so all three
-            // always come from the same build.
-            if (bountyRoot != null && (root == null || bountyRoot.transform.parent != parent))
+            if (bountyRoot != null
+                && (root == null || bountyRoot.transform.parent != parent))
             {
                 UnityEngine.Object.Destroy(bountyRoot);
                 bountyRoot = null;
             }
-
-            if (dungeonRoot != null && (root == null || dungeonRoot.transform.parent != mountTarget))
+            if (dungeonRoot != null
+                && (root == null || dungeonRoot.transform.parent != host))
             {
                 UnityEngine.Object.Destroy(dungeonRoot);
                 dungeonRoot = null;
             }
-
             if (root != null)
             {
                 return true;
             }
 
             GUIManager gui = GUIManager.Instance;
-            // Without Jotunn's GUI manager or a canvas to build on, nothing is created and the
-            // callers show nothing.
             if (gui == null || parent == null)
             {
                 return false;
             }
 
-            float mapsWidth = TreasureMapsPlugin.MapPanelWidth.Value;
-            // The bounty panel's width.
-            float width = TreasureMapsPlugin.PanelWidth.Value;
-
+            float width = TreasureMapsPlugin.MapPanelWidth.Value;
+            float bountyWidth = TreasureMapsPlugin.PanelWidth.Value;
             float height = PanelHeight(parent);
-            Vector2 foot = BottomCentre;
-            const float footOffset = 310f;  // distance from the bottom; raise to move the lists up
+            Vector2 bottom = new Vector2(0.5f, 0f);
 
-            // The maps list stops 310 above the foot, which leaves room for the divider, the hunts
-            // header and the hunts list below it.
-            PanelParts maps = BuildPanel(parent, "TreasureMaps_HildirPanel", "$tm_panel_title", "$tm_panel_subtitle",
-                mapsWidth, height, footOffset);
-            root = maps.Root;
-            // Forgetting the signature makes the next Refresh fill the new, empty list.
+            PanelParts pricing = BuildPanel(
+                parent,
+                "TreasureMaps_HildirPanel",
+                "$tm_panel_title",
+                "$tm_panel_subtitle",
+                width,
+                height,
+                ActiveListTop + HuntsHeaderGap);
+            root = pricing.Root;
+            // Cleared so the new, empty lists are always filled by the next Refresh.
             builtSignature = null;
+            // New panels carry their own scale, so the base scales are read again at the next
+            // placement.
             mapsBaseScale = Vector3.zero;
             dungeonBaseScale = Vector3.zero;
-
-            if (mountTarget != parent)
+            // Only moved when Jatify supplies a different host. The check at the top of this
+            // method compares the maps panel's parent with that host, so a panel left anywhere
+            // else is rebuilt on the next call.
+            if (host != parent)
             {
-                // Under Jatify the panel moves onto its host.
                 JatifyCompat.MoveToJatify(root.transform, parent);
             }
-
-
-            // The base heights are taken from the panel as built, for MatchHeight to grow from.
-            mapsScroll = ScrollOf(maps.List, root.transform);
+            mapsScroll = ScrollOf(pricing.List, root.transform);
             baseHeight = height;
+            // The scroll height at build time is the reference that MatchHeight grows or shrinks
+            // from.
             baseScrollHeight = mapsScroll != null ? mapsScroll.sizeDelta.y : 0f;
+            restockText = pricing.Countdown;
+            restockFill = pricing.Fill;
+            restockBarWidth = pricing.BarWidth;
+            listContent = pricing.List;
 
-            restockText = maps.Countdown;
-            restockFill = maps.Fill;
-            restockBarWidth = maps.BarWidth;
-            listContent = maps.List;
-
-            // A thin divider between the map list and the maps-in-flight section, with a
-            // header showing how many are in flight out of the maximum.
-            GameObject spacer = new GameObject("HuntsSpacer", typeof(RectTransform), typeof(Image));
+            GameObject spacer = new GameObject(
+                "HuntsSpacer",
+                typeof(RectTransform),
+                typeof(Image));
             spacer.transform.SetParent(root.transform, false);
-            RectTransform spacerRect = (RectTransform)spacer.transform;
-            spacerRect.anchorMin = foot;
-            spacerRect.anchorMax = foot;
-            spacerRect.sizeDelta = new Vector2(mapsWidth - 2f * PanelMargin, 2f);
-            // The divider sits 303 above the foot, just below the end of the maps list at 310.
-            spacerRect.anchoredPosition = new Vector2(0f, 303f);
-            Image spacerImage = spacer.GetComponent<Image>();
-            spacerImage.color = SpacerColour;
-            spacerImage.raycastTarget = false;
+            RectTransform spacerRt = (RectTransform)spacer.transform;
+            spacerRt.anchorMin = bottom;
+            spacerRt.anchorMax = bottom;
+            spacerRt.sizeDelta = new Vector2(width - PanelMargin * 2, SpacerHeight);
+            // The spacer, hunts header and hunts list are anchored to the panel's bottom. The
+            // list's top pivot sits 200 above the bottom, the header 216 above it and the spacer
+            // 235 above it.
+            spacerRt.anchoredPosition = new Vector2(0, ActiveListTop + SpacerOffset);
+            Image spacerImg = spacer.GetComponent<Image>();
+            spacerImg.color = SpacerColour;
+            spacerImg.raycastTarget = false;
 
-            // The header sits 284 above the foot, between the divider and the top of the hunts
-            // list at 268.
-            activeHeader = MakeText("", root.transform, foot, new Vector2(0f, 284f), mapsWidth - 2f * PanelMargin,
-                26f, 19, gui.ValheimOrange, TextAnchor.MiddleLeft, gui.AveriaSerifBold);
+            activeHeader = MakeText(
+                "",
+                root.transform,
+                bottom,
+                new Vector2(0, ActiveListTop + ActiveHeaderOffset),
+                width - PanelMargin * 2,
+                ActiveHeaderHeight,
+                ActiveHeaderFontSize,
+                gui.ValheimOrange,
+                TextAnchor.MiddleLeft,
+                gui.AveriaSerifBold);
+            activeRoot = MakeScrollList(
+                root.transform,
+                bottom,
+                new Vector2(0, ActiveListTop),
+                width - PanelMargin * 2,
+                ActiveListHeight,
+                ActiveListShade);
 
-            // The active hunts box, a touch lighter than the map list.
-            activeRoot = MakeScrollList(root.transform, foot, new Vector2(0f, ActiveListTop),
-                mapsWidth - 2f * PanelMargin, ActiveListHeight, ActiveListShade);
-
-            // The bounty panel's list runs down to 24 above its foot; it has no hunts section.
-            PanelParts bounty = BuildPanel(parent, "TreasureMaps_BountyPanel", "$tm_bounty_title", "$tm_bounty_subtitle",
-                width, height, BountyListBottom);
-
+            PanelParts bounty = BuildPanel(
+                parent,
+                "TreasureMaps_BountyPanel",
+                "$tm_bounty_title",
+                "$tm_bounty_subtitle",
+                bountyWidth,
+                height,
+                BountyListBottom);
             bountyRoot = bounty.Root;
             bountyCountdown = bounty.Countdown;
             bountyFill = bounty.Fill;
             bountyBarWidth = bounty.BarWidth;
             bountyList = bounty.List;
 
-            PanelParts dungeons = BuildPanel(parent, "TreasureMaps_DungeonPanel", "$tm_dungeon_title", "$tm_dungeon_subtitle",
-                TreasureMapsPlugin.DungeonPanelWidth.Value, height, DungeonListBottom);
-            dungeonRoot = dungeons.Root;
-
-            // The dungeon panel has no countdown.
-            dungeons.Countdown.gameObject.SetActive(false);
-            // The bar's trough is the fill's parent; hiding it hides the fill with it.
-            if (dungeons.Fill != null && dungeons.Fill.parent != null)
+            // Keys never restock on a timer, so their panel drops the countdown and bar.
+            PanelParts keys = BuildPanel(
+                parent,
+                "TreasureMaps_DungeonPanel",
+                "$tm_dungeon_title",
+                "$tm_dungeon_subtitle",
+                TreasureMapsPlugin.DungeonPanelWidth.Value,
+                height,
+                DungeonListBottom);
+            dungeonRoot = keys.Root;
+            keys.Countdown.gameObject.SetActive(false);
+            if (keys.Fill != null && keys.Fill.parent != null)
             {
-                dungeons.Fill.parent.gameObject.SetActive(false);
+                keys.Fill.parent.gameObject.SetActive(false);
             }
-
-            dungeonList = dungeons.List;
-            dungeonScroll = ScrollOf(dungeons.List, dungeonRoot.transform);
+            dungeonList = keys.List;
+            dungeonScroll = ScrollOf(keys.List, dungeonRoot.transform);
             if (dungeonScroll != null)
             {
-                // key list starts 100 px under the panel's top
+                // With the countdown and bar hidden, the keys list starts 100 below the top
+                // instead of 126. FitDungeonHeight uses the same 100.
                 dungeonScroll.anchoredPosition = new Vector2(0f, -DungeonListTop);
             }
-
-            if (mountTarget != parent)
+            if (host != parent)
             {
                 JatifyCompat.MoveToJatify(dungeonRoot.transform, parent);
             }
-
-            // Skin runs after the move to Jatify, so the keys panel is styled in its final place.
             JatifyStyle.Skin(dungeonRoot, (RectTransform)dungeonRoot.transform);
 
-            // The board blocks input, so the way back has to be in the panel itself.
-            boardClose = MakeButton("X", bountyRoot.transform, TopRight, new Vector2(-34f, -34f),
-                36f, 36f, CloseBountyBoard);
+            boardClose = MakeButton(
+                "X",
+                bountyRoot.transform,
+                TopRight,
+                new Vector2(-CloseButtonInset, -CloseButtonInset),
+                CloseButtonSize,
+                CloseButtonSize,
+                CloseBountyBoard);
+            // The close button exists only on the bounty panel, and only shows while the board is
+            // open.
             boardClose.gameObject.SetActive(false);
 
             JatifyStyle.Skin(root, (RectTransform)root.transform);
             JatifyStyle.Skin(bountyRoot, (RectTransform)bountyRoot.transform);
-
-            // Recolour the two countdown fills that would otherwise stay Valheim orange.
             if (JatifyStyle.Available)
             {
-                // Both fills share the same accent colour, keeping their current colour where the
-                // style has no accent.
-                foreach (RectTransform fillRect in new[] { restockFill, bountyFill })
+                // The keys panel's fill is left out because its bar is hidden.
+                RectTransform[] fills = new RectTransform[] { restockFill, bountyFill };
+                foreach (RectTransform fill in fills)
                 {
-                    Image fillImage = fillRect != null ? fillRect.GetComponent<Image>() : null;
-                    if (fillImage != null)
+                    Image img = fill != null ? fill.GetComponent<Image>() : null;
+                    if (img != null)
                     {
-                        fillImage.color = JatifyStyle.Colour("accent", fillImage.color);
+                        img.color = JatifyStyle.Colour("accent", img.color);
                     }
                 }
             }
-
             return true;
         }
 
-        /// <summary>
-        /// Restyles a list's rows under Jatify: map rows, headings and other rows each get
-        /// their own look; the empty-list line loses its frame and dims its text.
-        /// </summary>
+        // Rows are built in code rather than cloned from an element, so Jatify's theme
+        // is applied to them here, and only when Jatify is present.
         private static void StyleRows(RectTransform container)
         {
             if (container == null || !JatifyStyle.Available)
             {
                 return;
             }
-
-            foreach (Transform row in container)
+            // Styling is chosen by row name. Map rows and "Map_Dungeon_" key rows share the "Map_"
+            // prefix, biome headers use "Biome_", and every other row name gets the generic row
+            // skin. Renaming a row changes its style.
+            foreach (Transform child in container)
             {
-                // Dungeon rows are named Map_Dungeon_, so they match here and get the map-row
-                // look.
-                if (row.name.StartsWith("Map_"))
+                if (child.name.StartsWith("Map_"))
                 {
-                    JatifyStyle.SkinPlainRow(row.gameObject);
+                    JatifyStyle.SkinPlainRow(child.gameObject);
                 }
-                else if (row.name == "NoHunts")
+                else if (child.name == "NoHunts")
                 {
-                    Image image = row.GetComponent<Image>();
-                    if (image != null)
+                    // The hint drops its background and takes the theme's dim colour.
+                    Image bg = child.GetComponent<Image>();
+                    if (bg != null)
                     {
-                        image.color = Color.clear;
+                        bg.color = Color.clear;
                     }
-                    foreach (Text text in row.GetComponentsInChildren<Text>(true))
+                    foreach (Text text in child.GetComponentsInChildren<Text>(true))
                     {
                         text.color = JatifyStyle.Colour("dim", text.color);
                     }
                 }
-                else if (row.name.StartsWith("Biome_"))
+                else if (child.name.StartsWith("Biome_"))
                 {
-                    // Biome headers are styled as headings.
-                    JatifyStyle.SkinHeading(row.gameObject, 12f);
+                    // A biome's header is set off from its maps as a heading.
+                    JatifyStyle.SkinHeading(child.gameObject, 12f);
                 }
                 else
                 {
-                    // Anything else, such as bounty rows, hunt rows or the locked hint, gets the
-                    // general row look and is skinned with no rect.
-                    JatifyStyle.SkinRow(row.gameObject);
-                    JatifyStyle.Skin(row.gameObject, null);
+                    JatifyStyle.SkinRow(child.gameObject);
+                    JatifyStyle.Skin(child.gameObject, null);
                 }
             }
         }
 
-        /// <summary>
-        /// The panels' height: the configured one, or else enough for the header and one
-        /// row per bounty biome, capped by the screen and never below a minimum.
-        /// </summary>
+        // Tall enough for a row per biome that offers a bounty, capped by the screen.
+        // A height set in TreasureMaps.cfg pins it.
         private static float PanelHeight(Transform parent)
         {
-            float configured = TreasureMapsPlugin.PanelHeight.Value;
-            if (configured > 0f)
+            float pinned = TreasureMapsPlugin.PanelHeight.Value;
+            // Any positive configured height is used as it is, with no screen cap or floor.
+            if (pinned > 0f)
             {
-                // Any positive setting is used as it is, with no screen cap and no minimum.
-                return configured;
+                return pinned;
             }
-
-            int bountyBiomes = 0;
+            int rows = 0;
             foreach (BiomeDef def in BiomeCatalog.All)
             {
                 if (def.Enabled.Value && BiomeCatalog.Offers(def, HuntKind.Bounty))
                 {
-                    bountyBiomes++;
+                    rows++;
                 }
             }
-
-            // 162 for the header and list top, one 60-high row plus 4 of spacing per bounty biome,
-            // and 16 at the foot. Six bounty biomes give 162 + 6 × 64 + 16 = 562.
-            float wanted = 162f + (bountyBiomes * (BountyRowHeight + RowSpacing)) + PanelBottomPadding;
-            RectTransform storeRect = parent as RectTransform;
-            if (storeRect != null && storeRect.rect.height > 0f)
+            // One row per enabled biome that offers a bounty. For example, 5 rows give 126 + 24 +
+            // 5 × 64 + 16 = 486, which is raised to the 520 floor.
+            float needed = BountyListTop + BountyListBottom
+                + rows * (BountyRowHeight + RowSpacing)
+                + PanelBottomPadding;
+            RectTransform rt = parent as RectTransform;
+            if (rt != null && rt.rect.height > 0f)
             {
-                // ...and no taller than the screen allows.
-                wanted = Mathf.Min(wanted, storeRect.rect.height - ScreenMargin);
+                needed = Mathf.Min(needed, rt.rect.height - ScreenMargin);
             }
-
-            // The 520 floor wins even over the screen cap, so a very short canvas still gets a
-            // panel 520 high.
-            return Mathf.Max(wanted, SmallestPanelHeight);
+            // The floor is applied after the screen cap, so a short screen still gets 520.
+            return Mathf.Max(needed, SmallestPanelHeight);
         }
 
-        /// <summary>Returns the existing component, or adds one.</summary>
         private static T GetOrAdd<T>(GameObject go) where T : Component
         {
             T existing = go.GetComponent<T>();
             return existing != null ? existing : go.AddComponent<T>();
         }
 
-        private static Text MakeText(string text, Transform parent, Vector2 anchor, Vector2 position,
-            float width, float height, int size, Color color, TextAnchor alignment, Font font)
+        private static Text MakeText(
+            string text,
+            Transform parent,
+            Vector2 anchor,
+            Vector2 position,
+            float width,
+            float height,
+            int size,
+            Color color,
+            TextAnchor alignment,
+            Font font)
         {
-            // The anchor is used for both min and max, so the text is placed by a single point and
-            // sized by width and height.
-            GameObject go = GUIManager.Instance.CreateText(text, parent, anchor, anchor, position,
-                font, size, color, true, Color.black, width, height, false);
-
+            GameObject go = GUIManager.Instance.CreateText(
+                text,
+                parent,
+                anchor,
+                anchor,
+                position,
+                font,
+                size,
+                color,
+                true,
+                Color.black,
+                width,
+                height,
+                false
+            );
             Text label = go.GetComponent<Text>();
             label.alignment = alignment;
-            // Labels catch no raycasts by default; AddTooltip turns this back on for the labels
-            // that need hovering.
             label.raycastTarget = false;
             label.horizontalOverflow = HorizontalWrapMode.Wrap;
-            // Text wraps across the width, and extra lines may run past the height rather than
-            // being cut off.
             label.verticalOverflow = VerticalWrapMode.Overflow;
             return label;
         }
 
-        /// <summary>
-        /// A button through Jotunn's factory, with its select and hover sounds removed.
-        /// </summary>
-        private static Button MakeButton(string text, Transform parent, Vector2 anchor, Vector2 position,
-            float width, float height, System.Action onClick)
+        private static Button MakeButton(
+            string text,
+            Transform parent,
+            Vector2 anchor,
+            Vector2 position,
+            float width,
+            float height,
+            Action onClick)
         {
-            // The anchor is used for both min and max, as in MakeText, so callers can move and
-            // resize the button afterwards.
-            GameObject go = GUIManager.Instance.CreateButton(text, parent, anchor, anchor, position, width, height);
+            GameObject go = GUIManager.Instance.CreateButton(
+                text,
+                parent,
+                anchor,
+                anchor,
+                position,
+                width,
+                height);
             Button button = go.GetComponent<Button>();
-
-            button.onClick.AddListener(() => {
-                onClick();
-            });
-
-            // Clearing the select and enter prefabs silences the button's select and hover sounds
-            // while keeping the component.
+            button.onClick.AddListener(() => onClick());
+            // The store plays its own sounds; the button's would double them.
             ButtonSfx sfx = go.GetComponent<ButtonSfx>();
             if (sfx != null)
             {
@@ -1595,55 +1427,44 @@ namespace TreasureMaps
             return button;
         }
 
-        // Valheim's tooltip prefab, taken once from the store's own list element or any
-        // other loaded UITooltip.
+        // The game's own tooltip, taken from the store's list element or any other
+        // tooltip that has one.
         private static GameObject TooltipPrefab()
         {
-            // Cached after the first success, so the search below runs only until a prefab is
-            // found.
             if (tooltipPrefab != null)
             {
                 return tooltipPrefab;
             }
-
             StoreGui store = StoreGui.instance;
-            UITooltip source = store != null && store.m_listElement != null ? store.m_listElement.GetComponent<UITooltip>() : null;
-            if (source != null && source.m_tooltipPrefab != null)
+            UITooltip storeTip = store != null && store.m_listElement != null
+                ? store.m_listElement.GetComponent<UITooltip>()
+                : null;
+            if (storeTip != null && storeTip.m_tooltipPrefab != null)
             {
-                return tooltipPrefab = source.m_tooltipPrefab;
+                return tooltipPrefab = storeTip.m_tooltipPrefab;
             }
-
-            // FindObjectsOfTypeAll also returns inactive objects, so any loaded UITooltip with a
-            // prefab will do.
-            foreach (UITooltip any in Resources.FindObjectsOfTypeAll<UITooltip>())
+            // Scans every loaded UITooltip, including inactive ones, when the store's list element
+            // has none. The first prefab found is cached for good.
+            foreach (UITooltip tip in Resources.FindObjectsOfTypeAll<UITooltip>())
             {
-                if (any != null && any.m_tooltipPrefab != null)
+                if (tip != null && tip.m_tooltipPrefab != null)
                 {
-                    return tooltipPrefab = any.m_tooltipPrefab;
+                    return tooltipPrefab = tip.m_tooltipPrefab;
                 }
             }
-
-            // Nothing is cached on failure, so CreateTooltip tries the search again on its next
-            // attempt.
             return null;
         }
 
-        /// <summary>
-        /// Attaches a tooltip trigger to anything raycastable. The target's own raycast is
-        /// switched on, since labels are made with it off.
-        /// </summary>
         private static void AddTooltip(GameObject target, string topic, string text)
         {
+            // Rows and labels are built with raycasts off. The trigger needs a raycast target to
+            // receive pointer events.
             Graphic graphic = target.GetComponent<Graphic>();
             if (graphic != null)
             {
-                // The row's Image or the label's Text has to catch the pointer for the trigger to
-                // see it.
                 graphic.raycastTarget = true;
             }
-
             MapTooltipTrigger trigger = target.AddComponent<MapTooltipTrigger>();
-            // FollowPointer reads Topic and Text when it fills in the tooltip.
             trigger.Topic = topic;
             trigger.Text = text;
         }
@@ -1654,26 +1475,24 @@ namespace TreasureMaps
             {
                 return;
             }
-
-            // A new owner restarts the half-second delay, and a tooltip already up for another row
-            // is hidden until the delay passes.
             tooltipOwner = owner;
             tooltipShowAt = Time.time + TooltipDelay;
             if (tooltip != null)
             {
+                // FollowPointer writes the text only while the tooltip is inactive. Deactivating
+                // it here makes the new owner's text appear after the 0.5 s delay.
                 tooltip.SetActive(false);
             }
         }
 
         internal static void HideTooltip(MapTooltipTrigger owner)
         {
-            // A leave from a row that no longer owns the tooltip is ignored, so moving from one
-            // row to the next does not hide the newer one; null always hides.
+            // Leaving an old row after entering a new one must not hide the new row's tooltip, so
+            // only the current owner, or a null owner, can hide it.
             if (owner != null && owner != tooltipOwner)
             {
                 return;
             }
-
             tooltipOwner = null;
             if (tooltip != null)
             {
@@ -1681,10 +1500,6 @@ namespace TreasureMaps
             }
         }
 
-        /// <summary>
-        /// The single tooltip, made under the same transform as the panels and at the maps
-        /// panel's scale.
-        /// </summary>
         private static bool CreateTooltip()
         {
             Transform parent = root != null ? root.transform.parent : null;
@@ -1693,56 +1508,46 @@ namespace TreasureMaps
             {
                 return false;
             }
-
+            // Reused while it has the same parent. A rebuilt maps panel under another parent gets
+            // a fresh tooltip.
             if (tooltip != null && tooltip.transform.parent == parent)
             {
-                return true;   // already made where the panels are
+                return true;
             }
-
-            // A tooltip left under an old parent, after the panels were rebuilt elsewhere, is
-            // destroyed and made again.
             if (tooltip != null)
             {
                 UnityEngine.Object.Destroy(tooltip);
             }
-
             tooltip = UnityEngine.Object.Instantiate(prefab, parent);
             tooltip.name = "TreasureMaps_Tooltip";
-            // The maps panel's scale is copied once, when the tooltip is created.
+            // The tooltip takes the maps panel's scale at the moment it is created.
             tooltip.transform.localScale = root.transform.localScale;
-
-            // Nested canvases follow the tooltip's own sorting.
             foreach (Canvas canvas in tooltip.GetComponentsInChildren<Canvas>(true))
             {
+                // Nested canvases stop sorting on their own, so they draw with the tooltip's root
+                // canvas.
                 if (canvas.gameObject != tooltip)
                 {
-                    // Nested canvases stop sorting on their own, so DrawOnTop's order on the
-                    // tooltip decides where all of it draws.
                     canvas.overrideSorting = false;
                 }
             }
-
             JatifyStyle.SkinTooltip(tooltip);
-
-            // The tooltip never catches the pointer itself.
-            CanvasGroup visibility = GetOrAdd<CanvasGroup>(tooltip);
-            visibility.blocksRaycasts = false;
-            visibility.interactable = false;
-            // Every graphic is switched off as well, because an inner graphic would otherwise
-            // still take the hover away from the row beneath.
+            // The tooltip follows the pointer, so it must never catch it.
+            CanvasGroup group = GetOrAdd<CanvasGroup>(tooltip);
+            group.blocksRaycasts = false;
+            group.interactable = false;
             foreach (Graphic graphic in tooltip.GetComponentsInChildren<Graphic>(true))
             {
                 graphic.raycastTarget = false;
             }
-
             tooltip.SetActive(false);
             return true;
         }
 
         private static void SetTooltipText(string childName, string value)
         {
-            // The prefab's children named Topic and Text hold TMP labels; a child that is missing
-            // is skipped.
+            // The prefab's labels are found by the names "Topic" and "Text". A missing label is
+            // skipped.
             Transform child = Utils.FindChild(tooltip.transform, childName, Utils.IterativeSearchType.DepthFirst);
             TMP_Text label = child != null ? child.GetComponent<TMP_Text>() : null;
             if (label != null)
@@ -1751,86 +1556,69 @@ namespace TreasureMaps
             }
         }
 
-        /// <summary>
-        /// Shows the tooltip once its delay has passed and keeps it at the pointer; hides it
-        /// when its owner goes away.
-        /// </summary>
         private static void FollowPointer()
         {
-            // Nothing shows without an owner, and an owner that has gone inactive, such as a row
-            // in a hidden panel, also hides the tooltip.
             if (tooltipOwner == null || !tooltipOwner.gameObject.activeInHierarchy)
             {
                 if (tooltipOwner != null)
                 {
                     HideTooltip(null);
                 }
-
                 return;
             }
-
             if (Time.time < tooltipShowAt)
             {
                 return;
             }
-
-            // Text is filled in only when the tooltip comes up, not on every frame it stays up.
             if (tooltip == null || !tooltip.activeSelf)
             {
                 if (!CreateTooltip())
                 {
                     return;
                 }
-
                 SetTooltipText("Topic", tooltipOwner.Topic);
                 SetTooltipText("Text", tooltipOwner.Text);
                 tooltip.SetActive(true);
                 JatifyCompat.DrawOnTop(tooltip, TooltipSortOffset);
                 tooltip.transform.SetAsLastSibling();
             }
-
-            // Placement runs every frame while shown, so the tooltip follows the pointer.
             PlaceTooltip();
         }
 
+        // Above and left of the pointer, flipped where that would leave the screen.
         private static void PlaceTooltip()
         {
-            // The frame's bottom-right corner goes TooltipGap up and left of the pointer;
-            // where that would leave the screen it moves to the right, or below.
             Vector3 pointer = ZInput.pointerPosition;
-            // Moving to the pointer first means the frame's corners are read relative to the
-            // pointer, so the shift below is measured from where it now sits.
             tooltip.transform.position = pointer;
-
-            RectTransform first = tooltip.transform.childCount > 0 ? tooltip.transform.GetChild(0) as RectTransform : null;
-
-            if (first == null)
-                return; // no frame to measure
-
+            RectTransform box = tooltip.transform.childCount > 0
+                ? tooltip.transform.GetChild(0) as RectTransform
+                : null;
+            if (box == null)
+            {
+                return;
+            }
             Vector3[] corners = new Vector3[CornerCount];
-            first.GetWorldCorners(corners);
+            box.GetWorldCorners(corners);
             float width = corners[CornerTopRight].x - corners[CornerTopLeft].x;
             float height = corners[CornerTopLeft].y - corners[CornerBottomLeft].y;
-
-            // The default shift puts the frame's bottom-right corner TooltipGap left of and above
-            // the pointer. With the pointer at (500, 300) and a gap of 18, that corner lands at
-            // (482, 318).
-            Vector3 shift = new Vector3(pointer.x - TooltipGap - corners[CornerBottomRight].x,
-                pointer.y + TooltipGap - corners[CornerBottomRight].y, 0f);
-            // If the frame's width plus the gap would pass the screen's left edge, it flips to the
-            // right of the pointer, its bottom-left corner leading.
+            // Places the box's bottom-right corner 18 left of and 18 above the pointer. World
+            // positions are compared with screen pixels here, as they coincide on a screen-space
+            // overlay canvas.
+            Vector3 shift = new Vector3(
+                pointer.x - TooltipGap - corners[CornerBottomRight].x,
+                pointer.y + TooltipGap - corners[CornerBottomRight].y,
+                0f);
+            // Flipped to the right when the box would pass the left screen edge. For example, a
+            // pointer at x = 100 with a 300-wide box gives 100 − 18 − 300 < 0.
             if (pointer.x - TooltipGap - width < 0f)
             {
-                shift.x = pointer.x + TooltipGap - corners[CornerBottomLeft].x;   // no room on its left: goes right
+                shift.x = pointer.x + TooltipGap - corners[CornerBottomLeft].x;
             }
-
-            // If it would pass the screen's top, it flips below the pointer, hanging from its
-            // top-left corner.
+            // Flipped below the pointer when the box's top would pass the top of the screen.
             if (pointer.y + TooltipGap + height > Screen.height)
             {
-                shift.y = pointer.y - TooltipGap - corners[CornerTopLeft].y;      // no room above: goes below
+                shift.y = pointer.y - TooltipGap - corners[CornerTopLeft].y;
             }
-
             tooltip.transform.position += shift;
         }
 
@@ -1839,60 +1627,53 @@ namespace TreasureMaps
             string text;
             if (kind == HuntKind.Fishing)
             {
-                text = Localization.instance.Localize("$tm_tip_fishing", new[] { def.DisplayName });
+                text = Localization.instance.Localize("$tm_tip_fishing", def.DisplayName);
             }
             else if (kind == HuntKind.Shipwreck)
             {
                 text = Localization.instance.Localize("$tm_tip_shipwreck");
-                // A shipwreck's loot comes from the biome that LootBiome maps it to, and that
-                // biome is named only when it has a definition.
-                BiomeDef lootDef = BiomeCatalog.Get(BiomeCatalog.LootBiome(def.Biome));
-                if (lootDef != null)
+                BiomeDef loot = BiomeCatalog.Get(BiomeCatalog.LootBiome(def.Biome));
+                // With no catalogue entry for the loot biome, only the base shipwreck text is
+                // shown.
+                if (loot != null)
                 {
-                    text += "\n\n" + Localization.instance.Localize("$tm_tip_shipwreck_loot", new[] { lootDef.DisplayName });
+                    text = text + "\n\n" + Localization.instance.Localize("$tm_tip_shipwreck_loot", loot.DisplayName);
                 }
+            }
+            else if (kind == HuntKind.Bounty)
+            {
+                // Bounties return early, so they never get the fishing lines appended below.
+                return Localization.instance.Localize("$tm_tip_bounty");
+            }
+            else if (kind == HuntKind.Guardian)
+            {
+                // A swapped minimum and maximum still read correctly. For example, 3 and 1 give
+                // "1-3", and equal values give a single number.
+                int minStars = Mathf.Min(TreasureMapsPlugin.GuardianMinStars.Value, TreasureMapsPlugin.GuardianMaxStars.Value);
+                int maxStars = Mathf.Max(TreasureMapsPlugin.GuardianMinStars.Value, TreasureMapsPlugin.GuardianMaxStars.Value);
+                string stars = minStars == maxStars
+                    ? minStars.ToString()
+                    : minStars.ToString() + "-" + maxStars.ToString();
+                text = Localization.instance.Localize("$tm_tip_guardian", stars, def.DisplayName);
             }
             else
             {
-                if (kind == HuntKind.Bounty)
-                {
-                    // Bounties return early, without the fishing note added at the end.
-                    return Localization.instance.Localize("$tm_tip_bounty");
-                }
-
-                if (kind == HuntKind.Guardian)
-                {
-                    // The minimum and maximum settings are ordered here, so a reversed pair still
-                    // reads sensibly: min 3 and max 1 read as 1-3, and equal values as a single
-                    // number.
-                    int lowStars = Mathf.Min(TreasureMapsPlugin.GuardianMinStars.Value, TreasureMapsPlugin.GuardianMaxStars.Value);
-                    int highStars = Mathf.Max(TreasureMapsPlugin.GuardianMinStars.Value, TreasureMapsPlugin.GuardianMaxStars.Value);
-                    string starRange = lowStars == highStars ? lowStars.ToString() : lowStars + "-" + highStars;
-
-                    text = Localization.instance.Localize("$tm_tip_guardian", new[] { starRange, def.DisplayName });
-                }
-                else
-                {
-                    text = Localization.instance.Localize("$tm_tip_chest", new[] { def.DisplayName });
-                }
+                text = Localization.instance.Localize("$tm_tip_chest", def.DisplayName);
             }
-
             if (kind == HuntKind.Fishing)
             {
-                text += "\n\n" + Localization.instance.Localize("$tm_tip_fish_how") + "\n\n" + Localization.instance.Localize("$tm_tip_bait");
+                text = text + "\n\n" + Localization.instance.Localize("$tm_tip_fish_how")
+                    + "\n\n" + Localization.instance.Localize("$tm_tip_bait");
             }
-
             return text;
         }
 
         private static void ClearChildren(Transform parent)
         {
-            // Runs backwards so the indices stay valid. Each child is deactivated before Destroy,
-            // because Destroy only takes effect at the end of the frame and an inactive child
-            // drops out of the layout straight away.
             for (int i = parent.childCount - 1; i >= 0; i--)
             {
                 GameObject child = parent.GetChild(i).gameObject;
+                // Hidden first, since Destroy only takes effect at the end of the frame.
                 child.SetActive(false);
                 UnityEngine.Object.Destroy(child);
             }
@@ -1900,177 +1681,155 @@ namespace TreasureMaps
 
         private static void Refresh()
         {
-            // Cleared first, so anything that marks the panel dirty during this rebuild causes
-            // another rebuild next frame instead of being lost.
+            // Cleared before the work, so a MarkDirty raised while rebuilding still asks for
+            // another pass.
             dirty = false;
-
             Player player = Player.m_localPlayer;
             if (root == null || player == null)
             {
                 return;
             }
-
             GUIManager gui = GUIManager.Instance;
-            // The tracked values are recorded before building, so the rows, the signature and
-            // Tick's next comparison all see the same coins and periods.
+            // Read before the lists are built. ListSignature and the affordability checks use
+            // these stored values, not fresh reads.
             lastCoins = PlayerCoins();
             lastPeriod = TreasureHuntManager.CurrentPeriod();
             lastBountyPeriod = TreasureHuntManager.CurrentBountyPeriod();
             UpdateCountdown();
             UpdateAccess(player);
-
-            // Bounty rows have no signature and are rebuilt on every refresh.
+            // Bounties are rebuilt on every Refresh, whatever the signature says.
             RefreshBounties(player, gui);
 
+            // The map and key lists are only rebuilt when something they show has changed.
             string signature = ListSignature(player);
-            // Rebuilding only on a new signature keeps the row under the pointer alive across
-            // refreshes. An empty list forces a build, as after Ensure has made a new panel.
+            // The lists are rebuilt when the signature differs or the price list is empty.
             if (signature != builtSignature || listContent.childCount == 0)
             {
                 builtSignature = signature;
                 ClearChildren(listContent);
-
                 Sprite coinIcon = CoinIcon();
                 foreach (BiomeDef def in BiomeCatalog.All)
                 {
-                    if (!def.Enabled.Value || !BiomeCatalog.IsUnlocked(def, player))
+                    if (def.Enabled.Value && BiomeCatalog.IsUnlocked(def, player))
                     {
-                        continue;
+                        BuildBiome(def, player, coinIcon, gui);
                     }
-
-                    BuildBiome(def, player, coinIcon, gui);
                 }
-
-                // The hint comes after every unlocked biome, at the foot of the list.
+                // The locked hint always comes after the unlocked biomes' rows.
                 if (BiomeCatalog.AnyLocked(player))
                 {
                     BuildLockedHint(gui);
                 }
-
                 RefreshDungeons(player, coinIcon, gui);
-
                 StyleRows(listContent);
                 StyleRows(dungeonList);
             }
-
             StyleRows(bountyList);
-            // The hunts list is redrawn on every refresh, besides its once-a-second timer.
             RefreshActive();
         }
 
-        /// <summary>
-        /// Everything that decides what the map rows show, and how - nothing more. Stock is
-        /// in it because a sell-out must appear the moment it happens, wherever it came from.
-        /// </summary>
         private static string ListSignature(Player player)
         {
-            StringBuilder sig = new StringBuilder();
+            // Every value the map and key rows show must be appended here. Anything that is shown
+            // but not appended will not update the rows until something else changes.
+            StringBuilder sb = new StringBuilder();
             TreasureHuntManager manager = TreasureHuntManager.Instance;
-            // The header covers what affects every row: coins for affordability, the period, the
-            // no-cost cheat, the owned count against the limit, a pending purchase, the dungeon
-            // setting and the styling state.
-            sig.Append(lastCoins).Append('|').Append(lastPeriod).Append('|')
-                .Append(player.NoCostCheat()).Append('|')
-                .Append(manager != null ? manager.OwnedCount() : -1).Append('|')
-                .Append(manager != null && manager.BuyPending).Append('|')
-                .Append(TreasureMapsPlugin.DungeonsEnabled.Value).Append('|')
-                .Append(JatifyStyle.Available).Append('|')
-                .Append(JatifyArt.Wood);
+            sb.Append(lastCoins)
+                .Append('|').Append(lastPeriod)
+                .Append('|').Append(player.NoCostCheat())
+                .Append('|').Append(manager != null ? manager.OwnedCount() : -1)
+                .Append('|').Append(manager != null && manager.BuyPending)
+                .Append('|').Append(TreasureMapsPlugin.DungeonsEnabled.Value)
+                .Append('|').Append(JatifyStyle.Available);
             foreach (BiomeDef def in BiomeCatalog.All)
             {
+                // Only unlocked, enabled biomes are appended, so unlocking or disabling one
+                // changes the signature.
                 if (!def.Enabled.Value || !BiomeCatalog.IsUnlocked(def, player))
                 {
                     continue;
                 }
-
-                sig.Append('#').Append(def.Key);
+                sb.Append('#').Append(def.Key);
                 foreach (HuntKind kind in def.Kinds)
                 {
-                    // For each kind of an unlocked biome, its remaining stock and price. Two
-                    // kinds, one with 2 left at 50 and one with 0 left at 80, add ",2:50,0:80".
-                    sig.Append(',').Append(TreasureHuntManager.Remaining(def, kind)).Append(':').Append(BiomeCatalog.PriceOf(def, kind));
+                    sb.Append(',').Append(TreasureHuntManager.Remaining(def, kind))
+                        .Append(':').Append(BiomeCatalog.PriceOf(def, kind));
                 }
-
                 if (DungeonKeys.Offers(def))
                 {
-                    // Key price, keys remaining and tier go in too, so the key rows, which rebuild
-                    // on this same signature, also change the moment any of them does.
-                    sig.Append(",k").Append(DungeonKeys.Price(def)).Append(':').Append(TreasureHuntManager.KeysRemaining(def)).Append(':').Append(DungeonKeys.Tier(def));
+                    sb.Append(",k").Append(DungeonKeys.Price(def))
+                        .Append(':').Append(TreasureHuntManager.KeysRemaining(def))
+                        .Append(':').Append(DungeonKeys.Tier(def));
                 }
             }
-
-            return sig.ToString();
+            return sb.ToString();
         }
 
-        // A fixed-height, shaded row for a list.
         private static GameObject MakeRow(RectTransform parent, string name, float height, float shade)
         {
-            GameObject row = new GameObject(name, typeof(RectTransform), typeof(LayoutElement), typeof(Image));
+            GameObject row = new GameObject(
+                name,
+                typeof(RectTransform),
+                typeof(LayoutElement),
+                typeof(Image));
             row.transform.SetParent(parent, false);
-
             LayoutElement layout = row.GetComponent<LayoutElement>();
-            // Minimum and preferred height are both fixed, so the vertical layout group gives
-            // every row exactly this height.
             layout.minHeight = height;
+            // Equal minimum and preferred heights let the list's VerticalLayoutGroup, which
+            // controls height without forcing expansion, give each row exactly this height.
             layout.preferredHeight = height;
-
-            Image frame = row.GetComponent<Image>();
-            frame.color = new Color(0f, 0f, 0f, shade);
-            // Rows do not catch the pointer unless AddTooltip turns this back on.
-            frame.raycastTarget = false;
+            Image bg = row.GetComponent<Image>();
+            bg.color = new Color(0f, 0f, 0f, shade);
+            bg.raycastTarget = false;
             return row;
         }
 
-        /// <summary>
-        /// One line at the end of the map list saying not every biome is open yet.
-        /// </summary>
         private static void BuildLockedHint(GUIManager gui)
         {
             GameObject row = MakeRow(listContent, "LockedHint", LockedHintHeight, LockedHintShade);
-            // The first argument is the returned count capped at 3 and the second is 3, so the
-            // hint never reads more than 3 of 3.
-            MakeText(Localization.instance.Localize("$tm_locked_hint", new[]
-            {
-                Mathf.Min(HildirChests.Returned(), 3).ToString(), 3.ToString()
-            }), row.transform, Centre, Vector2.zero,
-                TreasureMapsPlugin.MapPanelWidth.Value - LockedHintMargin, LockedHintTextHeight, SmallFontSize, gui.ValheimBeige, TextAnchor.MiddleCenter,
+            MakeText(
+                Localization.instance.Localize(
+                    "$tm_locked_hint",
+                    Mathf.Min(HildirChests.Returned(), 3).ToString(),
+                    3.ToString()),
+                row.transform,
+                Centre,
+                Vector2.zero,
+                TreasureMapsPlugin.MapPanelWidth.Value - LockedHintMargin,
+                LockedHintTextHeight,
+                SmallFontSize,
+                gui.ValheimBeige,
+                TextAnchor.MiddleCenter,
                 gui.AveriaSerif);
         }
 
-        private const float BiomeHeaderShade = 0.45f;   // biome group header shade
-        private const float BiomeHeaderLeft = 124f;      // indentation of the biome name
-        private const float BiomeHeaderWidth = 228f;
-        private const float BiomeHeaderTextHeight = 26f;
-        private const int BiomeHeaderFontSize = 20;
-
-        // Different shades so rows do not merge into a single box.
-        private const float RowShade = 0.25f;
-        private const float BountyRowShade = 0.30f;
-
         private static void BuildBiome(BiomeDef def, Player player, Sprite coinIcon, GUIManager gui)
         {
-            Vector2 left = MiddleLeft;
-            // The header is added even if every kind below is then skipped.
             GameObject header = MakeRow(listContent, "Biome_" + def.Key, HeaderHeight, BiomeHeaderShade);
-            MakeText(def.DisplayName, header.transform, left,
-                new Vector2(BiomeHeaderLeft, 0f), BiomeHeaderWidth, BiomeHeaderTextHeight, BiomeHeaderFontSize,
-                gui.ValheimOrange, TextAnchor.MiddleLeft, gui.AveriaSerifBold);
-
+            MakeText(
+                def.DisplayName,
+                header.transform,
+                MiddleLeft,
+                new Vector2(BiomeHeaderLeft, 0f),
+                BiomeHeaderWidth,
+                BiomeHeaderTextHeight,
+                BiomeHeaderFontSize,
+                gui.ValheimOrange,
+                TextAnchor.MiddleLeft,
+                gui.AveriaSerifBold);
             foreach (HuntKind kind in def.Kinds)
             {
-                // A kind with no configured stock is never listed, unlike one that is only sold
-                // out, which shows a disabled sold-out button.
+                // A kind with no configured stock gets no row at all. A kind that is merely sold
+                // out still gets a row, with a disabled "sold out" button.
                 if (BiomeCatalog.StockOf(def, kind) <= 0)
                 {
                     continue;
                 }
-
-                // A guardian map needs a guardian for the biome: with none, the map is not offered.
+                // A guardian map needs a guardian to send.
                 if (kind == HuntKind.Guardian && BiomeCatalog.GetGuardians(def.Biome).Count == 0)
                 {
                     continue;
                 }
-
                 BuildMapRow(def, kind, player, coinIcon, gui);
             }
         }
@@ -2080,68 +1839,79 @@ namespace TreasureMaps
             GameObject row = MakeRow(listContent, "Map_" + def.Key + "_" + kind.ToString(), RowHeight, RowShade);
             int remaining = TreasureHuntManager.Remaining(def, kind);
             int price = BiomeCatalog.PriceOf(def, kind);
-            // The no-cost cheat makes every price affordable; otherwise the coins counted at the
-            // last Refresh must reach the price.
-            bool affordable = player.NoCostCheat() || !(lastCoins < price);
-            // The limit counts every owned hunt against the maximum number of active maps.
-            bool full = TreasureHuntManager.Instance != null && TreasureHuntManager.Instance.OwnedCount() >= TreasureMapsPlugin.MaxActiveMaps.Value;
+            bool affordable = player.NoCostCheat() || lastCoins >= price;
+            bool full = TreasureHuntManager.Instance != null
+                && TreasureHuntManager.Instance.OwnedCount() >= TreasureMapsPlugin.MaxActiveMaps.Value;
             bool pending = TreasureHuntManager.Instance != null && TreasureHuntManager.Instance.BuyPending;
 
-            // The name starts at the row's left margin and gets the width the buttons leave it.
-            Vector2 left = MiddleLeft;
-            Vector2 right = MiddleRight;
-            // The name gets the panel width less 160 for the button, but at least 120. A 400-wide
-            // panel gives 240, centred 16 + 120 = 136 from the row's left.
-            float nameWidth = Mathf.Max(NarrowestRowText, TreasureMapsPlugin.MapPanelWidth.Value - MapRowButtonSpace);
-            MakeText(Localization.instance.Localize(HuntKinds.TypeToken(kind)), row.transform, left,
-                new Vector2(RowTextLeft + (nameWidth / 2f), RowTextLift), nameWidth, SmallTextHeight, RowFontSize,
-                gui.ValheimBeige, TextAnchor.MiddleLeft, gui.AveriaSerifBold);
-
-            // Coin icon and price beneath the name.
+            float textWidth = Mathf.Max(NarrowestRowText, TreasureMapsPlugin.MapPanelWidth.Value - MapRowButtonSpace);
+            // The x given is the left margin plus half the text width, which places the text's
+            // centre. The price row and bounty rows follow the same sum.
+            MakeText(
+                Localization.instance.Localize(HuntKinds.TypeToken(kind)),
+                row.transform,
+                MiddleLeft,
+                new Vector2(RowTextLeft + textWidth / 2f, RowTextLift),
+                textWidth,
+                SmallTextHeight,
+                RowFontSize,
+                gui.ValheimBeige,
+                TextAnchor.MiddleLeft,
+                gui.AveriaSerifBold);
             AddPrice(row, price, affordable, coinIcon, gui);
-
-            AddTooltip(row, def.DisplayName + " - " + Localization.instance.Localize(HuntKinds.TypeToken(kind)),
+            AddTooltip(
+                row,
+                def.DisplayName + " - " + Localization.instance.Localize(HuntKinds.TypeToken(kind)),
                 MapTooltip(def, kind));
 
-            // The caption reads sold out only when none remain, but the button is disabled for any
-            // of four reasons: sold out, too few coins, at the hunt limit, or a purchase already
-            // pending.
-            Button buy = MakeButton(Localization.instance.Localize(remaining > 0 ? "$tm_buy" : "$tm_soldout"), row.transform, right,
-                new Vector2(-BuyButtonOffset, 0f), BuyButtonWidth, RowButtonHeight, () => OnBuy(def, kind));
+            Button buy = MakeButton(
+                Localization.instance.Localize(remaining > 0 ? "$tm_buy" : "$tm_soldout"),
+                row.transform,
+                MiddleRight,
+                new Vector2(-BuyButtonOffset, 0f),
+                BuyButtonWidth,
+                RowButtonHeight,
+                () => OnBuy(def, kind));
+            // Buying needs stock left, enough coins (or the no-cost cheat), room under
+            // MaxActiveMaps, and no purchase already pending.
             buy.interactable = remaining > 0 && affordable && !full && !pending;
         }
 
-        /// <summary>Gold coin icon and price, beneath a row's name.</summary>
         private static void AddPrice(GameObject row, int price, bool affordable, Sprite coinIcon, GUIManager gui)
         {
-            float priceLeft = RowTextLeft;
-            // With an icon, the price moves right by SmallTextHeight, 22, to clear it; without
-            // one, only the 50 offset applies.
+            float left = RowTextLeft;
             if (coinIcon != null)
             {
-                GameObject iconObj = new GameObject("Coin", typeof(RectTransform), typeof(Image));
-                iconObj.transform.SetParent(row.transform, false);
-                RectTransform iconRect = (RectTransform)iconObj.transform;
-                iconRect.anchorMin = MiddleLeft;
-                iconRect.anchorMax = MiddleLeft;
-                iconRect.sizeDelta = new Vector2(CoinIconSize, CoinIconSize);
-                iconRect.anchoredPosition = new Vector2(25, -PriceDrop);
-                Image iconImage = iconObj.GetComponent<Image>();
-                iconImage.sprite = coinIcon;
-                iconImage.preserveAspect = true;
-                iconImage.raycastTarget = false;
-                priceLeft += SmallTextHeight;
+                GameObject coin = new GameObject(
+                    "Coin",
+                    typeof(RectTransform),
+                    typeof(Image));
+                coin.transform.SetParent(row.transform, false);
+                RectTransform coinRt = (RectTransform)coin.transform;
+                coinRt.anchorMin = MiddleLeft;
+                coinRt.anchorMax = MiddleLeft;
+                coinRt.sizeDelta = new Vector2(CoinIconSize, CoinIconSize);
+                coinRt.anchoredPosition = new Vector2(RowTextLeft + CoinIconSize / 2f, -PriceDrop);
+                Image coinImg = coin.GetComponent<Image>();
+                // Rows without a coin icon put the price 22 further left. With the icon, left = 16
+                // + 18 + 4 = 38, and the price's x is 38 + 50 = 88 for a 100-wide text.
+                coinImg.sprite = coinIcon;
+                coinImg.preserveAspect = true;
+                coinImg.raycastTarget = false;
+                left += CoinIconSize + CoinIconGap;
             }
-
-            // Grey marks a price the player cannot pay.
-            MakeText(price.ToString(), row.transform, MiddleLeft, new Vector2(priceLeft + PriceOffset, -PriceDrop),
-                PriceWidth, 20f, SmallFontSize, affordable ? gui.ValheimYellow : UnityEngine.Color.grey,
-                TextAnchor.MiddleLeft, gui.AveriaSerifBold);
+            MakeText(
+                price.ToString(),
+                row.transform,
+                MiddleLeft,
+                new Vector2(left + PriceOffset, -PriceDrop),
+                PriceWidth,
+                PriceHeight,
+                SmallFontSize,
+                affordable ? gui.ValheimYellow : Color.grey,
+                TextAnchor.MiddleLeft,
+                gui.AveriaSerifBold);
         }
-
-        // ---- Dungeon keys --------------------------------------------------------------------
-        // Its own panel and list. A key is offered once its biome is open; the rows rebuild
-        // with the map rows, on the same signature.
 
         private static void RefreshDungeons(Player player, Sprite coinIcon, GUIManager gui)
         {
@@ -2149,216 +1919,192 @@ namespace TreasureMaps
             {
                 return;
             }
-
-            // The list is cleared before the setting check, so turning dungeons off empties it.
             ClearChildren(dungeonList);
             if (!TreasureMapsPlugin.DungeonsEnabled.Value)
             {
                 return;
             }
-
-            Vector2 left = MiddleLeft;
-            Vector2 right = MiddleRight;
-            // Text gets the keys panel's width less 140 for the button, but at least 80.
             float textWidth = Mathf.Max(NarrowestKeyText, TreasureMapsPlugin.DungeonPanelWidth.Value - KeyRowButtonSpace);
-                foreach (BiomeDef def in BiomeCatalog.All)
+            foreach (BiomeDef def in BiomeCatalog.All)
+            {
+                // The same filter as AnyKeysUnlocked. Keep the two in step so that the keys panel
+                // shows exactly when it has rows.
+                if (!DungeonKeys.Offers(def)
+                    || !BiomeCatalog.IsUnlocked(def, player)
+                    || ObjectDB.instance == null
+                    || ObjectDB.instance.GetItemPrefab("TM_DungeonKey_" + def.Key) == null)
                 {
-                    // The same test as AnyKeysUnlocked, applied per biome.
-                    if (!DungeonKeys.Offers(def) || !BiomeCatalog.IsUnlocked(def, player)
-                    || ObjectDB.instance == null || ObjectDB.instance.GetItemPrefab("TM_DungeonKey_" + def.Key) == null)
-                    {
-                        continue;
-                    }
-
-                    int price = DungeonKeys.Price(def);
-                    bool affordable = player.NoCostCheat() || !(lastCoins < price);
-                    int remaining = TreasureHuntManager.KeysRemaining(def);
-                    bool pending = TreasureHuntManager.Instance != null && TreasureHuntManager.Instance.BuyPending;
-
-                    GameObject row = MakeRow(dungeonList, "Map_Dungeon_" + def.Key, RowHeight, RowShade);
-                    int scale = DungeonKeys.Tier(def);
-
-                    // The name carries the key's tier through the short tier token.
-                    MakeText(def.DisplayName + " " + Localization.instance.Localize("$tm_dkey_tier_short", new[] { scale.ToString() }), row.transform, left,
-                        new Vector2(RowTextLeft + (textWidth / 2f), RowTextLift), textWidth, SmallTextHeight, RowFontSize,
-                        gui.ValheimBeige, TextAnchor.MiddleLeft, gui.AveriaSerifBold);
-
-                    // Coin icon and price beneath the name.
-                    AddPrice(row, price, affordable, coinIcon, gui);
-
-                    AddTooltip(row, Localization.instance.Localize(DungeonKeys.NameToken(def)),
-                        Localization.instance.Localize("$tm_tip_dungeon", new[] { def.DisplayName }) + "\n\n" + DungeonKeys.TierText(scale));
-
-                    BiomeDef captured = def;
-                    Button buy = MakeButton(Localization.instance.Localize(remaining > 0 ? "$tm_buy" : "$tm_soldout"), row.transform, right,
-                        new Vector2(-BuyButtonOffset, 0f), BuyButtonWidth, RowButtonHeight, () => OnBuyDungeon(captured));
-                    // Unlike maps, keys are not held back by the active hunt limit.
-                    buy.interactable = remaining > 0 && affordable && !pending;
+                    continue;
                 }
+                int price = DungeonKeys.Price(def);
+                bool affordable = player.NoCostCheat() || lastCoins >= price;
+                int remaining = TreasureHuntManager.KeysRemaining(def);
+                bool pending = TreasureHuntManager.Instance != null && TreasureHuntManager.Instance.BuyPending;
+                GameObject row = MakeRow(dungeonList, "Map_Dungeon_" + def.Key, RowHeight, RowShade);
+                int tier = DungeonKeys.Tier(def);
+                MakeText(
+                    def.DisplayName + " " + Localization.instance.Localize("$tm_dkey_tier_short", tier.ToString()),
+                    row.transform,
+                    MiddleLeft,
+                    new Vector2(RowTextLeft + textWidth / 2f, RowTextLift),
+                    textWidth,
+                    SmallTextHeight,
+                    RowFontSize,
+                    gui.ValheimBeige,
+                    TextAnchor.MiddleLeft,
+                    gui.AveriaSerifBold);
+                AddPrice(row, price, affordable, coinIcon, gui);
+                AddTooltip(
+                    row,
+                    Localization.instance.Localize(DungeonKeys.NameToken(def)),
+                    Localization.instance.Localize("$tm_tip_dungeon", def.DisplayName) + "\n\n" + DungeonKeys.TierText(tier));
+                BiomeDef target = def;
+                Button buy = MakeButton(
+                    Localization.instance.Localize(remaining > 0 ? "$tm_buy" : "$tm_soldout"),
+                    row.transform,
+                    MiddleRight,
+                    new Vector2(-BuyButtonOffset, 0f),
+                    BuyButtonWidth,
+                    RowButtonHeight,
+                    () => OnBuyDungeon(target));
+                // Keys are not counted against MaxActiveMaps. Only stock, coins and a pending
+                // purchase gate them.
+                buy.interactable = remaining > 0 && affordable && !pending;
+            }
         }
 
-        /// <summary>
-        /// Checks locally that a key can be bought, then asks the server for it. Coins are
-        /// only taken when the key is given, in GiveKey.
-        /// </summary>
         private static void OnBuyDungeon(BiomeDef def)
         {
             Player player = Player.m_localPlayer;
-            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("TM_DungeonKey_" + def.Key) : null;
+            GameObject prefab = ObjectDB.instance != null
+                ? ObjectDB.instance.GetItemPrefab("TM_DungeonKey_" + def.Key)
+                : null;
             if (player == null || prefab == null)
             {
                 return;
             }
-
-            // Sold out and the CanTakeKey refusals are reported straight away, and no request is
-            // sent.
             if (TreasureHuntManager.KeysRemaining(def) <= 0)
             {
-                player.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$tm_msg_soldout"));
+                player.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$tm_msg_soldout"), 0, null, false);
                 return;
             }
-
-            string refusal = CanTakeKey(player, def, prefab);
-            if (refusal != null)
+            // Checked before requesting, so a sale that cannot complete is refused at once with a
+            // message.
+            string problem = CanTakeKey(player, def, prefab);
+            if (problem != null)
             {
-                player.Message(MessageHud.MessageType.Center, refusal);
+                player.Message(MessageHud.MessageType.Center, problem, 0, null, false);
                 return;
             }
-
             TreasureHuntManager.RequestKey(def);
-            // The rows are rebuilt at once, so a pending purchase disables the buy buttons.
             Refresh();
         }
 
-        /// <summary>Why a purchase cannot go ahead, or null when it can.</summary>
         private static string CanTakeKey(Player player, BiomeDef def, GameObject prefab)
         {
-            // The live coin count is used here, not the one recorded at the last Refresh.
             if (!player.NoCostCheat() && PlayerCoins() < DungeonKeys.Price(def))
             {
                 return Localization.instance.Localize("$tm_msg_poor");
             }
-
-            // Room is tested with a real key item of the biome's tier, so the inventory's stacking
-            // and size rules apply just as they do to the key that is given.
-            ItemDrop.ItemData item = DungeonKeys.Create(def, DungeonKeys.Tier(def));
-            if (item == null || !player.GetInventory().CanAddItem(item))
+            ItemDrop.ItemData key = DungeonKeys.Create(def, DungeonKeys.Tier(def));
+            if (key == null || !player.GetInventory().CanAddItem(key, -1))
             {
                 return Localization.instance.Localize("$tm_dungeon_nospace");
             }
-
             return null;
         }
 
-        /// <summary>
-        /// Gives the local player a key: takes the coins and adds the key to the inventory.
-        /// Returns why it could not, or null when it did.
-        /// </summary>
+        // Hands over a key once the sale is granted; returns why it could not, or null.
         internal static string GiveKey(BiomeDef def)
         {
             Player player = Player.m_localPlayer;
-            GameObject prefab = def != null && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("TM_DungeonKey_" + def.Key) : null;
+            GameObject prefab = def != null && ObjectDB.instance != null
+                ? ObjectDB.instance.GetItemPrefab("TM_DungeonKey_" + def.Key)
+                : null;
             if (player == null || prefab == null)
             {
                 return Localization.instance.Localize("$tm_msg_locked");
             }
-
-            // Coins and room are checked again at the moment of giving, since either may have
-            // changed since the request.
-            string refusal = CanTakeKey(player, def, prefab);
-            if (refusal != null)
+            // Checked again when the grant arrives, since coins or inventory room can change after
+            // the request. Coins are removed only after every check has passed.
+            string problem = CanTakeKey(player, def, prefab);
+            if (problem != null)
             {
-                return refusal;
+                return problem;
             }
-
             Inventory inventory = player.GetInventory();
-            // A fresh item is created; the one CanTakeKey tested is not reused.
-            ItemDrop.ItemData item = DungeonKeys.Create(def, DungeonKeys.Tier(def));
-
+            ItemDrop.ItemData key = DungeonKeys.Create(def, DungeonKeys.Tier(def));
             if (!player.NoCostCheat())
             {
-                // Coins are removed before the key is added; under the no-cost cheat they are not
-                // taken at all.
                 inventory.RemoveItem(TreasureHuntManager.CoinName(), DungeonKeys.Price(def), -1, true);
             }
-
-            inventory.AddItem(item);
-            // Plays the buy effects and tells the trader, then the rows are rebuilt for the new
-            // coin count.
+            // Coins are not removed under the no-cost cheat, but the key is still added.
+            inventory.AddItem(key);
             OnPurchased();
             Refresh();
             return null;
         }
 
-        /// <summary>
-        /// Updates the restock and bounty-refresh countdowns and their bars.
-        /// </summary>
         private static void UpdateCountdown()
         {
-            // Scheduled first, so even without panels the next check waits a quarter second.
+            // Rescheduled before the null check, so a missing countdown text still waits a quarter
+            // second between calls.
             nextCountdown = Time.time + CountdownRefreshSeconds;
             if (restockText == null)
             {
                 return;
             }
-
             double days = TreasureHuntManager.PreciseDaysUntilRestock();
-            // Periods under one day count as one, which also keeps the division below from being
-            // by zero.
             int period = Mathf.Max(1, TreasureMapsPlugin.RestockDays.Value);
             restockText.text = CountdownText(days, "$tm_restock", "$tm_restock_hours", "$tm_restock_hour", "$tm_restock_soon");
-
             if (restockFill != null)
             {
-                // The fill shows the share of the period that has passed. With a 5-day restock and
-                // 2 days left, it fills 1 - 2/5 = 60% of the bar.
-                float remaining = Mathf.Clamp01(1f - (float)(days / period));
-                restockFill.sizeDelta = new Vector2(restockBarWidth * remaining, 0f);
+                // The bar fills as the restock nears. With a 3-day period and 1.2 days left, it
+                // fills to 1 − 0.4 = 0.6 of the bar width. A period configured below 1 is treated
+                // as 1, so the division is always defined.
+                float progress = Mathf.Clamp01(1f - (float)(days / period));
+                restockFill.sizeDelta = new Vector2(restockBarWidth * progress, 0f);
             }
-
-            // The bounty half is skipped when there is no bounty panel.
             if (bountyCountdown == null)
             {
                 return;
             }
-
             double bountyDays = TreasureHuntManager.PreciseDaysUntilBountyRefresh();
             int bountyPeriod = Mathf.Max(1, TreasureMapsPlugin.BountyRefreshDays.Value);
-            bountyCountdown.text = CountdownText(bountyDays, "$tm_bounty_refresh", "$tm_bounty_refresh_hours",
-                "$tm_bounty_refresh_hour", "$tm_bounty_soon");
-
+            bountyCountdown.text = CountdownText(
+                bountyDays,
+                "$tm_bounty_refresh",
+                "$tm_bounty_refresh_hours",
+                "$tm_bounty_refresh_hour",
+                "$tm_bounty_soon");
             if (bountyFill != null)
             {
-                float remaining = Mathf.Clamp01(1f - (float)(bountyDays / bountyPeriod));
-                bountyFill.sizeDelta = new Vector2(bountyBarWidth * remaining, 0f);
+                float progress = Mathf.Clamp01(1f - (float)(bountyDays / bountyPeriod));
+                bountyFill.sizeDelta = new Vector2(bountyBarWidth * progress, 0f);
             }
         }
 
         private static string CountdownText(double days, string daysToken, string hoursToken, string hourToken, string soonToken)
         {
-            // A day or more shows days to one decimal, always with a dot whatever the culture.
-            if (days >= 1.0)
+            // Values of a day or more show one decimal place. The invariant culture always prints
+            // a point, whatever the player's locale.
+            if (days >= 1d)
             {
-                return Localization.instance.Localize(daysToken, new[] { days.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) });
+                return Localization.instance.Localize(daysToken, days.ToString("0.0", CultureInfo.InvariantCulture));
             }
-
-            // Under a day, hours are rounded: 0.3 days is 7.2 hours, shown as 7. Less than half an
-            // hour rounds to 0 and reads as soon.
+            // Below a day, hours are rounded. For example, 0.99 days shows as 24 hours, 0.05 days
+            // (1.2 h) as the singular hour, and 0.02 days (0.48 h) as the "soon" text.
             int hours = Mathf.RoundToInt((float)(days * HoursPerDay));
             if (hours < 1)
             {
                 return Localization.instance.Localize(soonToken);
             }
-
-            // Exactly one hour has its own wording, with no number passed in.
-            return hours == 1
-                ? Localization.instance.Localize(hourToken)
-                : Localization.instance.Localize(hoursToken, new[] { hours.ToString() });
+            if (hours == 1)
+            {
+                return Localization.instance.Localize(hourToken);
+            }
+            return Localization.instance.Localize(hoursToken, hours.ToString());
         }
-
-        // ---- Bounty Board ----------------------------------------------------------------------
-        // One row per bounty biome: accept it, raise its stars, put it on the map, abandon it,
-        // or turn it in once the beast is killed.
 
         private static void RefreshBounties(Player player, GUIManager gui)
         {
@@ -2366,344 +2112,360 @@ namespace TreasureMaps
             {
                 return;
             }
-
-            // Unlike the map rows, bounty rows are cleared and rebuilt on every Refresh.
             ClearChildren(bountyList);
-
             bool full = TreasureHuntManager.Instance != null
                 && TreasureHuntManager.Instance.OwnedCount(true) >= TreasureMapsPlugin.MaxActiveBounties.Value;
             bool pending = TreasureHuntManager.Instance != null && TreasureHuntManager.Instance.BuyPending;
             foreach (BiomeDef def in BiomeCatalog.All)
+            {
+                if (!def.Enabled.Value || !BiomeCatalog.Offers(def, HuntKind.Bounty))
                 {
-                    if (!def.Enabled.Value || !BiomeCatalog.Offers(def, HuntKind.Bounty))
-                    {
-                        continue;
-                    }
-
-                    GameObject row = MakeRow(bountyList, "Bounty_" + def.Key, BountyRowHeight, BountyRowShade);
-                    Vector2 left = MiddleLeft;
-                    Vector2 right = MiddleRight;
-                    float textWidth = Mathf.Max(NarrowestRowText, TreasureMapsPlugin.PanelWidth.Value - BountyRowButtonSpace);
-                    float contentLeft = BountyTextLeft + (textWidth / 2f);
-
-                    // A killed bounty takes priority, and when there is one the active lookup is
-                    // skipped. Each row is therefore in one state: ready to turn in, yours in
-                    // progress, taken by another, over, or open.
-                    Hunt ready = TreasureHuntManager.Instance != null ? TreasureHuntManager.Instance.KilledBounty(def) : null;
-                    Hunt local = ready == null && TreasureHuntManager.Instance != null ? TreasureHuntManager.Instance.ActiveBounty(def) : null;
-                    bool taken = local != null;
-                    bool mine = taken && local.Owner == TreasureHuntManager.LocalId;
-                    int remaining = TreasureHuntManager.Remaining(def, HuntKind.Bounty);
-
-                    // Over means nothing is ready, nobody is on it, and none remain.
-                    bool over = ready == null && !taken && !(remaining > 0);
-                    // Any status line below the name lifts the name by 11 to make room.
-                    bool finished = ready != null || taken;
-                    // The harder button appears only on an open bounty, and only when extra stars
-                    // are allowed at all.
-                    if (!mine && !taken && !over && ready == null && TreasureMapsPlugin.BountyMaxExtraStars.Value > 0)
-                    {
-                        BiomeDef harderDef = def;
-                        int paid = BountyStars.Paid(def);
-                        string harderCaption = paid > 0
-                            ? Localization.instance.Localize("$tm_bounty_harder_n", new[] { paid.ToString() })
-                            : Localization.instance.Localize("$tm_bounty_harder");
-                        Button harder = MakeButton(harderCaption, row.transform, right,
-                            Vector2.zero, 10f, RowButtonHeight, () => OnHarder(harderDef));
-
-                        // Sized for the widest caption it can carry, the one with the most stars,
-                        // so its width does not change as stars are paid.
-                        float harderWidth = FitButton(harder,
-                            "$tm_bounty_harder",
-                            Localization.instance.Localize("$tm_bounty_harder_n", new[] { TreasureMapsPlugin.BountyMaxExtraStars.Value.ToString() }));
-                        ((RectTransform)harder.transform).anchoredPosition =
-                            new Vector2(-(BountyButtonOffset + BountyButtonWidth / 2f + ButtonGap) - (harderWidth / 2f), 0f);
-                        // Disabled while a purchase is pending or once BountyStars.CanRaise
-                        // refuses.
-                        harder.interactable = !pending && BountyStars.CanRaise(def);
-
-                        // The tip shows the next star's price and the reward it leads to, or once
-                        // stars can no longer be raised, the reward already reached.
-                        string raiseTip = BountyStars.CanRaise(def)
-                            ? Localization.instance.Localize("$tm_tip_harder", new[]
-                            {
-                                BountyStars.StarPrice(def).ToString(), BountyStars.Reward(def, paid + 1).ToString(),
-                                TreasureMapsPlugin.BountyMaxExtraStars.Value.ToString()
-                            })
-                            : Localization.instance.Localize("$tm_tip_harder_max", new[] { BountyStars.Reward(def, paid).ToString() });
-                        HildirMapPanel.AddTooltip(harder.gameObject, harderCaption, raiseTip);
-
-                        // The name gives up the harder button's width plus a gap, but keeps at
-                        // least 120.
-                        textWidth = Mathf.Max(NarrowestRowText, textWidth - harderWidth - ButtonGap);
-                        contentLeft = BountyTextLeft + (textWidth / 2f);
-                    }
-
-                    if (mine)
-                    {
-                        TreasureHuntManager manager = TreasureHuntManager.Instance;
-                        Hunt quest = local;
-                        // After a rebuild the button comes back armed if this hunt's confirm
-                        // window is still open, so the rebuild does not undo the first press.
-                        bool armedAbandon = abandonPendingId == quest.Id && Time.time < abandonPendingUntil;
-                        // Declared before it is assigned, so the click closure can refer to the
-                        // very button it belongs to.
-                        Button abandon = null;
-                        abandon = MakeButton(Localization.instance.Localize(armedAbandon ? "$tm_abandon_confirm" : "$tm_abandon"),
-                            row.transform, right, Vector2.zero, 10f, RowButtonHeight, () => OnAbandon(quest, abandon));
-
-                        float abandonWidth = FitButton(abandon,
-                            "$tm_abandon", "$tm_abandon_confirm");
-                        ((RectTransform)abandon.transform).anchoredPosition = new Vector2(-BountyButtonEdge - (abandonWidth / 2f), 0f);
-                        abandon.interactable = !pending;
-                        if (armedAbandon)
-                        {
-                            // Points the timeout at the new label, since ClearChildren destroyed
-                            // the old one.
-                            abandonPendingLabel = ((Button)abandon).GetComponentInChildren<Text>();
-                        }
-
-                        bool onMap = manager.OnMap(quest);
-                        Button mapToggle = MakeButton(Localization.instance.Localize("$tm_addmap"), row.transform, right,
-                            Vector2.zero, 10f, RowButtonHeight, () => {
-                                manager.SetOnMap(quest, true);
-                                Refresh();
-                            });
-
-                        float mapWidth = FitButton(mapToggle, "$tm_addmap");
-                        ((RectTransform)mapToggle.transform).anchoredPosition =
-                            new Vector2(-BountyButtonEdge - abandonWidth - ButtonGap - (mapWidth / 2f), 0f);
-                        // Once the hunt is on the map, the button stays disabled.
-                        mapToggle.interactable = !onMap;
-
-                        // Text gets the panel width less 58, both buttons and a 24 gap, but at
-                        // least 80.
-                        float rightEdge = TreasureMapsPlugin.PanelWidth.Value - BountyRowEdge;
-                        textWidth = Mathf.Max(80f, rightEdge - abandonWidth - ButtonGap - mapWidth - BountyTextGap);
-                        contentLeft = BountyTextLeft + (textWidth / 2f);
-                    }
-
-                    MakeText(def.DisplayName, row.transform, left, new Vector2(contentLeft, finished ? 11f : 0f), textWidth, 24f,
-                        18, gui.ValheimOrange, TextAnchor.MiddleLeft, gui.AveriaSerifBold);
-                    if (ready != null)
-                    {
-                        MakeText(Localization.instance.Localize("$tm_bounty_ready"), row.transform, left,
-                            new Vector2(contentLeft, -13f), textWidth, 20f, BountyStatusFontSize, ReadyColour,
-                            TextAnchor.MiddleLeft, gui.AveriaSerif);
-                    }
-                    else if (mine)
-                    {
-                        // Your own bounty reads as hiding for a dungeon bounty and as yours
-                        // otherwise, with the extra stars added when there are any.
-                        MakeText(Localization.instance.Localize(local.Dungeon ? "$tm_bounty_hiding" : "$tm_bounty_yours")
-                            + (local.ExtraStars > 0
-                                ? StatusSeparator + Localization.instance.Localize("$tm_bounty_stars", new[] { local.ExtraStars.ToString() })
-                                : ""),
-                            row.transform, left, new Vector2(contentLeft, -13f), textWidth, 20f,
-                            BountyStatusFontSize, gui.ValheimYellow, TextAnchor.MiddleLeft, gui.AveriaSerif);
-                    }
-                    else if (taken)
-                    {
-                        // Someone else's bounty shows the taken status in red.
-                        MakeText(Localization.instance.Localize("$tm_bounty_taken"), row.transform, left,
-                            new Vector2(contentLeft, -13f), textWidth, 20f, BountyStatusFontSize, TakenColour,
-                            TextAnchor.MiddleLeft, gui.AveriaSerif);
-                    }
-
-                    // The whole row shows the bounty tooltip.
-                    AddTooltip(row, def.DisplayName + " - " + Localization.instance.Localize("$tm_type_bounty"),
-                        MapTooltip(def, HuntKind.Bounty));
-
-                    BiomeDef captured = def;
-                    Vector2 buyAnchor = new Vector2(-BountyButtonOffset, 0f);
-                    const float buyWidth = BountyButtonWidth;
-                    if (ready != null)
-                    {
-                        Button turnIn = MakeButton(Localization.instance.Localize("$tm_turnin"), row.transform, right,
-                            buyAnchor, buyWidth, RowButtonHeight, () => OnTurnIn(ready));
-                        turnIn.interactable = !pending;
-                    }
-                    else if (!mine && (taken || over))
-                    {
-                        Button stand = MakeButton(Localization.instance.Localize(taken ? "$tm_bounty_inprogress" : "$tm_bounty_completed"),
-                            row.transform, right, buyAnchor, buyWidth, RowButtonHeight, () => { });
-                        stand.interactable = false;
-                    }
-                    else if (!mine)
-                    {
-                        // Accept is disabled at the bounty limit or while a purchase is pending;
-                        // stock is not checked because rows with none remaining are over and never
-                        // reach here.
-                        Button buy = MakeButton(Localization.instance.Localize("$tm_accept"), row.transform, right,
-                            buyAnchor, buyWidth, RowButtonHeight, () => OnBuy(captured, HuntKind.Bounty));
-                        buy.interactable = !full && !pending;
-                    }
+                    continue;
                 }
+                GameObject row = MakeRow(bountyList, "Bounty_" + def.Key, BountyRowHeight, BountyRowShade);
+                float textWidth = Mathf.Max(NarrowestRowText, TreasureMapsPlugin.PanelWidth.Value - BountyRowButtonSpace);
+                float textX = BountyTextLeft + textWidth / 2f;
+
+                // A killed bounty waiting to be turned in wins over one still being hunted.
+                Hunt killed = TreasureHuntManager.Instance != null
+                    ? TreasureHuntManager.Instance.KilledBounty(def)
+                    : null;
+                Hunt active = killed == null && TreasureHuntManager.Instance != null
+                    ? TreasureHuntManager.Instance.ActiveBounty(def)
+                    : null;
+                bool taken = active != null;
+                bool mine = taken && active.Owner == TreasureHuntManager.LocalId;
+                int remaining = TreasureHuntManager.Remaining(def, HuntKind.Bounty);
+                bool completed = killed == null && !taken && remaining <= 0;
+                bool twoLines = killed != null || taken;
+
+                if (mine)
+                {
+                    TreasureHuntManager manager = TreasureHuntManager.Instance;
+                    Hunt bounty = active;
+                    // Confirmation is tracked by hunt id, not by button, because rows are rebuilt.
+                    // A rebuilt row shows the confirm label again and takes over
+                    // abandonPendingLabel.
+                    bool confirming = abandonPendingId == bounty.Id && Time.time < abandonPendingUntil;
+                    // Declared before it is assigned so that the click handler can refer to the
+                    // button it belongs to.
+                    Button abandon = null;
+                    // The width and position given here are replaced once FitButton has measured
+                    // the labels, because the position depends on that width.
+                    abandon = MakeButton(
+                        Localization.instance.Localize(confirming ? "$tm_abandon_confirm" : "$tm_abandon"),
+                        row.transform,
+                        MiddleRight,
+                        Vector2.zero,
+                        StartButtonWidth,
+                        RowButtonHeight,
+                        () => OnAbandon(bounty, abandon));
+                    float abandonWidth = FitButton(abandon, "$tm_abandon", "$tm_abandon_confirm");
+                    ((RectTransform)abandon.transform).anchoredPosition =
+                        new Vector2(-BountyButtonEdge - abandonWidth / 2f, 0f);
+                    abandon.interactable = !pending;
+                    if (confirming)
+                    {
+                        abandonPendingLabel = abandon.GetComponentInChildren<Text>();
+                    }
+
+                    bool onMap = manager.OnMap(bounty);
+                    Button addMap = MakeButton(
+                        Localization.instance.Localize("$tm_addmap"),
+                        row.transform,
+                        MiddleRight,
+                        Vector2.zero,
+                        StartButtonWidth,
+                        RowButtonHeight,
+                        () =>
+                        {
+                            manager.SetOnMap(bounty, true);
+                            Refresh();
+                        });
+                    float addMapWidth = FitButton(addMap, "$tm_addmap");
+                    ((RectTransform)addMap.transform).anchoredPosition =
+                        new Vector2(-BountyButtonEdge - abandonWidth - ButtonGap - addMapWidth / 2f, 0f);
+                    addMap.interactable = !onMap;
+
+                    float rowWidth = TreasureMapsPlugin.PanelWidth.Value - BountyRowEdge;
+                    // The name gives way to both buttons. For example, with a PanelWidth of 500
+                    // the text is 442 − 90 − 4 − 110 − 24 = 214 wide, but never narrower than 80.
+                    textWidth = Mathf.Max(NarrowestKeyText, rowWidth - abandonWidth - ButtonGap - addMapWidth - BountyTextGap);
+                    textX = BountyTextLeft + textWidth / 2f;
+                }
+
+                MakeText(
+                    def.DisplayName,
+                    row.transform,
+                    MiddleLeft,
+                    new Vector2(textX, twoLines ? BountyNameLift : 0f),
+                    textWidth,
+                    BountyNameHeight,
+                    BountyNameFontSize,
+                    gui.ValheimOrange,
+                    TextAnchor.MiddleLeft,
+                    gui.AveriaSerifBold);
+                if (killed != null)
+                {
+                    MakeText(
+                        Localization.instance.Localize("$tm_bounty_ready"),
+                        row.transform,
+                        MiddleLeft,
+                        new Vector2(textX, -BountyStatusDrop),
+                        textWidth,
+                        BountyStatusHeight,
+                        BountyStatusFontSize,
+                        ReadyColour,
+                        TextAnchor.MiddleLeft,
+                        gui.AveriaSerif);
+                }
+                else if (mine)
+                {
+                    MakeText(
+                        Localization.instance.Localize(active.Dungeon ? "$tm_bounty_hiding" : "$tm_bounty_yours"),
+                        row.transform,
+                        MiddleLeft,
+                        new Vector2(textX, -BountyStatusDrop),
+                        textWidth,
+                        BountyStatusHeight,
+                        BountyStatusFontSize,
+                        gui.ValheimYellow,
+                        TextAnchor.MiddleLeft,
+                        gui.AveriaSerif);
+                }
+                else if (taken)
+                {
+                    MakeText(
+                        Localization.instance.Localize("$tm_bounty_taken"),
+                        row.transform,
+                        MiddleLeft,
+                        new Vector2(textX, -BountyStatusDrop),
+                        textWidth,
+                        BountyStatusHeight,
+                        BountyStatusFontSize,
+                        TakenColour,
+                        TextAnchor.MiddleLeft,
+                        gui.AveriaSerif);
+                }
+                AddTooltip(
+                    row,
+                    def.DisplayName + " - " + Localization.instance.Localize("$tm_type_bounty"),
+                    MapTooltip(def, HuntKind.Bounty));
+
+                BiomeDef captured = def;
+                Vector2 buttonPos = new Vector2(-BountyButtonOffset, 0f);
+                if (killed != null)
+                {
+                    Hunt turnIn = killed;
+                    Button button = MakeButton(
+                        Localization.instance.Localize("$tm_turnin"),
+                        row.transform,
+                        MiddleRight,
+                        buttonPos,
+                        BountyButtonWidth,
+                        RowButtonHeight,
+                        () => OnTurnIn(turnIn));
+                    button.interactable = !pending;
+                }
+                else if (!mine && (taken || completed))
+                {
+                    Button button = MakeButton(
+                        Localization.instance.Localize(taken ? "$tm_bounty_inprogress" : "$tm_bounty_completed"),
+                        row.transform,
+                        MiddleRight,
+                        buttonPos,
+                        BountyButtonWidth,
+                        RowButtonHeight,
+                        () => { });
+                    button.interactable = false;
+                }
+                else if (!mine)
+                {
+                    Button button = MakeButton(
+                        Localization.instance.Localize("$tm_accept"),
+                        row.transform,
+                        MiddleRight,
+                        buttonPos,
+                        BountyButtonWidth,
+                        RowButtonHeight,
+                        () => OnBuy(captured, HuntKind.Bounty));
+                    button.interactable = !full && !pending;
+                }
+            }
         }
 
-        /// <summary>
-        /// Redraws the maps-in-flight list on a timer: yours first, then everyone else's,
-        /// each with a button to put it on the map and one to abandon it (asking twice),
-        /// and its description beneath.
-        /// </summary>
+        // The player's own hunts first, then everyone else's.
         private static void RefreshActive()
         {
-            // Rescheduled even when nothing can be built, so Tick keeps trying once a second.
             nextActiveRefresh = Time.time + ActiveRefreshSeconds;
             TreasureHuntManager manager = TreasureHuntManager.Instance;
             if (activeRoot == null || manager == null)
             {
                 return;
             }
-
             GUIManager gui = GUIManager.Instance;
-
             long localId = TreasureHuntManager.LocalId;
-            // The header shows OwnedCount(false) against the map limit.
-            activeHeader.text = Localization.instance.Localize("$tm_active_header", new[]
-            {
+            activeHeader.text = Localization.instance.Localize(
+                "$tm_active_header",
                 manager.OwnedCount(false).ToString(),
-                TreasureMapsPlugin.MaxActiveMaps.Value.ToString()
-            });
+                TreasureMapsPlugin.MaxActiveMaps.Value.ToString());
 
-            // Yours first, then everyone else's; bounties are not listed here.
-            List<Hunt> active = new List<Hunt>();
+            List<Hunt> hunts = new List<Hunt>();
             foreach (Hunt hunt in manager.Hunts)
             {
+                // Two passes keep the manager's order within each group: the player's own hunts
+                // first, then everyone else's. Bounties never appear in this list.
                 if (!hunt.Bounty && hunt.Owner == localId)
                 {
-                    active.Add(hunt);
+                    hunts.Add(hunt);
                 }
             }
-
             foreach (Hunt hunt in manager.Hunts)
             {
                 if (!hunt.Bounty && hunt.Owner != localId)
                 {
-                    active.Add(hunt);
+                    hunts.Add(hunt);
                 }
             }
 
             // The rows are rebuilt only when a hunt, its state or its marker has changed, so a
             // click or a tooltip on them is not lost to the once-a-second check.
-            string signature = string.Join("|", active.ConvertAll(hunt => hunt.Id + ":" + hunt.State + ":" + manager.OnMap(hunt)));
+            string signature = string.Join("|", hunts.ConvertAll(hunt => hunt.Id + ":" + hunt.State + ":" + manager.OnMap(hunt)));
             if (signature == activeSignature && activeRoot.childCount > 0)
             {
                 return;
             }
             activeSignature = signature;
-            // Cleared after the list is gathered, so destroyed rows are not read again.
             ClearChildren(activeRoot);
-
-            if (active.Count == 0)
+            if (hunts.Count == 0)
             {
-                // An empty list gets one frameless, 40-high NoHunts row whose caption is stretched
-                // across it with a 6 inset.
-                GameObject empty = MakeRow(activeRoot, "NoHunts", 40, 0);
-                Stretch(MakeText(Localization.instance.Localize("$tm_active_none"), empty.transform, Centre, Vector2.zero,
-                    10, 10, SmallFontSize, gui.ValheimBeige, TextAnchor.MiddleLeft, gui.AveriaSerif).rectTransform,
-                    ActiveTextInset, 0f);
+                GameObject empty = MakeRow(activeRoot, "NoHunts", ActiveRowHeight, NoHuntsShade);
+                Text none = MakeText(
+                    Localization.instance.Localize("$tm_active_none"),
+                    empty.transform,
+                    Centre,
+                    Vector2.zero,
+                    StretchedTextSize,
+                    StretchedTextSize,
+                    SmallFontSize,
+                    gui.ValheimBeige,
+                    TextAnchor.MiddleLeft,
+                    gui.AveriaSerif);
+                Stretch(none.rectTransform, ActiveTextInset, 0f);
                 StyleRows(activeRoot);
                 return;
             }
 
-            foreach (Hunt hunt in active)
+            foreach (Hunt hunt in hunts)
             {
-                bool yours = hunt.Owner == localId;
+                bool mine = hunt.Owner == localId;
                 bool onMap = manager.OnMap(hunt);
-                // True for every hunt not yet killed, whether or not it is already on the map.
-                bool unmapped = hunt.State != HuntState.Killed;
-                // Only your own hunts that are not yet killed can be abandoned.
-                bool abandonable = yours && hunt.State != HuntState.Killed;
+                bool open = hunt.State != HuntState.Killed;
+                // Only the owner can abandon, and only before the quarry is killed. Adding to the
+                // map needs an open hunt that is not on the map yet.
+                bool canAbandon = mine && hunt.State != HuntState.Killed;
                 BiomeDef def = BiomeCatalog.Get(hunt.Biome);
-                // A biome with no definition falls back to the enum's own name.
-                string area = def != null ? def.DisplayName : hunt.Biome.ToString();
-                string kind = Localization.instance.Localize(HuntKinds.TypeToken(hunt.Kind));
-                // Killed, then spawned (found), then the dungeon or entry description for a hunt
-                // not yet found.
-                string description = hunt.State == HuntState.Killed
-                    ? Localization.instance.Localize("$tm_active_killed", new[] { area, kind })
-                    : (hunt.State == HuntState.Spawned
-                        ? Localization.instance.Localize("$tm_active_found", new[] { area, kind })
-                        : Localization.instance.Localize(hunt.Dungeon ? "$tm_active_dungeon" : "$tm_active_entry",
-                            new[] { area, kind }));
-                if (!yours && !string.IsNullOrEmpty(hunt.OwnerName))
+                string biomeName = def != null ? def.DisplayName : hunt.Biome.ToString();
+                string kindName = Localization.instance.Localize(HuntKinds.TypeToken(hunt.Kind));
+                string status;
+                if (hunt.State == HuntState.Killed)
                 {
-                    description += " " + Localization.instance.Localize("$tm_active_owner", new[] { hunt.OwnerName });
+                    status = Localization.instance.Localize("$tm_active_killed", biomeName, kindName);
+                }
+                else if (hunt.State == HuntState.Spawned)
+                {
+                    status = Localization.instance.Localize("$tm_active_found", biomeName, kindName);
+                }
+                else
+                {
+                    status = Localization.instance.Localize(
+                        hunt.Dungeon ? "$tm_active_dungeon" : "$tm_active_entry",
+                        biomeName,
+                        kindName);
+                }
+                if (!mine && !string.IsNullOrEmpty(hunt.OwnerName))
+                {
+                    status = status + " " + Localization.instance.Localize("$tm_active_owner", hunt.OwnerName);
                 }
 
                 GameObject row = MakeRow(activeRoot, "Hunt_" + hunt.Id, ActiveRowHeight, RowShade);
                 Hunt captured = hunt;
-                // Buttons are centred 8 + 15 = 23 above the row's bottom.
-                const float buttonsY = ActiveRowPadding + ActiveButtonHeight / 2f;
-                Vector2 anchorRight = new Vector2(1f, 0f);
-                Button mapButton = MakeButton(Localization.instance.Localize("$tm_addmap"),
-                    row.transform, anchorRight, Vector2.zero, 10f, ActiveButtonHeight,
-                    () => { manager.SetOnMap(captured, true); Refresh(); });
-                float mapWidth = FitButton(mapButton, "$tm_addmap");
-                // The map button works only for a hunt that is not yet killed and not yet on the
-                // map.
-                mapButton.interactable = unmapped && !onMap;
-
-                bool armedAbandon = abandonPendingId == hunt.Id && Time.time < abandonPendingUntil;
+                // Same rule as the bounty rows: the pending confirmation follows the hunt id
+                // across rebuilds.
+                bool confirming = abandonPendingId == hunt.Id && Time.time < abandonPendingUntil;
                 Button abandonButton = null;
-                abandonButton = MakeButton(Localization.instance.Localize(armedAbandon ? "$tm_abandon_confirm" : "$tm_abandon"),
-                    row.transform, anchorRight, Vector2.zero, 10f, ActiveButtonHeight,
+                abandonButton = MakeButton(
+                    Localization.instance.Localize(confirming ? "$tm_abandon_confirm" : "$tm_abandon"),
+                    row.transform,
+                    MiddleRight,
+                    Vector2.zero,
+                    StartButtonWidth,
+                    ActiveButtonHeight,
                     () => OnAbandon(captured, abandonButton));
-                // The abandon button sits 6 from the right edge and the map button 4 to its left,
-                // both sized for their widest captions.
                 float abandonWidth = FitButton(abandonButton, "$tm_abandon", "$tm_abandon_confirm");
-                ((RectTransform)abandonButton.transform).anchoredPosition = new Vector2(-6f - (abandonWidth / 2f), buttonsY);
-                ((RectTransform)mapButton.transform).anchoredPosition = new Vector2(-6f - abandonWidth - 4f - (mapWidth / 2f), buttonsY);
-                abandonButton.interactable = abandonable;
-                if (armedAbandon)
+                ((RectTransform)abandonButton.transform).anchoredPosition =
+                    new Vector2(-ActiveButtonEdge - abandonWidth / 2f, 0f);
+                abandonButton.interactable = canAbandon;
+                if (confirming)
                 {
                     abandonPendingLabel = abandonButton.GetComponentInChildren<Text>();
                 }
 
-                Text label = MakeText(description, row.transform, Centre, Vector2.zero, 10f, 10f, 18,
-                    onMap || !unmapped ? gui.ValheimBeige : UnmappedColour, TextAnchor.MiddleLeft, gui.AveriaSerif);
+                Button addMap = MakeButton(
+                    Localization.instance.Localize("$tm_addmap"),
+                    row.transform,
+                    MiddleRight,
+                    Vector2.zero,
+                    StartButtonWidth,
+                    ActiveButtonHeight,
+                    () =>
+                    {
+                        manager.SetOnMap(captured, true);
+                        Refresh();
+                    });
+                float addMapWidth = FitButton(addMap, "$tm_addmap");
+                ((RectTransform)addMap.transform).anchoredPosition =
+                    new Vector2(-ActiveButtonEdge - abandonWidth - ButtonGap - addMapWidth / 2f, 0f);
+                addMap.interactable = open && !onMap;
 
-                // The text fills a band from 8 to 34 below the row's top, inset 6 on each side;
-                // anything longer is cut off.
-                label.verticalOverflow = VerticalWrapMode.Truncate;
-                RectTransform rect = label.rectTransform;
-                rect.anchorMin = new Vector2(0f, 1f);
-                rect.anchorMax = Vector2.one;
-                rect.pivot = TopCentre;
-                rect.offsetMin = new Vector2(ActiveTextInset, -(ActiveRowPadding + ActiveTitleHeight));
-                rect.offsetMax = new Vector2(-ActiveTextInset, -ActiveRowPadding);
+                Text label = MakeText(
+                    status,
+                    row.transform,
+                    Centre,
+                    Vector2.zero,
+                    StretchedTextSize,
+                    StretchedTextSize,
+                    SmallFontSize,
+                    onMap || !open ? gui.ValheimBeige : UnmappedColour,
+                    TextAnchor.MiddleLeft,
+                    gui.AveriaSerif);
+                // The label spans the row minus the buttons. For example, 4 + 90 + 4 + 110 + 8
+                // gives a right inset of 216.
+                float buttonsWidth = ActiveButtonEdge + abandonWidth + ButtonGap + addMapWidth + ActiveTextGap;
+                Stretch(label.rectTransform, ActiveTextInset, buttonsWidth);
 
                 string tip = hunt.Bounty ? Localization.instance.Localize("$tm_tip_bounty") : "";
-                if (unmapped)
+                if (open)
                 {
-                    string shown = Localization.instance.Localize(onMap ? "$tm_tip_onmap" : "$tm_tip_addmap");
-                    // For a hunt not yet killed, the map hint comes first, then any bounty note.
-                    tip = tip.Length > 0 ? shown + "\n\n" + tip : shown;
+                    string mapTip = Localization.instance.Localize(onMap ? "$tm_tip_onmap" : "$tm_tip_addmap");
+                    tip = tip.Length > 0 ? mapTip + "\n\n" + tip : mapTip;
                 }
-
-                // The tooltip sits on the description label, which AddTooltip makes raycastable.
-                AddTooltip(label.gameObject, area + " - " + kind, tip);
+                AddTooltip(label.gameObject, biomeName + " - " + kindName, tip);
             }
-
             StyleRows(activeRoot);
         }
 
-        /// <summary>Back to filling the row, centred - the empty state's caption.</summary>
         private static void Stretch(RectTransform rect, float left, float right)
         {
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;
             rect.pivot = Centre;
-            // Insets from the left and right only; the caption fills the row's full height.
             rect.offsetMin = new Vector2(left, 0f);
             rect.offsetMax = new Vector2(-right, 0f);
         }
 
-        /// <summary>
-        /// Sizes a button to fit the widest of its possible labels, so it keeps one width
-        /// whichever label it carries, and sizes its label to match.
-        /// </summary>
+        // Widens a button to its longest label, so it does not change size when the
+        // label switches.
         private static float FitButton(Button button, params string[] tokens)
         {
             Text label = button.GetComponentInChildren<Text>();
@@ -2714,34 +2476,33 @@ namespace TreasureMaps
                 label.resizeTextForBestFit = false;
                 label.horizontalOverflow = HorizontalWrapMode.Overflow;
                 label.verticalOverflow = VerticalWrapMode.Overflow;
-
-                // Generation settings with zero extent, so the preferred width is that of one
-                // unwrapped line.
-                TextGenerationSettings lineOnly = label.GetGenerationSettings(Vector2.zero);
+                TextGenerationSettings settings = label.GetGenerationSettings(Vector2.zero);
                 foreach (string token in tokens)
                 {
-                    // Divided by pixelsPerUnit to turn the generator's pixels into layout units.
-                    float labelWidth = label.cachedTextGeneratorForLayout.GetPreferredWidth(Localization.instance.Localize(token), lineOnly) / label.pixelsPerUnit;
-                    width = Mathf.Max(width, labelWidth);
+                    float preferred = label.cachedTextGeneratorForLayout.GetPreferredWidth(
+                        Localization.instance.Localize(token),
+                        settings) / label.pixelsPerUnit;
+                    width = Mathf.Max(width, preferred);
                 }
             }
-
-            // 28 is added for the frame whether or not a label was found.
+            // Every token is measured at the same fixed font size without wrapping, so the widest
+            // label decides the size and the 28 padding is added once.
             width += ButtonPadding;
             ((RectTransform)button.transform).SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width);
             if (label != null)
             {
-                ((RectTransform)label.transform).SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width);
+                // The label is given the same width so that it is never clipped inside the button.
+                label.rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width);
             }
-
             return width;
         }
 
+        // The first click asks for confirmation; a second one within a few seconds abandons.
         private static void OnAbandon(Hunt hunt, Button button)
         {
             Text label = button != null ? button.GetComponentInChildren<Text>() : null;
-            // A second press on the same hunt within three seconds abandons it, and the button is
-            // disabled so a third press cannot follow.
+            // A second click on the same hunt within three seconds abandons it. The button is
+            // disabled at once, so a third click cannot send the request again.
             if (abandonPendingId == hunt.Id && Time.time < abandonPendingUntil)
             {
                 abandonPendingId = null;
@@ -2750,19 +2511,16 @@ namespace TreasureMaps
                 {
                     button.interactable = false;
                 }
-
                 TreasureHuntManager.AbandonHunt(hunt);
                 return;
             }
-
-            // Arming a different hunt puts the previously armed label back to its plain caption.
+            // Only one confirmation is pending at a time, so starting a new one puts the previous
+            // button's label back.
             if (abandonPendingLabel != null && abandonPendingLabel != label)
             {
                 abandonPendingLabel.text = Localization.instance.Localize("$tm_abandon");
             }
-
             abandonPendingId = hunt.Id;
-            // The confirm window lasts three seconds from this press.
             abandonPendingUntil = Time.time + AbandonConfirmSeconds;
             abandonPendingLabel = label;
             if (label != null)
@@ -2771,82 +2529,53 @@ namespace TreasureMaps
             }
         }
 
-        /// <summary>Asks for a killed bounty to be turned in.</summary>
         private static void OnTurnIn(Hunt hunt)
         {
             TreasureHuntManager.RequestTurnIn(hunt);
-            // The rows are rebuilt at once, so a pending turn-in disables the buttons.
             Refresh();
         }
 
-        /// <summary>Plays the store's sell effects while the store is on screen, and tells the trader.</summary>
         internal static void OnTurnedIn()
         {
-            StoreGui gui = StoreGui.instance;
-            if (gui != null && IsVisible)
+            StoreGui store = StoreGui.instance;
+            if (store != null && IsVisible)
             {
-                // Effects play only while the store panels are up, never on a board visit.
-                gui.m_sellEffects.Create(gui.transform.position, Quaternion.identity, null, 1f, -1);
+                // Effects play only while the store panel is showing, and the trader reacts only
+                // in a store session.
+                store.m_sellEffects.Create(store.transform.position, Quaternion.identity, null, 1f, -1, default(ZDOID));
             }
-
             if (trader != null)
             {
                 trader.OnSold();
             }
         }
 
-        /// <summary>Raises a bounty's stars; a refusal is shown to the player.</summary>
-        private static void OnHarder(BiomeDef def)
+        private static void OnBuy(BiomeDef def, HuntKind kind)
         {
             Player player = Player.m_localPlayer;
             if (player == null)
             {
                 return;
             }
-
-            // Raise returns a refusal text, or null or empty when it succeeds.
-            string refusal = BountyStars.Raise(def);
-            if (!string.IsNullOrEmpty(refusal))
+            string problem = TreasureHuntManager.RequestBuy(def, kind);
+            if (!string.IsNullOrEmpty(problem))
             {
-                player.Message(MessageHud.MessageType.Center, refusal);
+                player.Message(MessageHud.MessageType.Center, problem, 0, null, false);
             }
-
-            Refresh();
-        }
-
-        // ---- Buying ---------------------------------------------------------------------------
-
-        private static void OnBuy(BiomeDef def, HuntKind kind)
-        {
-            Player player = Player.m_localPlayer;   // only the local player buys
-            if (player == null)
-            {
-                return;
-            }
-
-            // A refusal from the manager is shown in the centre of the screen; success is left for
-            // the manager's later callbacks to show.
-            string refusal = TreasureHuntManager.RequestBuy(def, kind);
-            if (!string.IsNullOrEmpty(refusal))
-            {
-                player.Message(MessageHud.MessageType.Center, refusal);
-            }
-
+            // Refreshed even after a refusal, so a pending purchase disables the buttons straight
+            // away.
             Refresh();
         }
 
         internal static void OnPurchased()
         {
-            // The store's buy effects play only while the store is on screen.
-            StoreGui gui = StoreGui.instance;
-            if (gui != null && IsVisible)
+            StoreGui store = StoreGui.instance;
+            if (store != null && IsVisible)
             {
-                gui.m_buyEffects.Create(gui.transform.position, Quaternion.identity, null, 1f, -1);
+                store.m_buyEffects.Create(store.transform.position, Quaternion.identity, null, 1f, -1, default(ZDOID));
             }
-
             if (trader != null)
             {
-                // The trader is told about the sale only while the store panels are up for one.
                 trader.OnBought(null);
             }
         }
@@ -2854,22 +2583,29 @@ namespace TreasureMaps
         private static int PlayerCoins()
         {
             Player player = Player.m_localPlayer;
-            // Counts the manager's coin item in the local player's inventory; 0 with no player.
-            return player != null ? player.GetInventory().CountItems(TreasureHuntManager.CoinName()) : 0;
+            if (player == null)
+            {
+                return 0;
+            }
+            // Returns 0 with no local player, which never matches the −1 start value, so the first
+            // Tick marks the panel dirty.
+            return player.GetInventory().CountItems(TreasureHuntManager.CoinName(), -1, true);
         }
 
         private static Sprite CoinIcon()
         {
-            StoreGui gui = StoreGui.instance;
-            if (gui == null || gui.m_coinPrefab == null)
+            StoreGui store = StoreGui.instance;
+            if (store == null || store.m_coinPrefab == null)
             {
                 return null;
             }
-
-            // The first icon of the store's coin item. It is null when the store or its coin is
-            // missing, and AddPrice then draws the price alone.
-            Sprite[] icons = gui.m_coinPrefab.m_itemData.m_shared.m_icons;
-            return icons != null && icons.Length > 0 ? icons[0] : null;
+            Sprite[] icons = store.m_coinPrefab.m_itemData.m_shared.m_icons;
+            if (icons == null || icons.Length == 0)
+            {
+                return null;
+            }
+            // Only the first icon is used. With none, price rows are built without a coin image.
+            return icons[0];
         }
     }
 }
