@@ -29,7 +29,7 @@ namespace TreasureMaps
         private const int MaxShipwreckMapStock = 50;
         private const int DefaultOceanHildirChestsNeeded = 1;
         private const int MinHildirChestsNeeded = 0;
-        private const int MaxHildirChestsNeeded = 3;
+        private const int MaxHildirChestsNeeded = HildirChests.Total;
         private const int DefaultBountyMapStock = 1;
         private const int MinBountyMapStock = 0;
         private const int MaxBountyMapStock = 50;
@@ -464,15 +464,15 @@ namespace TreasureMaps
         // other kind gets this restock's price swing.
         internal static int PriceOf(BiomeDef def, HuntKind kind)
         {
-            int shell = TreasureValue.Price(def, kind, ConfiguredPrice(def, kind));
+            int price = TreasureValue.Price(def, kind, ConfiguredPrice(def, kind));
             // A zero or negative price is returned untouched, so a free map stays free whatever
             // the swing.
-            if (shell <= 0 || kind == HuntKind.Bounty)
+            if (price <= 0 || kind == HuntKind.Bounty)
             {
-                return shell;
+                return price;
             }
             // The variation swings the price, and the result gets rounded to PriceRounding.
-            int swung = Mathf.RoundToInt(shell * RestockSwing(def, kind) / PriceRounding) * PriceRounding;
+            int swung = Mathf.RoundToInt(price * RestockSwing(def, kind) / PriceRounding) * PriceRounding;
             return Mathf.Max(0, swung);
         }
 

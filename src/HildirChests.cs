@@ -23,14 +23,14 @@ internal static class HildirChests
     internal static int Returned()
     {
         if (ZoneSystem.instance == null) return 0;
-        var good = Keys();
+        var chestKeys = Keys();
         // Not cached while the scene is missing, so a later call scans again.
-        if (good == null) return 0;
+        if (chestKeys == null) return 0;
         // No keys found means every chest counts as returned, which unlocks every biome.
-        if (good.Count == 0) return Total;
-        var back = 0;
-        foreach (var key in good) if (ZoneSystem.instance.GetGlobalKey(key)) back++;
-        return back;
+        if (chestKeys.Count == 0) return Total;
+        var returned = 0;
+        foreach (var key in chestKeys) if (ZoneSystem.instance.GetGlobalKey(key)) returned++;
+        return returned;
     }
 
     private static List<string> Keys()

@@ -117,7 +117,7 @@ namespace TreasureMaps
                 }
 
                 int tier = 0;
-                GameObject result = null;
+                GameObject idol = null;
 
                 foreach (Piece.Requirement requirement in recipe.m_resources)
                 {
@@ -130,7 +130,7 @@ namespace TreasureMaps
                     {
                         // If a recipe has several upgrader resources, the last one is taken as its
                         // idol.
-                        result = requirement.m_resItem.gameObject;
+                        idol = requirement.m_resItem.gameObject;
                     }
                     else
                     {
@@ -143,12 +143,12 @@ namespace TreasureMaps
                     }
                 }
 
-                if (result == null)
+                if (idol == null)
                 {
                     continue;
                 }
 
-                IdolInfo info = GetOrAdd(found, result);
+                IdolInfo info = GetOrAdd(found, idol);
 
                 // An idol used by both kinds of recipe is flagged for both halves until the name
                 // pass below.
@@ -162,9 +162,9 @@ namespace TreasureMaps
                 }
 
                 int existing;
-                tiers.TryGetValue(result, out existing);
+                tiers.TryGetValue(idol, out existing);
                 // Across all recipes using the idol, the highest material tier is kept.
-                tiers[result] = Mathf.Max(existing, tier);
+                tiers[idol] = Mathf.Max(existing, tier);
             }
 
             // Items named as idols that no recipe uses still count.

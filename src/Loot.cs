@@ -111,14 +111,14 @@ internal static class Loot
             for (int i = 0; i < rolls; i++)
             {
                 // The bonus may be fractional and is added to the integer biome tier.
-                GameObject gem = GemCatalog.Pick(tier + gemTierBonus, out int stack);
+                GameObject gem = GemCatalog.Pick(tier + gemTierBonus, out int quality);
                 if (gem == null)
                 {
                     continue;
                 }
-                // A stack value of 0 from the pick gives 2 to 5 pieces; any other value gives a
+                // A quality value of 0 from the pick gives 2 to 5 pieces; any other value gives a
                 // single piece.
-                int amount = stack == 0 ? Random.Range(FewestCrystals, MostCrystalsExclusive) : 1;
+                int amount = quality == 0 ? Random.Range(FewestCrystals, MostCrystalsExclusive) : 1;
                 rewards.Add(new Reward { Prefab = gem.name, Amount = amount });
             }
         }
@@ -162,7 +162,7 @@ internal static class Loot
                     rollFrom = other;
                 }
             }
-            items.AddRange(new List<ItemDrop.ItemData>(rollFrom.GetDropListItems()));
+            items.AddRange(rollFrom.GetDropListItems());
         }
         return items;
     }
@@ -313,13 +313,13 @@ internal static class Loot
         {
             foreach (KeyValuePair<GameObject, int> drop in characterDrop.GenerateDropList())
             {
-                ItemDrop drops = drop.Key != null ? drop.Key.GetComponent<ItemDrop>() : null;
-                if (drops == null)
+                ItemDrop itemDrop = drop.Key != null ? drop.Key.GetComponent<ItemDrop>() : null;
+                if (itemDrop == null)
                 {
                     continue;
                 }
                 // The clone keeps the prefab's own item data unchanged.
-                ItemDrop.ItemData item = drops.m_itemData.Clone();
+                ItemDrop.ItemData item = itemDrop.m_itemData.Clone();
                 item.m_dropPrefab = drop.Key;
                 item.m_stack = drop.Value;
                 item.m_worldLevel = (byte)Game.m_worldLevel;
@@ -431,11 +431,11 @@ internal static class Loot
             GameObject dropped = Object.Instantiate(prefab,
                 center + Random.insideUnitSphere * DropSpread,
                 Quaternion.Euler(0f, Random.Range(0f, FullTurnDegrees), 0f));
-            ItemDrop dropDrop = dropped.GetComponent<ItemDrop>();
-            if (dropDrop != null)
+            ItemDrop droppedItem = dropped.GetComponent<ItemDrop>();
+            if (droppedItem != null)
             {
-                dropDrop.m_itemData.m_worldLevel = (byte)Game.m_worldLevel;
-                dropDrop.SetStack(chunk);
+                droppedItem.m_itemData.m_worldLevel = (byte)Game.m_worldLevel;
+                droppedItem.SetStack(chunk);
             }
             Rigidbody body = dropped.GetComponent<Rigidbody>();
             if (body != null)
