@@ -92,7 +92,7 @@ namespace TreasureMaps
             player.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$tm_dungeon_opening"));
             // Begin's timeout clears the screen after 20 seconds if the server never answers.
             DungeonFade.Begin();
-            Rpc.ToServer("TreasureMaps_DungeonOpen", package);
+            Rpc.ToServer(DungeonRpc.Open, package);
             return true;
         }
 
@@ -139,7 +139,7 @@ namespace TreasureMaps
                 // The key is used up only after a successful build.
                 ConsumeKey(biomeKey, tier);
             }
-            Rpc.ToServer("TreasureMaps_DungeonBuilt", package);
+            Rpc.ToServer(DungeonRpc.Built, package);
         }
 
         internal static void OnEnter(long sender, ZPackage package)
@@ -156,7 +156,7 @@ namespace TreasureMaps
             if (player == null || player.IsDead())
             {
                 DungeonFade.End();
-                Rpc.ToServer("TreasureMaps_DungeonLeave", id);
+                Rpc.ToServer(DungeonRpc.Leave, id);
                 return;
             }
             // The record is stored before the teleport so HasDungeon is already true when Tick
@@ -227,15 +227,15 @@ namespace TreasureMaps
             bool falling = player.transform.position.y < entry.y - TreasureMapsPlugin.DungeonFallDistance.Value;
             // The probe starts one unit up so a floor right under the feet is still hit. It only
             // counts after two seconds without ground.
-            bool void_ = Time.time - lastGround > AirborneSeconds && !Physics.Raycast(player.transform.position + Vector3.up, Vector3.down, GroundProbeDepth, GroundMask());
-            if (!falling && !void_) return;
+            bool noFloor = Time.time - lastGround > AirborneSeconds && !Physics.Raycast(player.transform.position + Vector3.up, Vector3.down, GroundProbeDepth, GroundMask());
+            if (!falling && !noFloor) return;
             // While the condition lasts, it is reported at most once every five seconds.
             if (Time.time - fallReported < FallReportCooldown) return;
             fallReported = Time.time;
             // The rescue reply carries no position, so the entry from this report is where
             // OnRescue sends the player.
             rescueEntry = entry;
-            Rpc.ToServer("TreasureMaps_DungeonFell", id);
+            Rpc.ToServer(DungeonRpc.Fell, id);
         }
 
         internal static void OnRescue(long sender, ZPackage package)
@@ -300,7 +300,7 @@ namespace TreasureMaps
             player.m_customData.Remove(DataKey);
             if (!teleport)
             {
-                if (id != null) Rpc.ToServer("TreasureMaps_DungeonLeave", id);
+                if (id != null) Rpc.ToServer(DungeonRpc.Leave, id);
                 return;
             }
             if (id == null)
@@ -328,7 +328,7 @@ namespace TreasureMaps
                 DungeonFade.End();
                 // The server hears of the leave only after the teleport, and only when an id was
                 // stored.
-                if (id != null) Rpc.ToServer("TreasureMaps_DungeonLeave", id);
+                if (id != null) Rpc.ToServer(DungeonRpc.Leave, id);
             });
         }
 

@@ -88,12 +88,12 @@ namespace TreasureMaps
             // The excluded list holds prefixes, not whole names.
             foreach (string location in configured)
             {
-                bool excluded_ = false;
+                bool isExcluded = false;
                 foreach (string prefix in excluded)
                 {
-                    if (location.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase)) { excluded_ = true; break; }
+                    if (location.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase)) { isExcluded = true; break; }
                 }
-                if (!excluded_) result.Add(location);
+                if (!isExcluded) result.Add(location);
             }
             return result;
         }

@@ -116,7 +116,7 @@ namespace TreasureMaps
             }
 
             // It sets the walls' facing and moves the arrival point into the dungeon.
-            Vector3 outward = Inward(instance, entrance);
+            Vector3 inward = Inward(instance, entrance);
 
             GameObject source = Prefab();
             if (source == null)
@@ -124,7 +124,7 @@ namespace TreasureMaps
                 TreasureMapsPlugin.Log.LogWarning("No exit door prefab found; set ExitDoorPrefab under 3e - Dungeons.");
                 return false;
             }
-            Quaternion facing = Quaternion.LookRotation(outward);
+            Quaternion facing = Quaternion.LookRotation(inward);
             Vector3 side = facing * Vector3.right;
 
             Vector3 floor = entrance.transform.position;
@@ -136,15 +136,13 @@ namespace TreasureMaps
             int placed = 0;
             foreach (float sign in new[] { -1f, 1f })
             {
-                // Equal to sign. Used as the stretch, it mirrors the left doorway wall on its x
-                // axis, and Anchor mirrors the centre offset the same way so its bottom centre
-                // still lands on posing.
-                float sign2 = sign > 0f ? 1f : -1f;
+                // Used as the stretch, sign mirrors the left doorway wall on its x axis, and Anchor
+                // mirrors the centre offset the same way so the wall still stands on bottomCenter.
                 // Each doorway wall is width wide and centred width/2 either side of the entrance,
                 // so the pair covers -width to +width: bounds 2 m wide at scale 1.5 give walls
                 // centred at ±1.5 and 6 m covered.
-                Vector3 posing = floor + side * (sign * width / 2f);
-                if (Place(source, Anchor(posing, facing, local, scale, sign2), facing, scale, true, sign2) != null)
+                Vector3 bottomCenter = floor + side * (sign * width / 2f);
+                if (Place(source, Anchor(bottomCenter, facing, local, scale, sign), facing, scale, true, sign) != null)
                 {
                     placed++;
                 }
@@ -158,8 +156,8 @@ namespace TreasureMaps
 
             GameObject wallPrefab = SidePrefab();
             // Zero or less places no side walls.
-            int bought = Mathf.Max(0, TreasureMapsPlugin.DungeonDoorWallsPerSide.Value);
-            if (wallPrefab != null && bought > 0)
+            int wallsPerSide = Mathf.Max(0, TreasureMapsPlugin.DungeonDoorWallsPerSide.Value);
+            if (wallPrefab != null && wallsPerSide > 0)
             {
                 Bounds sideLocal = LocalBounds(wallPrefab, FallbackWallSize);
                 float wallHeight = local.size.y * scale;
@@ -183,7 +181,7 @@ namespace TreasureMaps
                     // The probes start just past the doorway walls, so the distance is measured
                     // from their outer edge.
                     float reachedOut = RockDistance(floor, side * sign, openWidth, wallHeight);
-                    int wanted = bought;
+                    int wanted = wallsPerSide;
                     float farSpan = sideWidth;
                     // With rock found, the side is split into equal walls that just reach it: rock
                     // 9.3 m out and 4 m walls give 3 walls of 3.1 m. With no rock, the configured
@@ -202,8 +200,8 @@ namespace TreasureMaps
                         // run end to end outward: the second 3.1 m wall is centred at openWidth +
                         // 4.65.
                         float centre = openWidth + farSpan * (index + 0.5f);
-                        Vector3 posing = floor + side * (sign * centre);
-                        Place(wallPrefab, Anchor(posing, facing, sideLocal, wallScale, sideStretch), facing, wallScale, false, sideStretch);
+                        Vector3 bottomCenter = floor + side * (sign * centre);
+                        Place(wallPrefab, Anchor(bottomCenter, facing, sideLocal, wallScale, sideStretch), facing, wallScale, false, sideStretch);
                         columns.Add(new Vector2(sign * centre, farSpan));
                     }
                 }
@@ -211,7 +209,7 @@ namespace TreasureMaps
                 FillToCeiling(wallPrefab, sideLocal, wallScale, sideWidth, overlap, floor, side, facing, wallHeight, columns);
             }
 
-            Arrival(entrance, outward, out entry, out rotation);
+            Arrival(entrance, inward, out entry, out rotation);
             return true;
         }
 
@@ -231,25 +229,25 @@ namespace TreasureMaps
         // Points from the entrance towards the room's position, flattened.
         internal static Vector3 Inward(Room room, RoomConnection entrance)
         {
-            Vector3 outward = room.transform.position - entrance.transform.position;
-            outward.y = 0f;
+            Vector3 inward = room.transform.position - entrance.transform.position;
+            inward.y = 0f;
             // A room position within 0.1 m of the entrance horizontally gives no usable direction,
             // so the entrance's backward axis is used instead.
-            if (outward.sqrMagnitude < SmallestFacingSquared)
+            if (inward.sqrMagnitude < SmallestFacingSquared)
             {
-                outward = -entrance.transform.forward;
+                inward = -entrance.transform.forward;
             }
             // Flattened again because the fallback axis may tilt.
-            outward.y = 0f;
-            outward.Normalize();
-            return outward;
+            inward.y = 0f;
+            inward.Normalize();
+            return inward;
         }
 
         // Players arrive a few metres in from the entrance, facing into the dungeon.
-        internal static void Arrival(RoomConnection entrance, Vector3 outward, out Vector3 entry, out Quaternion rotation)
+        internal static void Arrival(RoomConnection entrance, Vector3 inward, out Vector3 entry, out Quaternion rotation)
         {
-            entry = entrance.transform.position + outward * EntryDepth + Vector3.up * EntryLift;
-            rotation = Quaternion.LookRotation(outward);
+            entry = entrance.transform.position + inward * EntryDepth + Vector3.up * EntryLift;
+            rotation = Quaternion.LookRotation(inward);
         }
 
         // Adds rows on top of each column until the ceiling above it is reached.
@@ -273,8 +271,8 @@ namespace TreasureMaps
                 for (int row = 0; row < extra; row++)
                 {
                     // Each row sits slightly lower so it overlaps the one below.
-                    Vector3 posing = bottom + Vector3.up * (height * (row + 1) - SmallestGap);
-                    Place(sidePrefab, Anchor(posing, facing, side, sideScale, stretch), facing, sideScale, false, stretch);
+                    Vector3 bottomCenter = bottom + Vector3.up * (height * (row + 1) - SmallestGap);
+                    Place(sidePrefab, Anchor(bottomCenter, facing, side, sideScale, stretch), facing, sideScale, false, stretch);
                 }
             }
         }

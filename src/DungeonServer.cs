@@ -238,7 +238,7 @@ namespace TreasureMaps
                 Vector2 spread = UnityEngine.Random.insideUnitCircle.normalized * ReturnSpread;
                 return camp.m_position + new Vector3(spread.x, 1f, spread.y);
             }
-            return near.y > 3000f ? Vector3.up * 40f : near + Vector3.up;
+            return near.y > DungeonSlots.InteriorHeight ? Vector3.up * 40f : near + Vector3.up;
         }
 
         private static void Fail(long uid, string token)

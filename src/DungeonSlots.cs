@@ -16,7 +16,7 @@ namespace TreasureMaps
         private const float Spacing = 512f;
         private const int PerSide = 16;
         /// <summary>Anything lower is not inside a slot.</summary>
-        private const float InteriorHeight = 3000f;
+        internal const float InteriorHeight = 3000f;
 
         internal static Vector3 Center(int slot)
         {

@@ -153,7 +153,7 @@ namespace TreasureMaps
         internal static ConfigEntry<string> Weapons;
         internal static ConfigEntry<string> DamageRange;
         internal static ConfigEntry<string> DurabilityRange;
-        internal static ConfigEntry<float> Luck;
+        internal static ConfigEntry<float> RollRarity;
         internal static ConfigEntry<float> TierLuck;
         internal static ConfigEntry<float> TierChance;
         internal static ConfigEntry<float> TierTop;
@@ -228,7 +228,7 @@ namespace TreasureMaps
             ArmorPieces.SettingChanged += (s, e) => Clear();
             Weapons = plugin.Admin(Section, "Weapons", "", "Comma-separated weapon and shield prefabs the champion can drop, used for every biome. Empty = pick from the craftable weapons and shields made with that biome's materials.", null);
             Weapons.SettingChanged += (s, e) => Clear();
-            Luck = plugin.Admin(Section, "RollRarity", DefaultRollRarity, "How rare the high rolls are. 1 = every value in a range is equally likely. Higher = strong rolls get rarer, but are always possible.", new AcceptableValueRange<float>(MinRollRarity, MaxRollRarity));
+            RollRarity = plugin.Admin(Section, "RollRarity", DefaultRollRarity, "How rare the high rolls are. 1 = every value in a range is equally likely. Higher = strong rolls get rarer, but are always possible.", new AcceptableValueRange<float>(MinRollRarity, MaxRollRarity));
             TierLuck = plugin.Admin(Section, "TierRollRarityReduction", DefaultTierRollRarityReduction, "Each Dungeon Key tier above 1 lowers RollRarity by this much for its champion's loot, so higher tiers roll strong bonuses more often (never below 0.5).", new AcceptableValueRange<float>(MinTierRollRarityReduction, MaxTierRollRarityReduction));
             TierTop = plugin.Admin(Section, "TierTopEndBonus", DefaultTierTopEndBonus, "Each Dungeon Key tier above 1 raises the top end of every stat range on its champion's loot by this percent. At 50, a 3-10 range becomes 3-15 at tier 2 and 3-20 at tier 3.", new AcceptableValueRange<float>(MinTierTopEndBonus, MaxTierTopEndBonus));
             TierLow = plugin.Admin(Section, "TierLowEndBonus", DefaultTierLowEndBonus, "Each Dungeon Key tier above 1 raises the bottom end of every stat range on its champion's loot by this percent. With TierTopEndBonus also at 50, a 3-10 range becomes 4.5-15 at tier 2 and 6-20 at tier 3.", new AcceptableValueRange<float>(MinTierLowEndBonus, MaxTierLowEndBonus));
@@ -380,7 +380,7 @@ namespace TreasureMaps
             // The base is at least 1 even if RollRarity is set lower, and the result never goes
             // under 0.5. With RollRarity 2 and a reduction of 0.5, tier 1 uses 2, tier 2 uses 1.5
             // and tier 3 uses 1.
-            rarity = Mathf.Max(LuckiestRarity, Mathf.Max(BaseRarity, Luck.Value) - TierLuck.Value * steps);
+            rarity = Mathf.Max(LuckiestRarity, Mathf.Max(BaseRarity, RollRarity.Value) - TierLuck.Value * steps);
             // All three scales grow linearly with steps: at 50, tier 2 gives 1.5 and tier 3 gives
             // 2. A chance multiplied by chanceScale can pass 100 and then always succeeds; a 40%
             // extra stat chance becomes 80% at tier 3.
