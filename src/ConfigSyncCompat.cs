@@ -1,7 +1,7 @@
 using BepInEx.Configuration;
 using Jotunn.Extensions;
 using System.Runtime.CompilerServices;
-using ConfigSynchronization = ConditionalConfigSync;
+using ConditionalConfigSync;
 
 // ------------------------------------------------------------------
 // ConditionalConfigSync integration (soft dependency).
@@ -24,7 +24,7 @@ namespace TreasureMaps
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void Initialize(string guid, string name, string version)
         {
-            configSync = new ConfigSynchronization.ConfigSync(guid)
+            configSync = new ConfigSync(guid)
             {
                 DisplayName = name,
                 CurrentVersion = version,
@@ -36,13 +36,13 @@ namespace TreasureMaps
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void AddLockingConfigEntry(ConfigEntry<bool> entry)
         {
-            ((ConfigSynchronization.ConfigSync)configSync).AddLockingConfigEntry(entry);
+            ((ConfigSync)configSync).AddLockingConfigEntry(entry);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void AddConfigEntry<T>(ConfigEntry<T> entry)
         {
-            ((ConfigSynchronization.ConfigSync)configSync).AddConfigEntry(entry);
+            ((ConfigSync)configSync).AddConfigEntry(entry);
         }
 
         internal static readonly bool CompiledIn = true;

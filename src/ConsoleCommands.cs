@@ -60,20 +60,20 @@ namespace TreasureMaps
 
     public override void Run(string[] args)
     {
-      var hunts = TreasureHuntManager.Instance;
+      var manager = TreasureHuntManager.Instance;
       // Without a local player only the no-hunts line is printed.
-      if (hunts == null || Player.m_localPlayer == null || hunts.Hunts.Count == 0)
+      if (manager == null || Player.m_localPlayer == null || manager.Hunts.Count == 0)
       {
         CommandOutput.Print("No treasure hunts.");
         return;
       }
 
-      for (var i = 0; i < hunts.Hunts.Count; i++)
+      for (var i = 0; i < manager.Hunts.Count; i++)
       {
-        var hunt = hunts.Hunts[i];
+        var hunt = manager.Hunts[i];
         CommandOutput.Print(
           string.Format(CultureInfo.InvariantCulture, "{0}{1}: {2} {3}, {4}, owner {5}",
-            hunts.OnMap(hunt) ? "*" : " ", i, hunt.Biome, hunt.Kind.ToString().ToLowerInvariant(), hunt.State,
+            manager.OnMap(hunt) ? "*" : " ", i, hunt.Biome, hunt.Kind.ToString().ToLowerInvariant(), hunt.State,
             string.IsNullOrEmpty(hunt.OwnerName) ? "?" : hunt.OwnerName));
       }
     }
@@ -99,12 +99,12 @@ namespace TreasureMaps
 
     internal static Hunt PickHunt(string[] args, string help)
     {
-      var hunts = TreasureHuntManager.Instance;
+      var manager = TreasureHuntManager.Instance;
       // A missing, unparsable, negative or too large index, or no manager, prints the command's
       // help.
-      if (hunts == null || args.Length == 0 ||
+      if (manager == null || args.Length == 0 ||
           !int.TryParse(args[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var index) ||
-          index < 0 || index >= hunts.Hunts.Count)
+          index < 0 || index >= manager.Hunts.Count)
       {
         CommandOutput.Print(help);
         return null;
@@ -112,7 +112,7 @@ namespace TreasureMaps
 
       // The index is the hunt's position in Hunts, as treasuremaps_list prints it, so it shifts
       // when hunts before it are removed.
-      return hunts.Hunts[index];
+      return manager.Hunts[index];
     }
   }
   internal class LeaveMapCommand : ConsoleCommand
@@ -122,21 +122,21 @@ namespace TreasureMaps
 
     public override void Run(string[] args)
     {
-      var hunts = TreasureHuntManager.Instance;
-      if (hunts == null)
+      var manager = TreasureHuntManager.Instance;
+      if (manager == null)
       {
         return;
       }
 
       if (args.Length > 0 && args[0].Equals("all", StringComparison.OrdinalIgnoreCase))
       {
-        var all = TreasureHuntManager.LocalId;
+        var localId = TreasureHuntManager.LocalId;
         // Runs over a copy so AbandonHunt can change Hunts without breaking the loop.
-        foreach (var hunt in new List<Hunt>(hunts.Hunts))
+        foreach (var hunt in new List<Hunt>(manager.Hunts))
         {
           // Only the local player's own hunts. With none, nothing is abandoned but the message
           // still shows.
-          if (hunt.Owner == all)
+          if (hunt.Owner == localId)
           {
             TreasureHuntManager.AbandonHunt(hunt);
           }
@@ -361,7 +361,7 @@ namespace TreasureMaps
         Mathf.Clamp(parsed, 1, MostAtOnce) : 1;
       var quality = args.Length > 2 && int.TryParse(args[2], out var q) ? q : DefaultQuality;
       // The tier is clamped to 1-3, e.g. 7 gives 3; one that won't parse gives 1.
-      var tier = args.Length > 3 && int.TryParse(args[3], out var t) ? Mathf.Clamp(t, FirstTier, LastTier) : 1;
+      var tier = args.Length > 3 && int.TryParse(args[3], out var t) ? Mathf.Clamp(t, FirstTier, LastTier) : FirstTier;
       var biome = DungeonWeapons.HomeBiome(prefab);
 
       for (var i = 0; i < amount; i++)

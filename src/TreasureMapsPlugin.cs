@@ -30,7 +30,6 @@ namespace TreasureMaps;
 [BepInDependency(ConfigSyncGuid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency(TradersExtendedGuid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("jatify.ui", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency(JewelcraftingGuid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency(DvergrReduxCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
 [SynchronizationMode(AdminOnlyStrictness.Always)]
@@ -404,7 +403,7 @@ public class TreasureMapsPlugin : BaseUnityPlugin
         Valuables = Admin("4 - Loot", "Valuables", "Amber:1:3,AmberPearl:0:2,Ruby:0:2,SilverNecklace:0:1", "Valuables added to every reward, as Prefab:Min:Max entries.");
         ValuablesTierMultiplier = Admin("4 - Loot", "ValuablesBiomeScaling", DefaultValuablesBiomeScaling, "Valuable amounts are multiplied by 1 + this x (biome tier - 1).", new AcceptableValueRange<float>(MinValuablesBiomeScaling, MaxValuablesBiomeScaling));
         MetalChance = Admin("4 - Loot", "MetalChance", DefaultMetalChance, "Percent chance a reward also has bars of its biome's metal (set per biome under Metals). Derelict Karves use the biome their hold is from.", new AcceptableValueRange<float>(MinMetalChance, MaxMetalChance));
-        MetalMin = Admin("4 - Loot", "MetalMin", DefaultMetalMin, "Fewest metal bars when metal is found.", new AcceptableValueRange<int>(MinMetalMin, MaxMetalMax));
+        MetalMin = Admin("4 - Loot", "MetalMin", DefaultMetalMin, "Fewest metal bars when metal is found.", new AcceptableValueRange<int>(MinMetalMin, MaxMetalMin));
         MetalMax = Admin("4 - Loot", "MetalMax", DefaultMetalMax, "Most metal bars when metal is found.", new AcceptableValueRange<int>(MinMetalMax, MaxMetalMax));
         GemsEnabled = Admin("4b - Jewelcrafting", "Enabled", true, "If Jewelcrafting is installed, treasure rewards can include its gems. Does nothing without Jewelcrafting.");
         GemChance = Admin("4b - Jewelcrafting", "GemChance", DefaultGemChance, "Percent chance a treasure reward (chest, guardian or fishing) includes Jewelcrafting gems.", new AcceptableValueRange<float>(MinGemChance, MaxGemChance));

@@ -87,12 +87,12 @@ namespace TreasureMaps
 
       var maps = new List<Hunt>();
       var bounties = new List<Hunt>();
-      var hunts = TreasureHuntManager.Instance;
+      var manager = TreasureHuntManager.Instance;
       var localId = TreasureHuntManager.LocalId;
       // With no local id both lists stay empty and each section shows its none line.
-      if (hunts != null && localId != 0)
+      if (manager != null && localId != 0)
       {
-        foreach (var hunt in hunts.Hunts)
+        foreach (var hunt in manager.Hunts)
         {
           (hunt.Bounty ? bounties : maps).Add(hunt);
         }
