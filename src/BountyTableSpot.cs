@@ -203,13 +203,13 @@ namespace TreasureMaps
       if (hildir != null && lanterns.Count > 1)
       {
         // The lantern nearest Hildir is hers.
-        var far = float.MaxValue;
+        var takenDistance = float.MaxValue;
         foreach (var lantern in lanterns)
         {
           var d = Vector3.Distance(lantern.position, hildir.position);
-          if (d < far)
+          if (d < takenDistance)
           {
-            far = d;
+            takenDistance = d;
             taken = lantern;
           }
         }
@@ -243,12 +243,12 @@ namespace TreasureMaps
       // rotation is applied in Attach.
       spotPosition = new Vector3(local.x, fire.y, local.z);
 
-      var out_ = fire - spotPosition;
+      var toFire = fire - spotPosition;
       // Flattened so the board turns only about the vertical axis.
-      out_.y = 0f;
+      toFire.y = 0f;
       // Under 0.1 metres apart the direction is too short to face by, and a zero vector can't be
       // looked along.
-      spotRotation = out_.sqrMagnitude > SmallestFacingSquared ? Quaternion.LookRotation(out_) : Quaternion.identity;
+      spotRotation = toFire.sqrMagnitude > SmallestFacingSquared ? Quaternion.LookRotation(toFire) : Quaternion.identity;
       return true;
     }
 
@@ -327,7 +327,7 @@ namespace TreasureMaps
     /// </summary>
     private static List<Transform> FindLanterns(Transform camp)
     {
-      var chairs = new List<Transform>();
+      var lanterns = new List<Transform>();
       foreach (Transform child in camp.GetComponentsInChildren<Transform>(true))
       {
         if (!IsLantern(child))
@@ -342,10 +342,10 @@ namespace TreasureMaps
           continue;
         }
 
-        chairs.Add(child);
+        lanterns.Add(child);
       }
 
-      return chairs;
+      return lanterns;
     }
 
     private static bool IsLantern(Transform part)

@@ -20,7 +20,6 @@ internal static class ExtraStarsPatch
     private const int StarsNeededForSpacing = 2;
     private const float SmallestStarStep = 8f;
 
-    private static readonly Vector2 Centre = new Vector2(0.5f, 0.5f);
     private static readonly Type HudData = AccessTools.Inner(typeof(EnemyHud), "HudData");
     private static readonly FieldInfo CharacterField = HudData != null ? AccessTools.Field(HudData, "m_character") : null;
     private static readonly FieldInfo Level2Field = HudData != null ? AccessTools.Field(HudData, "m_level2") : null;
@@ -40,7 +39,7 @@ internal static class ExtraStarsPatch
     /// no extra stars are drawn.
     /// </summary>
     private static bool Skip => (skip ??= !TreasureMapsPlugin.ExtraStars.Value ||
-                                          Chainloader.PluginInfos.ContainsKey("org.bepinex.plugins.creaturelevelcontrol")) == true;
+                                          Chainloader.PluginInfos.ContainsKey("org.bepinex.plugins.creaturelevelcontrol"));
 
     private static readonly List<RectTransform> extras = new List<RectTransform>();
 
@@ -125,9 +124,7 @@ internal static class ExtraStarsPatch
         if (step.sqrMagnitude < 1f)
         {
             // Too cramped to measure: the star's own width, at least SmallestStarStep.
-            float stride = SmallestStarStep;
-            // The star's own width, or SmallestStarStep if it is narrower.
-            step = new Vector2(Mathf.Max(stride, template.rect.width), 0f);
+            step = new Vector2(Mathf.Max(SmallestStarStep, template.rect.width), 0f);
         }
 
         // Copies are only ever added, never destroyed. Surplus ones are hidden below.
@@ -141,7 +138,7 @@ internal static class ExtraStarsPatch
             // A row that had none of the game's own carries no size from its own anchors either, so each star is
             // pinned to the bar's centre line first - its pivot then being where it's placed - rather than left at
             // whatever corner the prefab happened to be authored with.
-            if (last == null) star.anchorMin = star.anchorMax = star.pivot = Centre;
+            if (last == null) star.anchorMin = star.anchorMax = star.pivot = Anchor.Centre;
             // The first copy sits one step past the last star, not on top of it.
             star.anchoredPosition = start + step * (extras.Count + 1);
             extras.Add(star);

@@ -379,7 +379,7 @@ namespace TreasureMaps
                 }
 
                 // Items held in the hands use the tracker's weapon multiplier; everything else applies at full power.
-                float multiplier = (item == RightItem((Humanoid)player) || item == LeftItem((Humanoid)player) || item == HiddenRightItem((Humanoid)player) || item == HiddenLeftItem((Humanoid)player)) && weaponMultiplierField != null ? (float)weaponMultiplierField.GetValue(__instance) : 1f;
+                float multiplier = (item == RightItem(player) || item == LeftItem(player) || item == HiddenRightItem(player) || item == HiddenLeftItem(player)) && weaponMultiplierField != null ? (float)weaponMultiplierField.GetValue(__instance) : 1f;
 
                 for (int i = 0; i < gems.Count; i++)
                 {

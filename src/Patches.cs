@@ -229,9 +229,9 @@ internal static class GuardianDeathPatch
         {
             return;
         }
-        if (TreasureSpawner.IsTreasure(nview.GetZDO(), out string huntStarted, out _))
+        if (TreasureSpawner.IsTreasure(nview.GetZDO(), out string huntId, out _))
         {
-            TreasureHuntManager.SendComplete(huntStarted);
+            TreasureHuntManager.SendComplete(huntId);
         }
     }
 }
@@ -374,9 +374,9 @@ internal static class TreasureChestEmptiedPatch
         __state = null;
         ZNetView nview = ___m_nview;
         if (nview != null && nview.IsValid() && nview.IsOwner()
-            && TreasureSpawner.IsTreasure(nview.GetZDO(), out string huntStarted, out _))
+            && TreasureSpawner.IsTreasure(nview.GetZDO(), out string huntId, out _))
         {
-            __state = huntStarted;
+            __state = huntId;
         }
     }
 
