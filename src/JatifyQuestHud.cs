@@ -289,19 +289,19 @@ namespace TreasureMaps
 			bg.raycastTarget = true;
 			headerGO.GetComponent<Button>().onClick.AddListener(new UnityAction(ToggleCollapsed));
 
-			TMP_Text title = JatifyTab.Text(headerGO.transform, "Title", Title, JatifyTab.Mono(), 11f, Color.white);
-			title.characterSpacing = 12f;
+			TMP_Text title = JatifyTab.Text(headerGO.transform, "Title", Title, JatifyTab.Mono(), TitleFontSize, Color.white);
+			title.characterSpacing = TitleSpacing;
 			title.alignment = TextAlignmentOptions.Left;
 			title.textWrappingMode = TextWrappingModes.NoWrap;
-			JatifyTab.At(title.rectTransform, 4f, 0f, 200f, HeaderHeight);
+			JatifyTab.At(title.rectTransform, TitleLeft, 0f, TitleWidth, HeaderHeight);
 
 			// The badge follows the title's measured width. A title 120 wide puts it at 4 + 120 +
 			// 8 = 132.
-			float x = 4f + title.GetPreferredValues(Title).x + 8f;
-			Image badge = JatifyTab.Box(headerGO.transform, "Count", JatifyTab.Accent, JatifyTab.Accent, 5f, out _);
-			JatifyTab.At(badge.rectTransform, x, 5f, 22f, 16f);
+			float x = TitleLeft + title.GetPreferredValues(Title).x + BadgeGap;
+			Image badge = JatifyTab.Box(headerGO.transform, "Count", JatifyTab.Accent, JatifyTab.Accent, BadgeRadius, out _);
+			JatifyTab.At(badge.rectTransform, x, BadgeTop, BadgeWidth, BadgeHeight);
 
-			TMP_Text count = JatifyTab.Text(badge.rectTransform, "N", current.Count.ToString(), JatifyTab.Mono(), 10f, Palette.DarkInk);
+			TMP_Text count = JatifyTab.Text(badge.rectTransform, "N", current.Count.ToString(), JatifyTab.Mono(), BadgeFontSize, Palette.DarkInk);
 			count.alignment = TextAlignmentOptions.Center;
 			count.rectTransform.anchorMin = Vector2.zero;
 			count.rectTransform.anchorMax = Vector2.one;
@@ -311,76 +311,76 @@ namespace TreasureMaps
 			// Cards start at 32, below the 26-high header plus a 6 gap. Each card adds its height
 			// and 6 more. For example, cards with 0 and 2 lines end at 32+36+6 = 74, then 74+74+6
 			// = 154. Collapsed, the group is only the header's 26.
-			float y = 32f;
+			float y = FirstCardTop;
 			if (!collapsed)
-				foreach (var quest in current) y = Card(quest, y) + 6f;
+				foreach (var quest in current) y = Card(quest, y) + CardGap;
 			else
-				y = 26f;
+				y = HeaderHeight;
 
 			// Place reads this height to stack the container's children.
-			group.sizeDelta = new Vector2(300f, y);
+			group.sizeDelta = new Vector2(CardWidth, y);
 		}
 
 		private float Card(TrackedQuest quest, float y)
 		{
 			// The height covers at most three lines. Five lines give 36 + 48 + 6 = 90, and no
 			// lines give 36 with no bottom pad.
-			int lines = Mathf.Min(quest.Lines.Count, 3);
-			float height = 36f + lines * 16f + (lines > 0 ? 6f : 0f);
+			int lines = Mathf.Min(quest.Lines.Count, MostLinesPerCard);
+			float height = CardHeaderHeight + lines * CardLineHeight + (lines > 0 ? CardBottomPadding : 0f);
 
-			var cardGO = JatifyTab.PanelImage(group, "Card", Palette.TrackerCard, 10f);
-			var card = cardGO.rectTransform;
-			JatifyTab.At(card, 0f, y, 300f, height);
+			var cardImage = JatifyTab.PanelImage(group, "Card", Palette.TrackerCard, CardRadius);
+			var card = cardImage.rectTransform;
+			JatifyTab.At(card, 0f, y, CardWidth, height);
 			// The card does not take raycasts, so clicks fall through it.
-			cardGO.raycastTarget = false;
+			cardImage.raycastTarget = false;
 
 			// The accent strip is masked by the rounded sprite, so its 4px bar follows the card's
 			// corners. Without the sprite there is no strip.
 			Sprite roundCorners = JatifyTab.RoundedSprite(CardClipRadius);
 			if (roundCorners != null)
 			{
-				Image clipGO = JatifyTab.Img(card, "EdgeClip", roundCorners, Color.white);
-				clipGO.type = Image.Type.Sliced;
-				clipGO.rectTransform.anchorMin = Vector2.zero;
-				clipGO.rectTransform.anchorMax = Vector2.one;
-				clipGO.rectTransform.offsetMin = Vector2.zero;
-				clipGO.rectTransform.offsetMax = Vector2.zero;
-				clipGO.gameObject.AddComponent<Mask>().showMaskGraphic = false;
-				Image edge = JatifyTab.Img(clipGO.rectTransform, "Edge", null, JatifyTab.Accent);
-				JatifyTab.At(edge.rectTransform, 0f, 0f, 4f, height);
+				Image clip = JatifyTab.Img(card, "EdgeClip", roundCorners, Color.white);
+				clip.type = Image.Type.Sliced;
+				clip.rectTransform.anchorMin = Vector2.zero;
+				clip.rectTransform.anchorMax = Vector2.one;
+				clip.rectTransform.offsetMin = Vector2.zero;
+				clip.rectTransform.offsetMax = Vector2.zero;
+				clip.gameObject.AddComponent<Mask>().showMaskGraphic = false;
+				Image edge = JatifyTab.Img(clip.rectTransform, "Edge", null, JatifyTab.Accent);
+				JatifyTab.At(edge.rectTransform, 0f, 0f, EdgeWidth, height);
 			}
 
 			if (quest.Icon != null)
 			{
 				Image img = JatifyTab.Img(card, "Icon", quest.Icon, Color.white);
 				img.preserveAspect = true;
-				JatifyTab.At(img.rectTransform, 10f, 8f, 22f, 22f);
+				JatifyTab.At(img.rectTransform, CardIconLeft, CardIconTop, CardIconSize, CardIconSize);
 			}
 
-			TMP_Text name = JatifyTab.Text(card, "Name", quest.Name, JatifyTab.Bold(), 13.5f, Color.white);
+			TMP_Text name = JatifyTab.Text(card, "Name", quest.Name, JatifyTab.Bold(), CardNameSize, Color.white);
 			name.alignment = TextAlignmentOptions.Left;
 			name.overflowMode = TextOverflowModes.Ellipsis;
 			name.textWrappingMode = TextWrappingModes.NoWrap;
-			JatifyTab.At(name.rectTransform, 40f, 8f, 170f, 22f);
+			JatifyTab.At(name.rectTransform, CardTextLeft, 8f, CardNameWidth, CardRowHeight);
 
 			// A null Right shows as empty text.
-			TMP_Text right = JatifyTab.Text(card, "Progress", quest.Right ?? "", JatifyTab.Mono(), 11f, quest.RightColour);
+			TMP_Text right = JatifyTab.Text(card, "Progress", quest.Right ?? "", JatifyTab.Mono(), ProgressSize, quest.RightColour);
 			right.alignment = TextAlignmentOptions.Right;
 			right.textWrappingMode = TextWrappingModes.NoWrap;
-			JatifyTab.At(right.rectTransform, 200f, 8f, 90f, 22f);
+			JatifyTab.At(right.rectTransform, ProgressLeft, 8f, ProgressWidth, CardRowHeight);
 
 			Sprite round = JatifyTab.CircleSprite();
 			// Rows start under the 36-high card header, 16 apart, with each dot 5 px down its row.
-			float rowY = 36f;
+			float rowY = CardHeaderHeight;
 			for (int i = 0; i < lines; i++)
 			{
 				Image dot = JatifyTab.Img(card, "Dot", round, Palette.Bullet);
-				JatifyTab.At(dot.rectTransform, 40f, rowY + 5f, 5f, 5f);
-				TMP_Text text = JatifyTab.Text(card, "Line", quest.Lines[i], JatifyTab.Medium(), 12f, Palette.TrackerLine);
+				JatifyTab.At(dot.rectTransform, 40f, rowY + BulletOffset, BulletSize, BulletSize);
+				TMP_Text text = JatifyTab.Text(card, "Line", quest.Lines[i], JatifyTab.Medium(), LineFontSize, Palette.TrackerLine);
 				text.overflowMode = TextOverflowModes.Ellipsis;
 				text.textWrappingMode = TextWrappingModes.NoWrap;
-				JatifyTab.At(text.rectTransform, 52f, rowY, 238f, 16f);
-				rowY += 16f;
+				JatifyTab.At(text.rectTransform, LineTextLeft, rowY, LineTextWidth, CardLineHeight);
+				rowY += CardLineHeight;
 			}
 
 			return y + height;
@@ -404,11 +404,11 @@ namespace TreasureMaps
 					if (rt == null || !child.gameObject.activeSelf) continue;
 					bottom = Mathf.Max(bottom, -rt.anchoredPosition.y + rt.sizeDelta.y);
 				}
-				jatifyColumn = 22f + bottom;
+				jatifyColumn = ScreenTop + bottom;
 			}
 			// Example: a bottom of 70 gives a column of 92, so our cards start at 102. With
 			// Jatify's tracker hidden they start at the 22 offset.
-			float top = jatifyColumn > 0f ? jatifyColumn + 10f : 22f;
+			float top = jatifyColumn > 0f ? jatifyColumn + Gap : ScreenTop;
 
 			// Active children are stacked with 10 between them. A child is moved only when it is
 			// off by more than 0.01. Heights 154 and 80 put the second at -164, and y ends at 244.
@@ -418,7 +418,7 @@ namespace TreasureMaps
 			{
 				var rt = child as RectTransform;
 				if (rt == null || !child.gameObject.activeSelf) continue;
-				if (any) y += 10f;
+				if (any) y += Gap;
 				if (Mathf.Abs(rt.anchoredPosition.y + y) > TolerancePixels) rt.anchoredPosition = new Vector2(0f, -y);
 				y += rt.sizeDelta.y;
 				any = true;

@@ -101,8 +101,7 @@ namespace TreasureMaps
             object theme = Theme();
             // The theme field is read by name and must hold a string. A missing field, a
             // non-string value or an empty string returns the fallback.
-            object value = theme != null ? AccessTools.Field(theme.GetType(), name)?.GetValue(theme) as string : null;
-            string text = value as string;
+            string text = theme != null ? AccessTools.Field(theme.GetType(), name)?.GetValue(theme) as string : null;
             if (string.IsNullOrEmpty(text)) return fallback;
             Color colour;
             // A leading '#' is optional. For example, "FFFFFF" becomes "#FFFFFF", which is white.
@@ -155,7 +154,7 @@ namespace TreasureMaps
             if (layout == null) layout = lineImage.gameObject.AddComponent<LayoutElement>();
             layout.ignoreLayout = true;
 
-            RectTransform rect = (RectTransform)lineImage.rectTransform;
+            RectTransform rect = lineImage.rectTransform;
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;
             rect.pivot = CentrePivot;
@@ -279,7 +278,7 @@ namespace TreasureMaps
                     // target graphic named "bg" gets the button style, not a panel.
                     if (owner != null && owner.targetGraphic == image)
                         StyleButton(owner, image);
-                    else if (image.gameObject == root || (outer != null && (RectTransform)image.rectTransform == outer))
+                    else if (image.gameObject == root || (outer != null && image.rectTransform == outer))
                         StylePanel(image, true);
                     else if (image.name.ToLowerInvariant().Contains("selected"))
                         image.color = Colour("accentSoft", image.color);
@@ -509,7 +508,7 @@ namespace TreasureMaps
                     Image fill;
                     if (Card(row.transform, Colour("raised", Color.gray), Colour("line2", Color.white), CardRadius, out line, out fill))
                     {
-                        RectTransform lineRect = (RectTransform)line.rectTransform;
+                        RectTransform lineRect = line.rectTransform;
                         // The card is inset 2 at the top and at the bottom, so stacked rows show a
                         // gap. For example, a 40-high row gets a 36-high card.
                         lineRect.offsetMin = new Vector2(0f, RowVerticalInset);
@@ -547,8 +546,8 @@ namespace TreasureMaps
                         if (Card(image.transform, Colour("accentSoft", AccentSoftFallback),
                             Colour("accent", AccentFallback), CardRadius, out line, out fill))
                         {
-                            ((RectTransform)line.rectTransform).offsetMin = new Vector2(0f, RowVerticalInset);
-                            ((RectTransform)line.rectTransform).offsetMax = new Vector2(0f, -RowVerticalInset);
+                            line.rectTransform.offsetMin = new Vector2(0f, RowVerticalInset);
+                            line.rectTransform.offsetMax = new Vector2(0f, -RowVerticalInset);
                         }
                     }
                     else if (IsBackground(image.name) && image.transform.parent == row.transform)

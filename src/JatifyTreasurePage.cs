@@ -62,16 +62,16 @@ namespace TreasureMaps
 		/// </summary>
 		internal static int[] Stats()
 		{
-			var out_ = new int[StatKinds.Length];
-			for (int i = 0; i < StatKinds.Length; i++) out_[i] = TreasureStats.Get(StatKinds[i]);
-			return out_;
+			var counts = new int[StatKinds.Length];
+			for (int i = 0; i < StatKinds.Length; i++) counts[i] = TreasureStats.Get(StatKinds[i]);
+			return counts;
 		}
 
 		internal static string[] StatLabels()
 		{
-			var out_ = new string[StatTokens.Length];
-			for (int i = 0; i < StatTokens.Length; i++) out_[i] = L(StatTokens[i]);
-			return out_;
+			var labels = new string[StatTokens.Length];
+			for (int i = 0; i < StatTokens.Length; i++) labels[i] = L(StatTokens[i]);
+			return labels;
 		}
 
 		/// <summary>
@@ -249,9 +249,9 @@ namespace TreasureMaps
 		internal static int Tone(Hunt hunt)
 		{
 			// The ranks follow the same branches as Status.
-			if (hunt.State == HuntState.Killed) return 2;
-			if (hunt.State == HuntState.Spawned) return 1;
-			return 0;
+			if (hunt.State == HuntState.Killed) return JatifyFeed.ToneAccent;
+			if (hunt.State == HuntState.Spawned) return JatifyFeed.ToneGold;
+			return JatifyFeed.ToneDim;
 		}
 
 		/// <summary>
