@@ -950,8 +950,8 @@ namespace TreasureMaps
             float listBottom)
         {
             var gui = GUIManager.Instance;
-            Vector2 middle = new Vector2(0.5f, 0.5f);
-            Vector2 top = new Vector2(0.5f, 1f);
+            Vector2 middle = Centre;
+            Vector2 top = TopCentre;
             PanelParts panel = new PanelParts();
             panel.Root = gui.CreateWoodpanel(
                 parent,
@@ -1022,9 +1022,9 @@ namespace TreasureMaps
             panel.Fill = (RectTransform)fillGo.transform;
             // The fill is pinned to the bar's left edge and stretches over its full height. Its
             // width is sizeDelta.x alone, so UpdateCountdown sets only that.
-            panel.Fill.anchorMin = new Vector2(0f, 0f);
-            panel.Fill.anchorMax = new Vector2(0f, 1f);
-            panel.Fill.pivot = new Vector2(0f, 0.5f);
+            panel.Fill.anchorMin = BottomLeft;
+            panel.Fill.anchorMax = TopLeft;
+            panel.Fill.pivot = MiddleLeft;
             panel.Fill.anchoredPosition = Vector2.zero;
             panel.Fill.sizeDelta = Vector2.zero;
             Image fillImg = fillGo.GetComponent<Image>();
@@ -1071,15 +1071,15 @@ namespace TreasureMaps
             RectTransform scrollRt = (RectTransform)scroll.transform;
             scrollRt.anchorMin = anchor;
             scrollRt.anchorMax = anchor;
-            scrollRt.pivot = new Vector2(0.5f, 1f);
+            scrollRt.pivot = TopCentre;
             scrollRt.anchoredPosition = topCenter;
 
             RectTransform content = scroll.GetComponentInChildren<ScrollRect>().content;
             // The content is pinned to the top and stretched across the width. The
             // ContentSizeFitter then grows it downward to fit its rows.
-            content.anchorMin = new Vector2(0f, 1f);
-            content.anchorMax = new Vector2(1f, 1f);
-            content.pivot = new Vector2(0.5f, 1f);
+            content.anchorMin = TopLeft;
+            content.anchorMax = TopRight;
+            content.pivot = TopCentre;
             content.anchoredPosition = Vector2.zero;
             content.sizeDelta = new Vector2(0f, content.sizeDelta.y);
             VerticalLayoutGroup layout = GetOrAdd<VerticalLayoutGroup>(content.gameObject);
@@ -1087,10 +1087,9 @@ namespace TreasureMaps
             layout.childForceExpandWidth = true;
             layout.childControlHeight = true;
             layout.childForceExpandHeight = false;
-            // The spacing and padding here are written as literals. FitDungeonHeight and
-            // PanelHeight size panels with RowSpacing (4), the same gap, so change both together.
-            layout.spacing = 4f;
-            layout.padding = new RectOffset(4, 14, 4, 4);
+            // FitDungeonHeight and PanelHeight size panels with the same RowSpacing.
+            layout.spacing = RowSpacing;
+            layout.padding = new RectOffset(ListPaddingLeft, ListPaddingRight, ListPaddingVertical, ListPaddingVertical);
             ContentSizeFitter fitter = GetOrAdd<ContentSizeFitter>(content.gameObject);
             fitter.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
             fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
@@ -1139,9 +1138,9 @@ namespace TreasureMaps
             float width = TreasureMapsPlugin.MapPanelWidth.Value;
             float bountyWidth = TreasureMapsPlugin.PanelWidth.Value;
             float height = PanelHeight(parent);
-            Vector2 bottom = new Vector2(0.5f, 0f);
+            Vector2 bottom = BottomCentre;
 
-            PanelParts pricing = BuildPanel(
+            PanelParts maps = BuildPanel(
                 parent,
                 "TreasureMaps_HildirPanel",
                 "$tm_panel_title",
@@ -1149,7 +1148,7 @@ namespace TreasureMaps
                 width,
                 height,
                 ActiveListTop + HuntsHeaderGap);
-            root = pricing.Root;
+            root = maps.Root;
             // Cleared so the new, empty lists are always filled by the next Refresh.
             builtSignature = null;
             // New panels carry their own scale, so the base scales are read again at the next
@@ -1163,15 +1162,15 @@ namespace TreasureMaps
             {
                 JatifyCompat.MoveToJatify(root.transform, parent);
             }
-            mapsScroll = ScrollOf(pricing.List, root.transform);
+            mapsScroll = ScrollOf(maps.List, root.transform);
             baseHeight = height;
             // The scroll height at build time is the reference that MatchHeight grows or shrinks
             // from.
             baseScrollHeight = mapsScroll != null ? mapsScroll.sizeDelta.y : 0f;
-            restockText = pricing.Countdown;
-            restockFill = pricing.Fill;
-            restockBarWidth = pricing.BarWidth;
-            listContent = pricing.List;
+            restockText = maps.Countdown;
+            restockFill = maps.Fill;
+            restockBarWidth = maps.BarWidth;
+            listContent = maps.List;
 
             GameObject spacer = new GameObject(
                 "HuntsSpacer",
@@ -1790,8 +1789,8 @@ namespace TreasureMaps
             MakeText(
                 Localization.instance.Localize(
                     "$tm_locked_hint",
-                    Mathf.Min(HildirChests.Returned(), 3).ToString(),
-                    3.ToString()),
+                    Mathf.Min(HildirChests.Returned(), HildirChests.Total).ToString(),
+                    HildirChests.Total.ToString()),
                 row.transform,
                 Centre,
                 Vector2.zero,
