@@ -144,7 +144,7 @@ namespace TreasureMaps
             }
             // Rounds to the nearest 10: a result of 347 becomes 34.7, rounds to 35 and returns
             // 350.
-            int rounded = Mathf.RoundToInt(result / RarestScarcity) * PriceRounding;
+            int rounded = Mathf.RoundToInt(result / PriceRounding) * PriceRounding;
             // MinimumMapPrice is the floor even when the rounded estimate is smaller.
             return Mathf.Max(TreasureMapsPlugin.MinimumMapPrice.Value, rounded);
         }
@@ -520,7 +520,7 @@ namespace TreasureMaps
             }
 
             // Holds the largest per-unit material cost seen across all matching recipes.
-            float cheapest = 0f;
+            float best = 0f;
             foreach (Recipe recipe in ObjectDB.instance.m_recipes)
             {
                 if (recipe == null || recipe.m_item == null || recipe.m_resources == null
@@ -553,9 +553,9 @@ namespace TreasureMaps
                 materials /= Mathf.Max(1, recipe.m_amount);
 
                 // With no matching recipe the result stays 0.
-                cheapest = Mathf.Max(cheapest, materials);
+                best = Mathf.Max(best, materials);
             }
-            return cheapest;
+            return best;
         }
 
         /// <summary>
@@ -1013,7 +1013,7 @@ namespace TreasureMaps
             {
                 string[] parts = raw.Split('|');
                 // Fewer than 13 fields means Id to Participants are not all present.
-                if (parts.Length < 13)
+                if (parts.Length < Field.RequiredCount)
                 {
                     return null;
                 }

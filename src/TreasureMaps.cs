@@ -223,10 +223,10 @@ namespace TreasureMaps
             foreach (var piece in value.Split(','))
             {
                 var kv = piece.Split(':');
-                int n;
-                if (kv.Length == 2 && int.TryParse(kv[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out n))
+                int count;
+                if (kv.Length == 2 && int.TryParse(kv[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out count))
                 {
-                    counts[kv[0]] = n;
+                    counts[kv[0]] = count;
                 }
             }
         }
@@ -385,10 +385,10 @@ namespace TreasureMaps
                 current.Bought.Clear();
                 changed = true;
             }
-            int bounty = TreasureHuntManager.CurrentBountyPeriod();
-            if (current.BountyPeriod != bounty)
+            int bountyPeriod = TreasureHuntManager.CurrentBountyPeriod();
+            if (current.BountyPeriod != bountyPeriod)
             {
-                current.BountyPeriod = bounty;
+                current.BountyPeriod = bountyPeriod;
                 current.BountyTaken.Clear();
                 changed = true;
             }
@@ -622,8 +622,8 @@ namespace TreasureMaps
             if (!IsServer) return;
             var current = State;
             string huntId = package.ReadString();
-            long owner = package.ReadLong();
-            string ownerName = package.GetPos() < package.Size() ? package.ReadString() : "";
+            long requester = package.ReadLong();
+            string requesterName = package.GetPos() < package.Size() ? package.ReadString() : "";
             var hunt = current.Find(huntId);
             var reply = new ZPackage();
             if (hunt == null || !hunt.Bounty || hunt.State != HuntState.Killed)
@@ -642,8 +642,8 @@ namespace TreasureMaps
             ZRoutedRpc.instance.InvokeRoutedRPC(sender, Rpc.TurnInResult, reply);
 
             var announcement = new ZPackage();
-            announcement.Write(owner);
-            announcement.Write(ownerName ?? "");
+            announcement.Write(requester);
+            announcement.Write(requesterName ?? "");
             announcement.Write((int)hunt.Biome);
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc.TurnedIn, announcement);
             SaveAndBroadcast();

@@ -306,7 +306,7 @@ namespace TreasureMaps
             // Keys are the tm_ tokens the UI and messages look up. $1, $2 and $3 are filled with
             // arguments in order, so the number of placeholders in each string must match its
             // callers.
-            var t = new Dictionary<string, string>
+            var translations = new Dictionary<string, string>
             {
                 { "tm_panel_title", Name },
                 { "tm_panel_subtitle", "Dig up a chest, hunt a guardian, or fish up a sunken hoard." },
@@ -433,7 +433,7 @@ namespace TreasureMaps
             CustomLocalization localization = LocalizationManager.Instance.GetLocalization();
             // AddTranslation takes the language by ref, so it has to be held in a local variable
             // and can't be passed as a literal.
-            localization.AddTranslation(ref lang, t);
+            localization.AddTranslation(ref lang, translations);
         }
     }
 }
