@@ -1042,11 +1042,11 @@ namespace TreasureMaps
             {
                 // The keys panel's scaled height, used like scaledHeight above so its foot stays
                 // on screen.
-                float halfSize = dungeons.sizeDelta.y * dungeons.localScale.y;
+                float keysHeight = dungeons.sizeDelta.y * dungeons.localScale.y;
 
                 dungeons.anchoredPosition = new Vector2(
                     Mathf.Clamp(dungeonsX, -parentHalfWidth, Mathf.Max(-parentHalfWidth, parentHalfWidth - keysWidth)),
-                    Mathf.Clamp(storeTop, -parentHalfHeight + halfSize, parentHalfHeight)
+                    Mathf.Clamp(storeTop, -parentHalfHeight + keysHeight, parentHalfHeight)
                 );
             }
         }
@@ -1197,22 +1197,22 @@ namespace TreasureMaps
 
             // Titles, countdown and list span the panel's width less a 20 margin on each side.
             float textWidth = width - 2f * PanelMargin;
-            MakeText(Localization.instance.Localize(titleToken), panel.Root.transform, top, new Vector2(0f, -38f), textWidth, 44f,
-                32, gui.ValheimOrange, TextAnchor.MiddleCenter, gui.NorseBold);
-            MakeText(Localization.instance.Localize(subtitleToken), panel.Root.transform, top, new Vector2(0f, -72f), textWidth, 22f,
-                15, gui.ValheimBeige, TextAnchor.MiddleCenter, gui.AveriaSerif);
+            MakeText(Localization.instance.Localize(titleToken), panel.Root.transform, top, new Vector2(0f, -TitleTop), textWidth, TitleHeight,
+                TitleFontSize, gui.ValheimOrange, TextAnchor.MiddleCenter, gui.NorseBold);
+            MakeText(Localization.instance.Localize(subtitleToken), panel.Root.transform, top, new Vector2(0f, -SubtitleTop), textWidth, SmallTextHeight,
+                SmallFontSize, gui.ValheimBeige, TextAnchor.MiddleCenter, gui.AveriaSerif);
 
-            panel.Countdown = MakeText("", panel.Root.transform, top, new Vector2(0f, -106f), textWidth, 22f,
-                15, gui.ValheimYellow, TextAnchor.MiddleCenter, gui.AveriaSerif);
+            panel.Countdown = MakeText("", panel.Root.transform, top, new Vector2(0f, -CountdownTop), textWidth, SmallTextHeight,
+                SmallFontSize, gui.ValheimYellow, TextAnchor.MiddleCenter, gui.AveriaSerif);
 
-            panel.BarWidth = width - 120f;
+            panel.BarWidth = width - BarSideMargin * 2;
             GameObject barObject = new GameObject("CountdownBar", typeof(RectTransform), typeof(Image));
             barObject.transform.SetParent(panel.Root.transform, false);
             RectTransform barRect = (RectTransform)barObject.transform;
             barRect.anchorMin = top;
             barRect.anchorMax = top;
-            barRect.sizeDelta = new Vector2(panel.BarWidth, 8f);
-            barRect.anchoredPosition = new Vector2(0f, -124f);
+            barRect.sizeDelta = new Vector2(panel.BarWidth, BarHeight);
+            barRect.anchoredPosition = new Vector2(0f, -BarTop);
             Image barImage = barObject.GetComponent<Image>();
             barImage.color = BarBackColour;
             barImage.raycastTarget = false;
@@ -1233,8 +1233,8 @@ namespace TreasureMaps
 
             // The list starts 138 below the top and stops listBottom above the foot, and is at
             // least 120 high. A 700-high panel with listBottom 310 gives 700 - 138 - 310 = 252.
-            float bodyHeight = Mathf.Max(120f, height - 138f - listBottom);
-            panel.List = MakeScrollList(panel.Root.transform, top, new Vector2(0f, -138f), textWidth, bodyHeight, ListShade);
+            float bodyHeight = Mathf.Max(SmallestScrollHeight, height - PanelListTop - listBottom);
+            panel.List = MakeScrollList(panel.Root.transform, top, new Vector2(0f, -PanelListTop), textWidth, bodyHeight, ListShade);
             // Panels are built hidden; Show, OpenBountyBoard and UpdateAccess decide when each one
             // appears.
             panel.Root.SetActive(false);
@@ -1379,7 +1379,7 @@ namespace TreasureMaps
             RectTransform spacerRect = (RectTransform)spacer.transform;
             spacerRect.anchorMin = foot;
             spacerRect.anchorMax = foot;
-            spacerRect.sizeDelta = new Vector2(mapsWidth - 2f * PanelMargin, 2f);
+            spacerRect.sizeDelta = new Vector2(mapsWidth - 2f * PanelMargin, SpacerHeight);
             // The divider sits 303 above the foot, just below the end of the maps list at 310.
             spacerRect.anchoredPosition = new Vector2(0f, 303f);
             Image spacerImage = spacer.GetComponent<Image>();
@@ -1388,8 +1388,8 @@ namespace TreasureMaps
 
             // The header sits 284 above the foot, between the divider and the top of the hunts
             // list at 268.
-            activeHeader = MakeText("", root.transform, foot, new Vector2(0f, 284f), mapsWidth - 2f * PanelMargin,
-                26f, 19, gui.ValheimOrange, TextAnchor.MiddleLeft, gui.AveriaSerifBold);
+            activeHeader = MakeText("", root.transform, foot, new Vector2(0f, ActiveListTop + ActiveHeaderOffset), mapsWidth - 2f * PanelMargin,
+                ActiveHeaderHeight, ActiveHeaderFontSize, gui.ValheimOrange, TextAnchor.MiddleLeft, gui.AveriaSerifBold);
 
             // The active hunts box, a touch lighter than the map list.
             activeRoot = MakeScrollList(root.transform, foot, new Vector2(0f, ActiveListTop),
@@ -1434,8 +1434,8 @@ namespace TreasureMaps
             JatifyStyle.Skin(dungeonRoot, (RectTransform)dungeonRoot.transform);
 
             // The board blocks input, so the way back has to be in the panel itself.
-            boardClose = MakeButton("X", bountyRoot.transform, TopRight, new Vector2(-34f, -34f),
-                36f, 36f, CloseBountyBoard);
+            boardClose = MakeButton("X", bountyRoot.transform, TopRight, new Vector2(-CloseButtonInset, -CloseButtonInset),
+                CloseButtonSize, CloseButtonSize, CloseBountyBoard);
             boardClose.gameObject.SetActive(false);
 
             JatifyStyle.Skin(root, (RectTransform)root.transform);
@@ -1530,11 +1530,11 @@ namespace TreasureMaps
             // 162 for the header and list top, one 60-high row plus 4 of spacing per bounty biome,
             // and 16 at the foot. Six bounty biomes give 162 + 6 × 64 + 16 = 562.
             float wanted = 162f + (bountyBiomes * (BountyRowHeight + RowSpacing)) + PanelBottomPadding;
-            RectTransform storeRect = parent as RectTransform;
-            if (storeRect != null && storeRect.rect.height > 0f)
+            RectTransform parentRect = parent as RectTransform;
+            if (parentRect != null && parentRect.rect.height > 0f)
             {
                 // ...and no taller than the screen allows.
-                wanted = Mathf.Min(wanted, storeRect.rect.height - ScreenMargin);
+                wanted = Mathf.Min(wanted, parentRect.rect.height - ScreenMargin);
             }
 
             // The 520 floor wins even over the screen cap, so a very short canvas still gets a
@@ -2176,10 +2176,10 @@ namespace TreasureMaps
                     bool pending = TreasureHuntManager.Instance != null && TreasureHuntManager.Instance.BuyPending;
 
                     GameObject row = MakeRow(dungeonList, "Map_Dungeon_" + def.Key, RowHeight, RowShade);
-                    int scale = DungeonKeys.Tier(def);
+                    int tier = DungeonKeys.Tier(def);
 
                     // The name carries the key's tier through the short tier token.
-                    MakeText(def.DisplayName + " " + Localization.instance.Localize("$tm_dkey_tier_short", new[] { scale.ToString() }), row.transform, left,
+                    MakeText(def.DisplayName + " " + Localization.instance.Localize("$tm_dkey_tier_short", new[] { tier.ToString() }), row.transform, left,
                         new Vector2(RowTextLeft + (textWidth / 2f), RowTextLift), textWidth, SmallTextHeight, RowFontSize,
                         gui.ValheimBeige, TextAnchor.MiddleLeft, gui.AveriaSerifBold);
 
@@ -2187,7 +2187,7 @@ namespace TreasureMaps
                     AddPrice(row, price, affordable, coinIcon, gui);
 
                     AddTooltip(row, Localization.instance.Localize(DungeonKeys.NameToken(def)),
-                        Localization.instance.Localize("$tm_tip_dungeon", new[] { def.DisplayName }) + "\n\n" + DungeonKeys.TierText(scale));
+                        Localization.instance.Localize("$tm_tip_dungeon", new[] { def.DisplayName }) + "\n\n" + DungeonKeys.TierText(tier));
 
                     BiomeDef captured = def;
                     Button buy = MakeButton(Localization.instance.Localize(remaining > 0 ? "$tm_buy" : "$tm_soldout"), row.transform, right,
@@ -2460,7 +2460,7 @@ namespace TreasureMaps
                         {
                             // Points the timeout at the new label, since ClearChildren destroyed
                             // the old one.
-                            abandonPendingLabel = ((Button)abandon).GetComponentInChildren<Text>();
+                            abandonPendingLabel = abandon.GetComponentInChildren<Text>();
                         }
 
                         bool onMap = manager.OnMap(quest);
@@ -2479,16 +2479,16 @@ namespace TreasureMaps
                         // Text gets the panel width less 58, both buttons and a 24 gap, but at
                         // least 80.
                         float rightEdge = TreasureMapsPlugin.PanelWidth.Value - BountyRowEdge;
-                        textWidth = Mathf.Max(80f, rightEdge - abandonWidth - ButtonGap - mapWidth - BountyTextGap);
+                        textWidth = Mathf.Max(NarrowestKeyText, rightEdge - abandonWidth - ButtonGap - mapWidth - BountyTextGap);
                         contentLeft = BountyTextLeft + (textWidth / 2f);
                     }
 
-                    MakeText(def.DisplayName, row.transform, left, new Vector2(contentLeft, finished ? 11f : 0f), textWidth, 24f,
-                        18, gui.ValheimOrange, TextAnchor.MiddleLeft, gui.AveriaSerifBold);
+                    MakeText(def.DisplayName, row.transform, left, new Vector2(contentLeft, finished ? BountyNameLift : 0f), textWidth, BountyNameHeight,
+                        BountyNameFontSize, gui.ValheimOrange, TextAnchor.MiddleLeft, gui.AveriaSerifBold);
                     if (ready != null)
                     {
                         MakeText(Localization.instance.Localize("$tm_bounty_ready"), row.transform, left,
-                            new Vector2(contentLeft, -13f), textWidth, 20f, BountyStatusFontSize, ReadyColour,
+                            new Vector2(contentLeft, -BountyStatusDrop), textWidth, BountyStatusHeight, BountyStatusFontSize, ReadyColour,
                             TextAnchor.MiddleLeft, gui.AveriaSerif);
                     }
                     else if (mine)
@@ -2499,14 +2499,14 @@ namespace TreasureMaps
                             + (local.ExtraStars > 0
                                 ? StatusSeparator + Localization.instance.Localize("$tm_bounty_stars", new[] { local.ExtraStars.ToString() })
                                 : ""),
-                            row.transform, left, new Vector2(contentLeft, -13f), textWidth, 20f,
+                            row.transform, left, new Vector2(contentLeft, -BountyStatusDrop), textWidth, BountyStatusHeight,
                             BountyStatusFontSize, gui.ValheimYellow, TextAnchor.MiddleLeft, gui.AveriaSerif);
                     }
                     else if (taken)
                     {
                         // Someone else's bounty shows the taken status in red.
                         MakeText(Localization.instance.Localize("$tm_bounty_taken"), row.transform, left,
-                            new Vector2(contentLeft, -13f), textWidth, 20f, BountyStatusFontSize, TakenColour,
+                            new Vector2(contentLeft, -BountyStatusDrop), textWidth, BountyStatusHeight, BountyStatusFontSize, TakenColour,
                             TextAnchor.MiddleLeft, gui.AveriaSerif);
                     }
 
@@ -2612,7 +2612,7 @@ namespace TreasureMaps
                 bool yours = hunt.Owner == localId;
                 bool onMap = manager.OnMap(hunt);
                 // True for every hunt not yet killed, whether or not it is already on the map.
-                bool unmapped = hunt.State != HuntState.Killed;
+                bool open = hunt.State != HuntState.Killed;
                 // Only your own hunts that are not yet killed can be abandoned.
                 bool abandonable = yours && hunt.State != HuntState.Killed;
                 BiomeDef def = BiomeCatalog.Get(hunt.Biome);
@@ -2643,7 +2643,7 @@ namespace TreasureMaps
                 float mapWidth = FitButton(mapButton, "$tm_addmap");
                 // The map button works only for a hunt that is not yet killed and not yet on the
                 // map.
-                mapButton.interactable = unmapped && !onMap;
+                mapButton.interactable = open && !onMap;
 
                 bool armedAbandon = abandonPendingId == hunt.Id && Time.time < abandonPendingUntil;
                 Button abandonButton = null;
@@ -2662,7 +2662,7 @@ namespace TreasureMaps
                 }
 
                 Text label = MakeText(description, row.transform, Centre, Vector2.zero, 10f, 10f, 18,
-                    onMap || !unmapped ? gui.ValheimBeige : UnmappedColour, TextAnchor.MiddleLeft, gui.AveriaSerif);
+                    onMap || !open ? gui.ValheimBeige : UnmappedColour, TextAnchor.MiddleLeft, gui.AveriaSerif);
 
                 // The text fills a band from 8 to 34 below the row's top, inset 6 on each side;
                 // anything longer is cut off.
@@ -2675,7 +2675,7 @@ namespace TreasureMaps
                 rect.offsetMax = new Vector2(-ActiveTextInset, -ActiveRowPadding);
 
                 string tip = hunt.Bounty ? Localization.instance.Localize("$tm_tip_bounty") : "";
-                if (unmapped)
+                if (open)
                 {
                     string shown = Localization.instance.Localize(onMap ? "$tm_tip_onmap" : "$tm_tip_addmap");
                     // For a hunt not yet killed, the map hint comes first, then any bounty note.
