@@ -25,7 +25,7 @@ namespace TreasureMaps.Tests
         private static int Coins(string inv) =>
             Regex.Matches(inv, @"Coins\]? x(\d+)").Sum(m => int.Parse(m.Groups[1].Value));
 
-        // Issue 3: the manager takes the price, marks the map, lists the hunt, spawns its reward and abandons it.
+        // The manager takes the price, marks the map, lists the hunt, spawns its reward and abandons it.
         [Fact]
         public void BoughtMapIsMarkedListedSpawnedAndAbandoned()
         {
@@ -50,7 +50,7 @@ namespace TreasureMaps.Tests
             Assert.DoesNotContain("Exception", first + second);
         }
 
-        // Issue 7: list, map (toggle, bad index) and abandon (bad index, one, all) on hunts of two biomes and kinds.
+        // List, map (toggle, bad index) and abandon (bad index, one, all) on hunts of two biomes and kinds.
         [Fact]
         public void ListMapAndAbandonCommands()
         {
@@ -75,7 +75,7 @@ namespace TreasureMaps.Tests
             Assert.Contains(", 0 pins", Nth(output, "map", 2));
         }
 
-        // Issue 7: the restock cheats refill the maps' and the keys' stock (refused before devcommands).
+        // The restock cheats refill the maps' and the keys' stock (refused before devcommands).
         [Fact]
         public void RestockCommandsRefillTheStock()
         {
@@ -96,7 +96,7 @@ namespace TreasureMaps.Tests
             Assert.Contains("Bounty board refreshed.", HostRun.After(output, "treasuremaps_restock_bounties"));
         }
 
-        // Issue 7: give (two biomes and kinds; unknown biome; a kind the biome lacks; before devcommands) and clear.
+        // Give (two biomes and kinds; unknown biome; a kind the biome lacks; before devcommands) and clear.
         [Fact]
         public void GiveAndClearCommands()
         {
@@ -114,7 +114,7 @@ namespace TreasureMaps.Tests
             Assert.Contains("No treasure hunts.", Nth(output, "treasuremaps_list", 2));
         }
 
-        // Issue 7: champion gear into the inventory with its stats in the tooltip, overflow on the ground, refusals.
+        // Champion gear into the inventory with its stats in the tooltip, overflow on the ground, refusals.
         [Fact]
         public void SpawnCommandGivesChampionGear()
         {
@@ -131,7 +131,7 @@ namespace TreasureMaps.Tests
             Assert.Equal(11, Regex.Matches(HostRun.After(output, "nearby 3"), @"(?i)\[item\] .*shield").Count);
         }
 
-        // Issue 8: the maps panel: locked until a chest is back, too poor, two buys, the limit, tooltip, restock, unlock, close.
+        // The maps panel: locked until a chest is back, too poor, two buys, the limit, tooltip, restock, unlock, close.
         [Fact]
         public void MapsPanelBuysRefusesRestocksAndUnlocks()
         {
@@ -180,7 +180,7 @@ namespace TreasureMaps.Tests
             Assert.Contains("0: BlackForest guardian", left);
         }
 
-        // Issue 8: the keys panel: a full inventory refuses, a bought key is in the inventory and its price taken;
+        // The keys panel: a full inventory refuses, a bought key is in the inventory and its price taken;
         // with Traders Extended the panels keep clear of the store's right side.
         [Fact]
         public void KeysPanelSellsAKeyIntoTheInventory()
